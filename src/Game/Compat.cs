@@ -74,7 +74,7 @@ public static class Compat
     /// <summary>
     /// The boxed value must be exactly T. An int member read as long gives the fallback.
     /// </summary>
-    public static T Get<T>(object? o, string member, T fallback) => Get(o, member) is T v ? v : fallback;
+    public static T Get<T>(object? o, string member, T fallback = default) => Get(o, member) is T v ? v : fallback;
 
     public static void Set(object? o, string member, object? value)
     {

@@ -115,3 +115,6 @@ public class MatchSession
     public bool IsMine(PartyPlayerState s)
         => TeamMode && MyTeam != null ? (s.Team == MyTeam.Team || s.SteamId == MyTeam.Captain) : s.SteamId == Me?.SteamId;
 }
+
+/// <summary>Where a match stands for this client: Finished is the own run over, Over the match decided.</summary>
+public enum MatchPhase { Waiting, Found, Setup, Loading, Playing, Finished, Over }

@@ -4,7 +4,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LCF.GameUpdates;
 using Steamworks;
 using Steamworks.Data;
 using TMPro;

@@ -178,3 +178,11 @@ public sealed class RoomChatJournal
         }
     }
 }
+
+/// <summary>A consumer's read position in a <see cref="RoomChatJournal"/>. The default value is a
+/// fresh cursor: Session 0 predates every room, so its first Replay clears and replays.</summary>
+public struct RoomChatCursor
+{
+    public int Session;
+    public int Next;
+}

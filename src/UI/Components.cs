@@ -52,7 +52,7 @@ namespace LCF.UI
         /// The fill's current colour becomes the resting colour, and the button's anchored position
         /// at this moment becomes the MoveSelf home.
         /// </summary>
-        public void Init(RectTransform content, Image fill, Color hover, Image edge, float shift)
+        public void Init(RectTransform content, Image fill, Color hover, Image edge = null, float shift = 0f)
         {
             _content = content;
             _fill = fill;

@@ -182,7 +182,7 @@ namespace LCF.UI
                 {
                     // Quick play is refused on any game version other than 81.
                     if (LcfClient.GameVersion != 81) { _ui.Toast("Quickplay is available on Lethal Company v81 only.", UiKit.Bad); return; }
-                    Send(new { type = "queue_quick" });
+                    Send(new { t = "queue_quick" });
                 }, true);
             ModeBar(_home, -358, 110, CustomTheme, "CTM", "CUSTOM GAME",
                                    "OPEN ROOMS, SEPARATE PLAYER SLOTS. YOUR RULES.", p => Go(_custom));
@@ -214,7 +214,7 @@ namespace LCF.UI
             _ranked.Home[_counts.rectTransform] = _counts.rectTransform.anchoredPosition;
             BigBar(_ranked, -430, 150, RankedTheme, "ENTER MATCHMAKING",
                    "SEARCH IN THE BACKGROUND WHILE PLAYING QUICKPLAY, DAILY OR ARRANGING YOUR SHIP. SWITCHES WHEN A MATCH IS FOUND.",
-                   () => Send(new { type = "queue_ranked_background" }));
+                   () => Send(new { t = "queue_ranked_background" }));
             // How ranked works: one info box, the LEADERBOARD button pinned into its top-right corner.
             var how = UiKit.At(_ranked.Add(UiKit.TermBox(_ranked.Root, "Info", false)).rectTransform,
                                0f, 1f, 0, -596, 1500, 236);
@@ -236,7 +236,7 @@ namespace LCF.UI
             BigBar(_dailyPage, -836, 110, RankedTheme, "START DAILY RUN",
                    "SOLO  -  3 LIVES  -  YOUR FIRST RUN OF THE DAY COUNTS FOR FIRST PLAY",
                    () => { if (Daily.Locked) { SoundFx.Cancel(); Core.I.Ui.Toast("The new daily challenge opens at 00:01 UTC.",
-                             UiKit.Bad); return; } if (!Core.I.Net.IntegrityOk) Core.I.Ui.Notice("UNLISTED DAILY RUN\n\nYour current mods are not approved. You can play and finish normally, but this attempt cannot enter either leaderboard.\n\nStarting still uses your first attempt of the day. Changing mods or reconnecting will not make this attempt eligible.\n\nPress OK to start.", () => Send(new { type = "daily_start" })); else Send(new { type = "daily_start" }); });
+                             UiKit.Bad); return; } if (!Core.I.Net.IntegrityOk) Core.I.Ui.Notice("UNLISTED DAILY RUN\n\nYour current mods are not approved. You can play and finish normally, but this attempt cannot enter either leaderboard.\n\nStarting still uses your first attempt of the day. Changing mods or reconnecting will not make this attempt eligible.\n\nPress OK to start.", () => Send(new { t = "daily_start" })); else Send(new { t = "daily_start" }); });
             _dailyPage.OnEnter = () => Daily.Request();
 
 
@@ -312,7 +312,7 @@ namespace LCF.UI
                 _worn = Core.I.Net.Me?.Worn ?? new long?[2]; RefreshSlots();
                 UiKit.Clear(_badgeGrid); _badgeEmpty.text = "LOADING...";
                 // When offline nothing is requested and the grid shows [ OFFLINE ].
-                if (Core.I.Net.Ready) Core.I.Net.Send(new { type = "my_badges" });
+                if (Core.I.Net.Ready) Core.I.Net.Send(new { t = "my_badges" });
                 else _badgeEmpty.text = "[ OFFLINE ]";
             };
 
@@ -327,7 +327,7 @@ namespace LCF.UI
             {
                 UiKit.Clear(_boardList); _boardEmpty.text = "LOADING...";
                 // At most 100 entries are requested.
-                if (Core.I.Net.Ready) Core.I.Net.Send(new { type = "leaderboard", limit = 100 });
+                if (Core.I.Net.Ready) Core.I.Net.Send(new { t = "leaderboard", limit = 100 });
                 else _boardEmpty.text = "[ OFFLINE ]";
             };
 
@@ -358,8 +358,8 @@ namespace LCF.UI
             // The two anonymous types differ, so one side is cast to object to give the
             // conditional a common type. A solo room is sent as a private room with solo = true.
             _settings = new RoomSettingsPanel(box, (kind, options) => Send(kind == "solo"
-                    ? (object)new { type = "create_room", kind = "private", options, solo = true }
-                    : new { type = "create_room", kind, options }), Back);
+                    ? (object)new { t = "create_room", kind = "private", options, solo = true }
+                    : new { t = "create_room", kind, options }), Back);
             UiKit.At(_settings.Root, 0f, 1f, Pad, -30, 1180, 540);
             _settings.Root.GetComponent<Image>().color = Color.clear;
 
@@ -786,7 +786,7 @@ namespace LCF.UI
             var name = (_roomName.text ?? "").Trim();
             // An empty name becomes "<name>'s room", with "Player" when there is no profile.
             if (name.Length == 0) name = me + "'s room";
-            Send(new { type = "create_party", options = new PartyOptions { Public = isPublic, Name = name } });
+            Send(new { t = "create_party", options = new PartyOptions { Public = isPublic, Name = name } });
         }
 
         TMP_InputField NameInput(Page page, float y, float w)
@@ -912,7 +912,7 @@ namespace LCF.UI
             var code = (text ?? "").Trim().ToUpperInvariant();
             // The code must be exactly 6 characters after trimming.
             if (code.Length != 6) { SoundFx.Cancel(); _ui.Toast("Room codes are 6 characters.", UiKit.Bad); return; }
-            Send(new { type = "join_room", code });
+            Send(new { t = "join_room", code });
         }
 
         void RefreshRooms()
@@ -921,7 +921,7 @@ namespace LCF.UI
             // every 8s.
             _nextRooms = Time.realtimeSinceStartup + 8f;
             if (!Core.I.Net.Ready) { UiKit.Clear(_roomList); _roomEmpty.text = "[ OFFLINE ]"; return; }
-            Core.I.Net.Send(new { type = "list_rooms" });
+            Core.I.Net.Send(new { t = "list_rooms" });
         }
 
         // Re-requested every 3s while the lobby is shown.
@@ -929,7 +929,7 @@ namespace LCF.UI
         {
             // The timer advances even when offline, so a reconnect is noticed within 3s.
             _nextStats = Time.realtimeSinceStartup + 3f;
-            if (Core.I.Net.Ready) Core.I.Net.Send(new { type = "lobby_stats" });
+            if (Core.I.Net.Ready) Core.I.Net.Send(new { t = "lobby_stats" });
         }
 
         public void Tick()
@@ -1084,7 +1084,7 @@ namespace LCF.UI
                 var row = Row(_roomList, 72, () =>
                 {
                     if (other) { _ui.Toast($"That room plays on Lethal Company v{gv} (you are on v{LcfClient.GameVersion}).", UiKit.Bad); return; }
-                    Send(new { type = "join_room", code });
+                    Send(new { t = "join_room", code });
                 });
                 // An unnamed room is labelled after its host, or "?" when the host is missing too.
                 var name = (string.IsNullOrEmpty(r.Name) ? (r.Host?.Name ?? "?") + "'s room" : r.Name).ToUpperInvariant();
@@ -1208,7 +1208,7 @@ namespace LCF.UI
                 var btn = img.gameObject.AddComponent<Button>(); btn.transition = Selectable.Transition.None;
                 // Equipping always targets slot 0. Clicking the badge already in slot 0 sends a
                 // null id, which takes it off.
-                btn.onClick.AddListener(() => { SoundFx.Lock(); Core.I.Net.Send(new { type = "equip_badge", slot = 0, id = _worn != null && _worn.Length > 0 && _worn[0] == id ? (long?)null : id }); });
+                btn.onClick.AddListener(() => { SoundFx.Lock(); Core.I.Net.Send(new { t = "equip_badge", slot = 0, id = _worn != null && _worn.Length > 0 && _worn[0] == id ? (long?)null : id }); });
                 UiKit.At(UiKit.WornBadge(card, id, 96, me?.DisplayRank).rectTransform, 0f, 0.5f, 16, 0, 96, 96);
                 var title = UiKit.RawLabel(card, (b.Name ?? "?").ToUpperInvariant(), 26, Cream,
                     TextAlignmentOptions.TopLeft);

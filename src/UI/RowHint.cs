@@ -16,7 +16,7 @@ namespace LCF.UI
         /// <summary>
         /// Either callback may be null; the enter and exit handlers invoke only what was given.
         /// </summary>
-        public void Init(Image img, Color normal, Color hover, Action enter, Action exit)
+        public void Init(Image img, Color normal, Color hover, Action enter = null, Action exit = null)
         {
             _img = img; _base = normal; _hover = hover; _enter = enter; _exit = exit;
         }

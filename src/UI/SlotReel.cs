@@ -99,11 +99,11 @@ namespace LCF.UI
         }
 
         /// <summary>Fast-scroll random pool text, decelerate onto the target, then pop-flash it on the middle row.</summary>
-        public IEnumerator Spin(IList<string> pool, string target, float duration, int spins = 26)
+        public IEnumerator Spin(IList<string> pool, string target, float duration = 2.6f, int wheels = 26)
         {
             // The leading blank fills the top row at offset 0, when entries[1] sits in the middle.
             var entries = new List<string> { "" };
-            for (var i = 0; i < spins; i++)
+            for (var i = 0; i < wheels; i++)
                 entries.Add(pool != null && pool.Count > 0 ? pool[Random.Range(0, pool.Count)] : "???");
             entries.Add(target);
             var targetIdx = entries.Count - 1;

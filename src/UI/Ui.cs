@@ -235,7 +235,7 @@ public class Ui : MonoBehaviour
 
     public bool IsCurrent(GameObject screen) => screen != null && _current == screen;
 
-    public void CrossfadeTo(GameObject screen, float duration)
+    public void CrossfadeTo(GameObject screen, float duration = 0.45f)
     {
         Build();
         if (screen != _versus) _versusProfile?.Hide();
@@ -274,7 +274,7 @@ public class Ui : MonoBehaviour
         if (Lobby == null) return;
         if (Room != null && Room.InRoom) { ShowRoom(); return; }
         // The lobby still opens while offline. The toast only explains the missing connection.
-        if (!Core.I.Net.Ready && mode != LobbyScreen.Mode.Home)
+        if (!Core.I.Net.Ready && mode != LobbyScreen.Mode.Title)
             Toast(Core.I.Net.LastError != null ? "Not connected: " + Core.I.Net.LastError : "Connecting to LCF server...", UiKit.Bad);
         Show(Lobby.Root.gameObject);
         Lobby.OnShow(mode);

@@ -10,7 +10,6 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using LCF.Game;
-using LCF.Gameplay;
 using LCF.Net;
 
 namespace LCF.UI
