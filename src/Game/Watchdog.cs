@@ -37,8 +37,8 @@ public static class Watchdog
     /// <summary>Sent with `ready`; null when no baseline was captured.</summary>
     public static object BaselineObject => _base == null ? null : new
     {
-        movement_speed = (double)_base.Speed, jump_force = (double)_base.Jump, grab_distance = (double)_base.Reach,
-        sprint_meter = (double)_base.Sprint, carry_weight = (double)_base.Carry, health = _base.Health
+        movement_speed = _base.Speed, jump_force = _base.Jump, grab_distance = _base.Reach,
+        sprint_meter = _base.Sprint, carry_weight = _base.Carry, health = _base.Health
     };
 
     /// <summary>The level's synced scrap: these values are the legitimate ones.</summary>
@@ -67,7 +67,7 @@ public static class Watchdog
         foreach (var s in Tracked)
         {
             if (s.Item == null) continue;
-            s.Value = s.Value * (100 - percent) / 100;
+            s.Value = Mathf.Min(s.Value, s.Item.scrapValue) * (100 - percent) / 100;
             s.Item.SetScrapValue(s.Value);
         }
     }
@@ -77,13 +77,9 @@ public static class Watchdog
     {
         Tracked.RemoveAll(s => s.Item == null);
         foreach (var s in Tracked)
-        {
-            // A value that dropped (the game used or broke the item) stays dropped.
             if (s.Item.scrapValue > s.Value) s.Item.SetScrapValue(s.Value);
-            else if (s.Item.scrapValue < s.Value) s.Value = s.Item.scrapValue;
-        }
 
-        if (me == null || me.isPlayerDead || !me.IsOwner) return;
+        if (me == null || me.isPlayerDead) return;
         if (_base == null) CaptureBaseline(me);
         float speed = AugmentRules.ExpectedMovement(me, _base.Speed);
         if (me.movementSpeed > speed) me.movementSpeed = speed;
@@ -93,19 +89,20 @@ public static class Watchdog
         if (Compat.Get(me, "grabDistance", reach) > reach) Compat.Set(me, "grabDistance", reach);
         if (me.sprintMeter > 1f) me.sprintMeter = 1f;
 
-        // Carry weight is 1 plus each slot's weight above 1 (1 with no_weight), clamped to 1..10.
+        // Carry weight is 1 plus each slot's weight above 1 (1 with no_weight), clamped to 1..10;
+        // a lighter load than the slots hold is put back, except mid-grab.
         float carry = 1f;
-        if (settings == null || !settings.Has("no_weight"))
-            foreach (var item in me.ItemSlots ?? new GrabbableObject[0])
+        if (me.ItemSlots != null && (settings == null || !settings.Has("no_weight")))
+            foreach (var item in me.ItemSlots)
                 if (item != null && item.itemProperties != null) carry += item.itemProperties.weight - 1f;
         carry = AugmentRules.ExpectedCarryWeight(me, Mathf.Clamp(carry, 1f, 10f));
-        if (me.carryWeight < carry - 0.01f) me.carryWeight = carry;
+        if (!me.isGrabbingObjectAnimation && me.carryWeight < carry - 0.01f) me.carryWeight = carry;
 
         int cap = hardcore ? 20 : 100;
         if (me.health > cap)
         {
             me.health = cap;
-            HUDManager.Instance?.UpdateHealthUI(cap, false);
+            if (HUDManager.Instance != null) HUDManager.Instance.UpdateHealthUI(cap, false);
         }
     }
 }

@@ -419,7 +419,7 @@ namespace LCF.Net
         [JsonProperty("members")] public List<PartyMember> Members = new List<PartyMember>();
         [JsonProperty("game_version")] public int GameVersion;
         [JsonProperty("options")] public PartyOptions Options;
-        [JsonProperty("team_palette")]
+        [JsonProperty("team_palette", ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<TeamDefinition> TeamPalette = Proto.DefaultTeamPalette();
         [JsonProperty("allowed_modes")]
         public List<string> AllowedModes = new List<string>();

@@ -1,0 +1,131 @@
+// Stand-in for the host game's HUD, menus, terminal, boot and connection classes: plain state for the plug-in's code; not the real game.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Steamworks;
+using Steamworks.Data;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using static System.Runtime.CompilerServices.MethodImplOptions;
+
+public class HUDElement { public CanvasGroup canvasGroup; public float targetAlpha; }
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+    public HUDElement Chat = new HUDElement();
+    public List<string> ChatMessageHistory = new List<string>();
+    public TextMeshProUGUI chatText, loadingText, spectatingPlayerText, typingIndicator;
+    public TMP_InputField chatTextField;
+    public GameObject HUDContainer;
+    public Animator HUDAnimator, gameOverAnimator, gasHelmetAnimator;
+    public Behaviour audioListenerLowPass;
+    public AudioClip addToScrapTotalSFX, displayCollectedScrapSFX, finishAddingToTotalSFX, globalNotificationSFX, levelDecreaseSFX;
+    public AudioClip levelIncreaseSFX, reachedQuotaSFX, scanSFX, shipAlarmHornSFX;
+    public AudioClip[] warningSFX = new AudioClip[0];
+
+    void Awake() => Instance = this;
+    [MethodImpl(NoInlining)] void Update() { }
+    [MethodImpl(NoInlining)] void EnableChat_performed(InputAction.CallbackContext context) { }
+    [MethodImpl(NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { }
+    [MethodImpl(NoInlining)] void SubmitChat_performed(InputAction.CallbackContext context) { }
+
+    // Appends the line to the history and shows the history in the chat text.
+    [MethodImpl(NoInlining)]
+    public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped)
+    {
+        ChatMessageHistory.Add(string.IsNullOrEmpty(nameOfUserWhoTyped) ? chatMessage : nameOfUserWhoTyped + ": " + chatMessage);
+        if (chatText != null) chatText.text = string.Join("\n", ChatMessageHistory);
+    }
+    public void ClearControlTips() { }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey) { }
+    public void HideHUD(bool hide) { }
+    public void RemoveSpectateUI() { }
+    public void SetNearDepthOfFieldEnabled(bool enabled) { }
+    public void UpdateBoxesSpectateUI() { }
+    public void UpdateHealthUI(int health, bool hurtPlayer) { }
+}
+
+public class MenuManager : MonoBehaviour
+{
+    public bool isInitScene;
+    public GameObject HostSettingsScreen, loadingScreen, menuButtons, menuNotification, serverListUIContainer;
+    public TextMeshProUGUI menuNotificationText;
+    public AudioSource MenuAudio;
+    public AudioClip menuMusic, openMenuSound;
+    [MethodImpl(NoInlining)] void Start() { }
+    [MethodImpl(NoInlining)] public void ClickHostButton() { if (HostSettingsScreen != null) HostSettingsScreen.SetActive(true); }
+    [MethodImpl(NoInlining)] public void StartAClient() { }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+    public CanvasGroup inviteFriendsTextAlpha;
+    [MethodImpl(NoInlining)] public void OpenQuickMenu() => isMenuOpen = true;
+    [MethodImpl(NoInlining)] public void CloseQuickMenu() => isMenuOpen = false;
+    [MethodImpl(NoInlining)] public void LeaveGameConfirm() { }
+}
+
+public class Terminal : NetworkBehaviour
+{
+    public Item[] buyableItemsList = new Item[0];
+    public int groupCredits, numberOfItemsInDropship;
+    [MethodImpl(NoInlining)] void Start() { }
+    public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
+    {
+        groupCredits = newGroupCredits; numberOfItemsInDropship = numItemsInShip;
+    }
+}
+
+public class TerminalAccessibleObject : NetworkBehaviour { public bool isBigDoor; public string objectCode = ""; }
+
+public class HostSettings
+{
+    public string lobbyName;
+    public bool isLobbyPublic;
+    public HostSettings(string name, bool isPublic) { lobbyName = name; isLobbyPublic = isPublic; }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+    public PlayerControllerB localPlayerController;
+    public Lobby? currentLobby;
+    public HostSettings lobbyHostSettings;
+    public string currentSaveFileName = "", disconnectionReasonMessage = "";
+    public bool disableSteam, disallowConnection, firstTimeInMenu = true;
+    public int connectedPlayers, gameVersionNum = 1;
+    public AudioClip buttonCancelSFX, buttonPressSFX, buttonSelectSFX, buttonTuneSFX;
+
+    void Awake() => Instance = this;
+    [MethodImpl(NoInlining)] public void StartHost() { }
+    [MethodImpl(NoInlining)] public void StartClient(SteamId steamId) { }
+    [MethodImpl(NoInlining)] public void JoinLobby(Lobby lobby, SteamId id) => currentLobby = lobby;
+    [MethodImpl(NoInlining)] public void Disconnect() => currentLobby = null;
+    [MethodImpl(NoInlining)] void SetConnectionDataBeforeConnecting() { }
+    [MethodImpl(NoInlining)] void ConnectionApproval(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response) { }
+    [MethodImpl(NoInlining)] void Singleton_OnClientConnectedCallback(ulong clientId) => connectedPlayers++;
+    [MethodImpl(NoInlining)] void Singleton_OnClientDisconnectCallback(ulong clientId) { if (connectedPlayers > 0) connectedPlayers--; }
+    [MethodImpl(NoInlining)] void SteamFriends_OnGameLobbyJoinRequested() { }
+}
+
+public class SteamLobbyManager : MonoBehaviour
+{
+    [MethodImpl(NoInlining)] public void LoadServerList() { }
+}
+
+public class InitializeGame : MonoBehaviour
+{
+    public bool runBootUpScreen = true, playColdOpenCinematic = true, playColdOpenCinematic2 = true;
+    [MethodImpl(NoInlining)] void Awake() { }
+}
+
+public class PreInitSceneScript : MonoBehaviour
+{
+    public bool launchedOnline;
+    [MethodImpl(NoInlining)] void SetLaunchPanelsEnabled() { }
+    public void ChooseLaunchOption(bool online) => launchedOnline = online;
+}
