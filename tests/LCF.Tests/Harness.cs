@@ -22,7 +22,10 @@ namespace LCF.Tests;
 public static class Game
 {
     public const ulong Id = 76561190000000001;
-    public static LcfServer Server;
+    static bool _booted;
+    /// <summary>Touched only after the plug-in's resolver is attached (see Boot).</summary>
+    public static LcfServer Server => Backend.Instance;
+    static class Backend { public static LcfServer Instance; }
     public static string ConfigDir, HttpBase;
     /// <summary>Everything the plug-in logged (the stand-in logger writes to the console).</summary>
     public static readonly StringWriter Log = new();
@@ -32,7 +35,8 @@ public static class Game
     {
         lock (Gate)
         {
-            if (Server != null) return;
+            if (_booted) return;
+            _booted = true;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -43,10 +47,16 @@ public static class Game
             // The plug-in boots first: its resolver is what loads the embedded websocket-sharp,
             // which the in-process server then shares.
             World.Boot(ConfigDir, "ws://127.0.0.1:" + port + "/ws", "Tester", Id);
-            Server = new LcfServer();
-            Server.Start(port);
+            StartServer(port);
             Until(() => Core.I != null && Core.I.Net.Status == Net.LcfClient.State.Authenticated, 20);
         }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void StartServer(int port)
+    {
+        Backend.Instance = new LcfServer();
+        Backend.Instance.Start(port);
     }
 
     /// <summary>Steps frames while real time passes, so that network replies arrive.</summary>
