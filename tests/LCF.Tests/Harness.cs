@@ -91,10 +91,17 @@ public static class Game
 
     public static void Key(string name) => World.Command("key " + name, Frames);
 
-    /// <summary>Back to the main menu page, as a player would with Esc.</summary>
-    public static void Home()
+    /// <summary>
+    /// A known start for a test: booted, connected, out of any room or match, on the main menu.
+    /// </summary>
+    public static void Fresh()
     {
-        for (int i = 0; i < 8 && World.Buttons("DAILY CHALLENGE").FirstOrDefault() == null; i++) { Key("Escape"); Frames(0.3f); }
+        Boot();
+        var core = Core.I;
+        if (core.Match != null || core.Ui.Room.State != null) { core.Net.Send(new { t = "leave" }); core.Match = null; core.Ui.Room.Clear(); }
+        core.Ui.CloseAll();
+        core.Ui.ShowLobby(LCF.UI.LobbyScreen.Mode.Title);
+        Until(() => core.Net.Status == Net.LcfClient.State.Authenticated && World.Buttons("DAILY CHALLENGE").Any(), 20, "the main menu");
     }
 
     sealed class Tee : TextWriter
@@ -105,4 +112,47 @@ public static class Game
         public override void Write(char c) { lock (_b) { _a.Write(c); _b.Write(c); } }
         public override void Write(string s) { lock (_b) { _a.Write(s); _b.Write(s); } }
     }
+}
+
+/// <summary>
+/// A second player: a plain WebSocket client of the stand-in server (created after Game.Boot,
+/// which makes websocket-sharp loadable).
+/// </summary>
+public sealed class Peer : IDisposable
+{
+    readonly WebSocketSharp.WebSocket _ws;
+    readonly System.Collections.Concurrent.ConcurrentQueue<Newtonsoft.Json.Linq.JObject> _inbox = new();
+    public readonly System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> Seen = new();
+    public readonly string SteamId, Name;
+
+    public Peer(string name, ulong steamId)
+    {
+        Game.Boot();
+        Name = name; SteamId = steamId.ToString();
+        _ws = new WebSocketSharp.WebSocket(Game.Server == null ? null : "ws://127.0.0.1:" + Game.Server.Port + "/ws");
+        _ws.OnMessage += (_, e) => _inbox.Enqueue(Newtonsoft.Json.Linq.JObject.Parse(e.Data));
+        _ws.Connect();
+        Send(new { t = "hello", steam_id = SteamId, name, version = 10, ticket = "00", integrity = new { plugins = new[] { "mirilio.lcf" } }, game_version = 81 });
+        Wait("welcome");
+    }
+
+    public void Send(object message) => _ws.Send(Newtonsoft.Json.JsonConvert.SerializeObject(message));
+
+    /// <summary>The next message of this type (earlier ones of other types are kept in Seen); frames run meanwhile.</summary>
+    public Newtonsoft.Json.Linq.JObject Wait(string type, float seconds = 10)
+    {
+        Newtonsoft.Json.Linq.JObject found = null;
+        int from = 0;
+        Game.Until(() =>
+        {
+            while (_inbox.TryDequeue(out var m)) Seen.Add(m);
+            for (; from < Seen.Count; from++)
+                if ((string)Seen[from]["t"] == type) { found = Seen[from]; Seen.RemoveAt(from); return true; }
+            from = 0;
+            return false;
+        }, seconds, "message '" + type + "' to " + Name);
+        return found;
+    }
+
+    public void Dispose() { try { Send(new { t = "leave" }); } catch { } _ws.Close(); }
 }
