@@ -35,11 +35,12 @@ public static class World
         GameNetworkManager.Instance = gnm;
         UnityEngine.Object.DontDestroyOnLoad(gnm.gameObject);
 
+        // The player's setting points the plug-in at the given server before it starts.
+        new BepInEx.Configuration.ConfigFile(Path.Combine(configDir, Plugin.Guid + ".cfg")).Bind("Server", "Url", server, "").Value = server;
         var loader = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(loader);
         Plugin = loader.AddComponent<Plugin>();
         Chainloader.PluginInfos[Plugin.Guid] = Plugin.Info;
-        Plugin.Config.Bind("Server", "Url", server, "").Value = server;
 
         LoadMainMenu();
     }
@@ -153,7 +154,8 @@ public static class World
                 if (text == null || string.IsNullOrWhiteSpace(text.text)) continue;
                 if (text.GetComponentInParent<TMP_InputField>() is { } input && input.textComponent != text) continue;
                 var button = text.GetComponentInParent<Button>();
-                string s = text.text.Replace("\n", " ").Trim();
+                string s = System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "").Replace("\n", " ").Trim();
+                if (s.Length == 0) continue;
                 sb.AppendLine(button != null ? "[" + s + "]" : s);
             }
         foreach (var input in UnityEngine.Object.FindObjectsOfType<TMP_InputField>())
@@ -161,8 +163,10 @@ public static class World
         return sb.ToString().TrimEnd();
     }
 
+    /// <summary>Visible, interactable buttons with this label, the topmost canvas first.</summary>
     public static IEnumerable<Button> Buttons(string label) =>
         UnityEngine.Object.FindObjectsOfType<Button>()
+            .OrderByDescending(b => b.GetComponentInParent<Canvas>()?.sortingOrder ?? 0)
             .Where(b => Visible(b.gameObject) && b.interactable)
             .Where(b => b.GetComponentsInChildren<TMP_Text>().Any(t => (t.text ?? "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
 

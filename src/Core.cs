@@ -569,7 +569,9 @@ public class Core : MonoBehaviour
                     };
                     ApplyTeams(Match, m);
                     Ui.ShowLoading(Match);
-                    Director.BeginMatch(Match);
+                    // As after a setup: only captains open the ship.
+                    if (Match.IsCaptain) Director.BeginMatch(Match);
+                    else Ui.SetLoadingStatus("Waiting for your captain to open the ship...");
                     break;
                 }
                 Match.Settings = m["settings"]?.ToObject<GameSettings>();

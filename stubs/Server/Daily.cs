@@ -90,7 +90,10 @@ public partial class LcfServer
 
     // ---- daily ------------------------------------------------------------------------------
 
-    static string Today() => DateTime.UtcNow.ToString("yyyy-MM-dd");
+    /// <summary>The daily challenge's clock (UTC); a test moves it to another day or minute.</summary>
+    public Func<DateTime> DailyClock { get; set; } = () => DateTime.UtcNow;
+
+    string Today() => DailyClock().ToString("yyyy-MM-dd");
 
     /// <summary>The same for everyone on a day: drawn from a generator seeded by the date.</summary>
     JObject DailySettings(string day)
@@ -126,7 +129,7 @@ public partial class LcfServer
         return i < 0 ? null : new { score = board[i].Score, place = i + 1, total = board.Count };
     }
 
-    static bool Locked => DateTime.UtcNow.TimeOfDay < TimeSpan.FromMinutes(1);
+    bool Locked => DailyClock().TimeOfDay < TimeSpan.FromMinutes(1);
 
     void DailyInfo(Player p, JObject m)
     {
@@ -137,7 +140,7 @@ public partial class LcfServer
         Send(p, "daily_info", new
         {
             settings = DailySettings(day), day,
-            ends_in = (long)(DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).TotalSeconds, locked = Locked,
+            ends_in = (long)(DailyClock().Date.AddDays(1) - DailyClock()).TotalSeconds, locked = Locked,
             my_first = firstRun?.Score, my_best = listed.Count > 0 ? listed.Max(r => r.Score) : (long?)null,
             my_runs = mine.Count, players = DailyRuns.Where(r => r.Day == day).Select(r => r.P).Distinct().Count(),
             first_used = mine.Any(r => r.First), first = Rows(Board(day, true)), best = Rows(Board(day, false)),

@@ -50,6 +50,10 @@ public partial class LcfServer
     /// <summary>When set, welcome carries shutdown_in (seconds left).</summary>
     public DateTime? RestartAt { get; set; }
 
+    /// <summary>Stand-in only: every parsed message, with the sender's Steam id (null before hello), so a test
+    /// sees what a client sent.</summary>
+    public event Action<string?, JObject>? Received;
+
     public LcfServer()
     {
         _handlers = new Dictionary<string, Action<Player, JObject>>
@@ -180,6 +184,7 @@ public partial class LcfServer
         JObject m;
         try { m = JObject.Parse(text); } catch { return; }
         string t = (string?)m["t"] ?? "";
+        Received?.Invoke(c.P?.SteamId, m);
         lock (_sync)
         {
             try

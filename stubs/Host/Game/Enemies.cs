@@ -11,6 +11,7 @@ public class EnemyType : ScriptableObject
     public GameObject enemyPrefab;
     public bool canDie = true, spawningDisabled;
     public int MaxCount = 1, numberSpawned;
+    public float PowerLevel = 1f;
 }
 
 public class Unnamed_EnemyBehaviourState { }
@@ -22,6 +23,7 @@ public abstract class EnemyAI : NetworkBehaviour
     public bool isEnemyDead, inSpecialAnimation, ventAnimationFinished;
     public Vector3 serverPosition;
     public Animator creatureAnimator;
+    public NetworkObject thisNetworkObject;
     public Unnamed_EnemyBehaviourState[] enemyBehaviourStates = new Unnamed_EnemyBehaviourState[0];
     public SkinnedMeshRenderer[] skinnedMeshRenderers = new SkinnedMeshRenderer[0];
 
@@ -32,7 +34,12 @@ public abstract class EnemyAI : NetworkBehaviour
         enemyHP -= force;
         if (enemyHP <= 0 && enemyType != null && enemyType.canDie) isEnemyDead = true;
     }
-    [MethodImpl(NoInlining)] public void SubtractFromPowerLevel() { }
+    // Gives the enemy's power back to the round's budget.
+    [MethodImpl(NoInlining)]
+    public void SubtractFromPowerLevel()
+    {
+        if (RoundManager.Instance != null && enemyType != null) RoundManager.Instance.currentEnemyPower -= enemyType.PowerLevel;
+    }
 }
 
 public class CentipedeAI : EnemyAI { }

@@ -42,7 +42,7 @@ public class GrabbableObject : NetworkBehaviour
 }
 
 public class Shovel : GrabbableObject { }
-public class JetpackItem : GrabbableObject { }
+public class JetpackItem : GrabbableObject { public bool jetpackActivated; public PlayerControllerB previousPlayerHeldBy; }
 public class KeyItem : GrabbableObject { }
 public class LockPicker : GrabbableObject { }
 public class StunGrenadeItem : GrabbableObject { }

@@ -72,15 +72,19 @@ public class QuickMenuManager : MonoBehaviour
 public class Terminal : NetworkBehaviour
 {
     public Item[] buyableItemsList = new Item[0];
-    public int groupCredits, numberOfItemsInDropship;
-    [MethodImpl(NoInlining)] void Start() { }
+    public int groupCredits, numberOfItemsInDropship, startingCreditsAmount = 60;
+    [MethodImpl(NoInlining)] void Start() => groupCredits = startingCreditsAmount;
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
     {
         groupCredits = newGroupCredits; numberOfItemsInDropship = numItemsInShip;
     }
 }
 
-public class TerminalAccessibleObject : NetworkBehaviour { public bool isBigDoor; public string objectCode = ""; }
+public class TerminalAccessibleObject : NetworkBehaviour
+{
+    public bool isBigDoor, isDoorOpen, isPoweredOn = true, initializedValues;
+    public string objectCode = "";
+}
 
 public class HostSettings
 {
@@ -101,8 +105,10 @@ public class GameNetworkManager : MonoBehaviour
     public AudioClip buttonCancelSFX, buttonPressSFX, buttonSelectSFX, buttonTuneSFX;
 
     void Awake() => Instance = this;
-    [MethodImpl(NoInlining)] public void StartHost() { }
-    [MethodImpl(NoInlining)] public void StartClient(SteamId steamId) { }
+    // Starts the netcode host.
+    [MethodImpl(NoInlining)] public void StartHost() { NetworkManager.Singleton?.StartHost(); }
+    // Sets the connection data, then starts the netcode client (which never connects by itself).
+    [MethodImpl(NoInlining)] public void StartClient(SteamId steamId) { SetConnectionDataBeforeConnecting(); NetworkManager.Singleton?.StartClient(); }
     [MethodImpl(NoInlining)] public void JoinLobby(Lobby lobby, SteamId id) => currentLobby = lobby;
     [MethodImpl(NoInlining)] public void Disconnect() => currentLobby = null;
     [MethodImpl(NoInlining)] void SetConnectionDataBeforeConnecting() { }
@@ -114,7 +120,9 @@ public class GameNetworkManager : MonoBehaviour
 
 public class SteamLobbyManager : MonoBehaviour
 {
-    [MethodImpl(NoInlining)] public void LoadServerList() { }
+    // Stand-in: set when the lobby list is requested.
+    public bool serverListRequested;
+    [MethodImpl(NoInlining)] public void LoadServerList() => serverListRequested = true;
 }
 
 public class InitializeGame : MonoBehaviour

@@ -17,9 +17,10 @@ namespace GameNetcodeStuff
         public bool isPlayerControlled, isPlayerDead, criticallyInjured, hasBeenCriticallyInjured, bleedingHeavily, hasBegunSpectating;
         public bool activatingItem, disablingJetpackControls, jetpackControls, holdingWalkieTalkie, speakingToWalkieTalkie, voiceMuffledByEnemy;
         public bool inShockingMinigame, inSpecialInteractAnimation, inTerminalMenu, isClimbingLadder, isGrabbingObjectAnimation, isHoldingObject;
+        public bool disableLookInput, disableMoveInput;
         public bool isInElevator, isInHangarShipRoom, isInsideFactory, isJumping, isSinking, isTypingChat, isUnderwater, setPositionOfDeadPlayer, twoHanded;
         public float cameraUp, oldCameraUp, previousYRot, carryWeight = 1f, hinderedMultiplier = 1f, isInGameOverAnimation, jumpForce, movementSpeed;
-        public float sinkingValue, sprintMeter = 1f, updatePlayerLookInterval;
+        public float sinkingValue, sprintMeter = 1f, updatePlayerLookInterval, grabDistance = 5f;
         public GrabbableObject currentlyHeldObjectServer;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public EnemyAI inAnimationWithEnemy;

@@ -34,19 +34,22 @@ public class StartOfRound : NetworkBehaviour
     public Unnamed_ReverbPreset shipReverb;
     public Unnamed_ShipLights shipRoomLights;
     public Camera spectateCamera;
+    public Dissonance.DissonanceComms voiceChatModule;
+    // Stand-in: set when the first-day intro plays.
+    public bool firstDayAnimationPlayed;
 
     void Awake() => Instance = this;
     [MethodImpl(NoInlining)] void Update() { }
     [MethodImpl(NoInlining)] public void StartGame() => inShipPhase = false;
     [MethodImpl(NoInlining)] public void ShipLeave() => shipIsLeaving = true;
     [MethodImpl(NoInlining)] public void ShipLeaveAutomatically(bool leavingOnMidnight) => ShipLeave();
-    [MethodImpl(NoInlining)] public void ShipHasLeft() { }
-    [MethodImpl(NoInlining)] void ChangeLevelServerRpc() { }
+    [MethodImpl(NoInlining)] public void ShipHasLeft() { shipIsLeaving = false; shipHasLanded = false; inShipPhase = true; }
+    [MethodImpl(NoInlining)] void ChangeLevelServerRpc(int levelID, int newGroupCreditsAmount) => ChangeLevel(levelID);
     [MethodImpl(NoInlining)] void OnClientConnect(ulong clientId) { }
-    [MethodImpl(NoInlining)] void PlayFirstDayShipAnimation() { }
+    [MethodImpl(NoInlining)] void PlayFirstDayShipAnimation() => firstDayAnimationPlayed = true;
     [MethodImpl(NoInlining)] void SetPlanetsWeather() { }
     [MethodImpl(NoInlining)] IEnumerator OpenShipDoors() { shipDoorsEnabled = true; yield break; }
-    [MethodImpl(NoInlining)] IEnumerator openingDoorsSequence() { yield return OpenShipDoors(); }
+    [MethodImpl(NoInlining)] IEnumerator openingDoorsSequence() { yield return new WaitForSeconds(1f); yield return OpenShipDoors(); }
     [MethodImpl(NoInlining)] IEnumerator unloadSceneForAllPlayers() { yield break; }
 
     // Both bodies pass the ship's placeable objects through FindObjectsOfType, where a transpiler filters them.
@@ -93,6 +96,11 @@ public class RoundManager : NetworkBehaviour
     public UnityEvent<bool> onPowerSwitch = new UnityEvent<bool>();
     public bool dungeonCompletedGenerating, powerOffPermanently;
     public int enemyRushIndex = -1, minEnemiesToSpawn, minOutsideEnemiesToSpawn;
+    public float currentEnemyPower, currentMaxInsidePower, currentMaxOutsidePower;
+    public Component indoorFog;
+    // Stand-in: the scrap items the last SpawnScrapInLevel picked, and whether it rolled a single item day.
+    public List<Item> spawnedScrapItems = new List<Item>();
+    public bool singleItemDay;
 
     void Awake() => Instance = this;
 
@@ -103,13 +111,47 @@ public class RoundManager : NetworkBehaviour
         dungeonCompletedGenerating = true;
     }
     [MethodImpl(NoInlining)] public void FinishGeneratingNewLevelClientRpc() { }
-    [MethodImpl(NoInlining)] void AssignRandomEnemyToVent() { }
+    // Gives the vent an enabled inside enemy, drawn by rarity.
+    [MethodImpl(NoInlining)]
+    void AssignRandomEnemyToVent(Unnamed_EnemyVent vent, float spawnTime)
+    {
+        var pool = currentLevel == null ? new List<SpawnableEnemyWithRarity>()
+            : currentLevel.Enemies.FindAll(e => e.enemyType != null && !e.enemyType.spawningDisabled && e.rarity > 0);
+        if (vent != null) vent.enemyType = Pick(pool.ConvertAll(e => e.rarity)) is int i and >= 0 ? pool[i].enemyType : null;
+    }
     [MethodImpl(NoInlining)] void PlotOutEnemiesForNextHour() { }
-    [MethodImpl(NoInlining)] public void RefreshEnemiesList() { }
+    // Takes the day's power budgets from the level.
+    [MethodImpl(NoInlining)]
+    public void RefreshEnemiesList()
+    {
+        if (currentLevel == null) return;
+        currentMaxInsidePower = currentLevel.maxEnemyPowerCount;
+        currentMaxOutsidePower = currentLevel.maxOutsideEnemyPowerCount;
+    }
     [MethodImpl(NoInlining)] void RefreshEnemyVents() { }
     [MethodImpl(NoInlining)] void SetPowerOffAtStart() { }
     [MethodImpl(NoInlining)] void SpawnEnemiesOutside() { }
-    [MethodImpl(NoInlining)] void SpawnScrapInLevel() { }
+    // Rolls the single item day (a 0..500 draw of 20 or less) and draws ten items from the moon's scrap by rarity.
+    [MethodImpl(NoInlining)]
+    void SpawnScrapInLevel()
+    {
+        spawnedScrapItems.Clear();
+        singleItemDay = AnomalyRandom.Next(0, 500) <= 20;
+        var pool = currentLevel != null ? currentLevel.spawnableScrap : new List<SpawnableItemWithRarity>();
+        int first = Pick(pool.ConvertAll(e => e.rarity));
+        for (int n = 0; n < 10 && first >= 0; n++)
+            spawnedScrapItems.Add(pool[singleItemDay ? first : Pick(pool.ConvertAll(e => e.rarity))].spawnableItem);
+    }
+
+    int Pick(List<int> weights)
+    {
+        int total = 0;
+        foreach (var w in weights) total += w;
+        if (total <= 0) return -1;
+        int roll = AnomalyRandom.Next(0, total);
+        for (int i = 0; i < weights.Count; i++) { roll -= weights[i]; if (roll < 0) return i; }
+        return -1;
+    }
     [MethodImpl(NoInlining)] public void SwitchPower(bool on) => onPowerSwitch?.Invoke(on);
     [MethodImpl(NoInlining)] public void SyncScrapValuesClientRpc(NetworkObjectReference[] spawnedScrap, int[] allScrapValue) { }
 
@@ -154,7 +196,7 @@ public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int r
 public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
 public class Unnamed_RandomWeather { public LevelWeatherType weatherType; }
 public class Unnamed_WeatherEffect { public bool effectEnabled; public GameObject effectPermanentObject; }
-public class Unnamed_EnemyVent : MonoBehaviour { }
+public class Unnamed_EnemyVent : MonoBehaviour { public EnemyType enemyType; }
 
 public class TimeOfDay : NetworkBehaviour
 {
@@ -165,6 +207,7 @@ public class TimeOfDay : NetworkBehaviour
     public int numberOfHours = 18;
     public Unnamed_WeatherEffect[] effects = new Unnamed_WeatherEffect[0];
     public Light sunDirect;
+    public float meteorShowerAtTime = -1f;
 
     void Awake() => Instance = this;
     [MethodImpl(NoInlining)] void DecideRandomDayEvents() { }

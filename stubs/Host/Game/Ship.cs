@@ -50,6 +50,14 @@ public class DoorLock : NetworkBehaviour
 public class EntranceTeleport : NetworkBehaviour
 {
     public int entranceId;
-    public bool isEntranceToBuilding;
-    [MethodImpl(NoInlining)] public void TeleportPlayer() { }
+    public bool isEntranceToBuilding, gotExitPoint;
+    public Transform exitPoint;
+    public EntranceTeleport exitScript;
+    // Moves the local player to the exit point this entrance leads to.
+    [MethodImpl(NoInlining)]
+    public void TeleportPlayer()
+    {
+        var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (p != null && exitPoint != null) p.transform.position = exitPoint.position;
+    }
 }

@@ -79,6 +79,8 @@ namespace UnityEngine
     public class GUI
     {
         public static GUISkin skin { get; set; } = new();
-        public static void Box(Rect position, string text, GUIStyle style) { }
+        /// <summary>Stand-in only: the texts of the boxes drawn in this frame's OnGUI pass.</summary>
+        public static readonly System.Collections.Generic.List<string> Drawn = new();
+        public static void Box(Rect position, string text, GUIStyle style) => Drawn.Add(text);
     }
 }

@@ -97,13 +97,32 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
-    // No colliders exist in the stand-in: nothing is ever hit.
+    // Rays hit box colliders only (their axis-aligned bounds); the other raycast hits nothing.
     public class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
-            return false;
+            float best = maxDistance;
+            float[] o = { ray.origin.x, ray.origin.y, ray.origin.z }, d = { ray.direction.x, ray.direction.y, ray.direction.z };
+            foreach (var box in Object.FindObjectsOfType<BoxCollider>())
+            {
+                if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                Vector3 min = box.bounds.min, max = box.bounds.max;
+                float[] lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
+                float near = 0f, far = best;
+                for (int i = 0; i < 3 && near <= far; i++)
+                {
+                    if (Math.Abs(d[i]) < 1e-8f) { if (o[i] < lo[i] || o[i] > hi[i]) near = far + 1f; continue; }
+                    float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
+                    near = Math.Max(near, Math.Min(t1, t2));
+                    far = Math.Min(far, Math.Max(t1, t2));
+                }
+                if (near > far) continue;
+                best = near;
+                hitInfo = new RaycastHit { collider = box, point = ray.origin + ray.direction * near };
+            }
+            return hitInfo.collider != null;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

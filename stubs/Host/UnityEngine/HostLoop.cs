@@ -37,6 +37,7 @@ namespace UnityEngine
                 else if (co.Ready()) co.Advance();
             }
             Each(list, m => m.LateUpdate);
+            GUI.Drawn.Clear();
             Each(list, m => m.OnGUI);
             Guard(Canvas.RaiseWillRender);
             Guard(Rendering.RenderPipelineManager.RenderCameras);

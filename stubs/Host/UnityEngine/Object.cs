@@ -360,9 +360,10 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => !c.destroyed && c is T);
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
 
+        /// <summary>The objects above the searched one do not count: a hidden panel still finds its own labels.</summary>
         internal IEnumerable<Component> InChildren(bool includeInactive)
         {
-            if (destroyed || (!includeInactive && !activeInHierarchy)) yield break;
+            if (destroyed || (!includeInactive && !activeSelf)) yield break;
             foreach (var c in components.ToArray()) if (!c.destroyed) yield return c;
             foreach (var child in _transform.children.ToArray())
                 foreach (var c in child.gameObject.InChildren(includeInactive)) yield return c;
