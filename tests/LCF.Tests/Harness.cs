@@ -97,6 +97,13 @@ public static class Game
     public static void Fresh()
     {
         Boot();
+        ToMainMenu();
+    }
+
+    // Kept out of Fresh: compiling it loads websocket-sharp, which only the booted plug-in resolves.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void ToMainMenu()
+    {
         var core = Core.I;
         if (core.Match != null || core.Ui.Room.State != null) { core.Net.Send(new { t = "leave" }); core.Match = null; core.Ui.Room.Clear(); }
         core.Ui.CloseAll();
@@ -120,7 +127,7 @@ public static class Game
 /// </summary>
 public sealed class Peer : IDisposable
 {
-    readonly WebSocketSharp.WebSocket _ws;
+    readonly Link _ws;
     readonly System.Collections.Concurrent.ConcurrentQueue<Newtonsoft.Json.Linq.JObject> _inbox = new();
     public readonly System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> Seen = new();
     public readonly string SteamId, Name;
@@ -129,9 +136,7 @@ public sealed class Peer : IDisposable
     {
         Game.Boot();
         Name = name; SteamId = steamId.ToString();
-        _ws = new WebSocketSharp.WebSocket(Game.Server == null ? null : "ws://127.0.0.1:" + Game.Server.Port + "/ws");
-        _ws.OnMessage += (_, e) => _inbox.Enqueue(Newtonsoft.Json.Linq.JObject.Parse(e.Data));
-        _ws.Connect();
+        _ws = new Link(_inbox);
         Send(new { t = "hello", steam_id = SteamId, name, version = 10, ticket = "00", integrity = new { plugins = new[] { "mirilio.lcf" } }, game_version = 81 });
         Wait("welcome");
     }
@@ -155,4 +160,20 @@ public sealed class Peer : IDisposable
     }
 
     public void Dispose() { try { Send(new { t = "leave" }); } catch { } _ws.Close(); }
+
+    // No websocket-sharp type in a field or signature: xunit's discovery reads those before the
+    // plug-in's resolver exists, and Mono keeps a failed load failed.
+    sealed class Link
+    {
+        readonly object _ws;
+        public Link(System.Collections.Concurrent.ConcurrentQueue<Newtonsoft.Json.Linq.JObject> inbox)
+        {
+            var ws = new WebSocketSharp.WebSocket("ws://127.0.0.1:" + Game.Server.Port + "/ws");
+            ws.OnMessage += (_, e) => inbox.Enqueue(Newtonsoft.Json.Linq.JObject.Parse(e.Data));
+            ws.Connect();
+            _ws = ws;
+        }
+        public void Send(string text) => ((WebSocketSharp.WebSocket)_ws).Send(text);
+        public void Close() => ((WebSocketSharp.WebSocket)_ws).Close();
+    }
 }
