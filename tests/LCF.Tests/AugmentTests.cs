@@ -59,15 +59,15 @@ static class AugmentKit
 }
 
 /// <summary>The game's work inside a patched method, between the plug-in's prefixes and postfixes.</summary>
-sealed class Vanilla : IDisposable
+sealed class AugmentVanilla : IDisposable
 {
     const string Id = "lcf.tests.augments";
     public static Action<object, string> Body;
     readonly Harmony _harmony = new(Id);
 
-    public Vanilla()
+    public AugmentVanilla()
     {
-        var prefix = new HarmonyMethod(typeof(Vanilla).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last };
+        var prefix = new HarmonyMethod(typeof(AugmentVanilla).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last };
         foreach (var name in new[] { "Update", "LateUpdate", "BeginGrabObject", "SwitchItem_performed" })
             _harmony.Patch(AccessTools.Method(typeof(PlayerControllerB), name), prefix);
         _harmony.Patch(AccessTools.Method(typeof(GrabbableObject), "Update"), prefix);
@@ -266,7 +266,7 @@ public class AugmentEffectTests
     public void LightPackSteadyGripAndSoftLanding()
     {
         using var r = AugmentKit.Run(new Round());
-        using var vanilla = new Vanilla();
+        using var vanilla = new AugmentVanilla();
         var cam = r.Me.gameplayCamera.transform;
         var held = AugmentKit.Thing<GrabbableObject>("Bar", Vector3.zero);
         held.itemProperties = r.Scrap;
@@ -283,7 +283,7 @@ public class AugmentEffectTests
         aimed.gameObject.AddComponent<BoxCollider>();
         aimed.itemProperties = r.Scrap;
         bool? seen = null;
-        Vanilla.Body = (p, m) => { if (ReferenceEquals(p, r.Me) && m == "BeginGrabObject") seen = r.Me.twoHanded; };
+        AugmentVanilla.Body = (p, m) => { if (ReferenceEquals(p, r.Me) && m == "BeginGrabObject") seen = r.Me.twoHanded; };
         AugmentKit.Call(r.Me, "BeginGrabObject");
         Assert.False(seen);
         Assert.True(r.Me.twoHanded);
@@ -298,7 +298,7 @@ public class AugmentEffectTests
         var shovel = AugmentKit.Thing<Shovel>("Shovel", Vector3.zero);
         shovel.itemProperties = r.Shovels;
         r.Me.ItemSlots[1] = shovel;
-        Vanilla.Body = (p, m) => { if (ReferenceEquals(p, r.Me) && m == "SwitchItem_performed") { seen = r.Me.twoHanded; r.Me.currentlyHeldObjectServer = shovel; } };
+        AugmentVanilla.Body = (p, m) => { if (ReferenceEquals(p, r.Me) && m == "SwitchItem_performed") { seen = r.Me.twoHanded; r.Me.currentlyHeldObjectServer = shovel; } };
         AugmentKit.Call(r.Me, "SwitchItem_performed");
         Assert.False(seen);
         Assert.False(r.Me.twoHanded);
@@ -309,7 +309,7 @@ public class AugmentEffectTests
         r.Me.DamagePlayer(10, CauseOfDeath.Bludgeoning);
         Assert.Equal(84, r.Me.health);
 
-        Vanilla.Body = null;
+        AugmentVanilla.Body = null;
         AugmentKit.Picked();
         Assert.Equal(1.7f, r.Me.carryWeight, 3);
     }
@@ -318,20 +318,20 @@ public class AugmentEffectTests
     public void SecondWindSureFootedAndFieldMedic()
     {
         using var r = AugmentKit.Run(new Round());
-        using var vanilla = new Vanilla();
+        using var vanilla = new AugmentVanilla();
         AugmentKit.Picked("second_wind", "sure_footed", "field_medic");
 
         // The game regains 0.1 stamina and sinks 0.5 in one frame: 0.12 and 0.3 remain.
         r.Me.sprintMeter = 0.5f;
         r.Me.sinkingValue = 0f;
-        Vanilla.Body = (p, m) =>
+        AugmentVanilla.Body = (p, m) =>
         {
             if (!ReferenceEquals(p, r.Me)) return;
             if (m == "LateUpdate") r.Me.sprintMeter += 0.1f;
             else if (m == "Update") r.Me.sinkingValue += 0.5f;
         };
         HostLoop.Step();
-        Vanilla.Body = null;
+        AugmentVanilla.Body = null;
         Assert.Equal(0.62f, r.Me.sprintMeter, 3);
         Assert.Equal(0.3f, r.Me.sinkingValue, 3);
 
@@ -351,7 +351,7 @@ public class AugmentEffectTests
     public void BugSlayerBatterySaverAndKeyMaster()
     {
         using var r = AugmentKit.Run(new Round());
-        using var vanilla = new Vanilla();
+        using var vanilla = new AugmentVanilla();
         var cam = r.Me.gameplayCamera.transform;
         var light = AugmentKit.Thing<FlashlightItem>("Flashlight", Vector3.zero);
         light.itemProperties = new Item { itemName = "Flashlight", requiresBattery = true, batteryUsage = 1f };
@@ -370,10 +370,10 @@ public class AugmentEffectTests
         AugmentKit.Picked("lucky_strike", "battery_saver", "key_master");
 
         // Battery Saver: a frame's normal drain of 1/60 takes 0.6 of it.
-        Vanilla.Body = (o, m) => { if (ReferenceEquals(o, light) && m == "Update") light.insertedBattery.charge -= Time.deltaTime / light.itemProperties.batteryUsage; };
+        AugmentVanilla.Body = (o, m) => { if (ReferenceEquals(o, light) && m == "Update") light.insertedBattery.charge -= Time.deltaTime / light.itemProperties.batteryUsage; };
         light.insertedBattery.charge = 1f;
         HostLoop.Step();
-        Vanilla.Body = null;
+        AugmentVanilla.Body = null;
         Assert.Equal(1f - 0.6f / 60f, light.insertedBattery.charge, 4);
 
         // Key Master: interacting with the locked door opens it.
@@ -398,8 +398,9 @@ public class AugmentEffectTests
     public void FogNightVisionAndTreasureSenseOnTheOwnCameraOnly()
     {
         using var r = AugmentKit.Run(new Round());
-        var cam = r.Me.gameplayCamera;
-        cam.transform.position = r.Me.transform.position;
+        var cam = new GameObject("Eyes").AddComponent<Camera>();
+        cam.transform.SetParent(r.Me.transform, false);
+        r.Me.gameplayCamera = cam;
         var data = cam.gameObject.AddComponent<HDAdditionalCameraData>();
         data.renderingPathCustomFrameSettings.SetEnabled(FrameSettingsField.AtmosphericScattering, true);
         data.renderingPathCustomFrameSettings.SetEnabled(FrameSettingsField.Volumetrics, true);

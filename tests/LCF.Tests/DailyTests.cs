@@ -79,9 +79,7 @@ public class DailyTests
         Game.ShowsSoon("ENDS IN");
         string s = Game.Screen();
         Assert.Matches(@"ENDS IN  (12:00:00|11:5\d:\d\d)", s);
-        Assert.Contains("RUNS  0", s);
-        Assert.Contains("1 PLAYER TODAY", s);
-        Assert.Matches(@"YOUR FIRST RUN  <color=#ffd34d>-</color>", s);
+        Assert.Contains("YOUR FIRST RUN  -     BEST  -     RUNS  0     1 PLAYER TODAY", s);
         // Bob's run is on both boards: first play and best.
         Assert.Equal(2, s.Split('\n').Count(l => l.Contains("[BOB")));
         Assert.Contains("[$1,234]", s);
@@ -172,11 +170,12 @@ public class DailyTests
         Assert.Equal("daily", run.Kind);
         Assert.Equal(3, run.Lives);
         Assert.Equal("DAILY CHALLENGE", run.Settings.StartAlert);
-        Game.ShowsSoon("SEED  <color=#e9edf5>" + run.Settings.Seed);
+        Game.ShowsSoon("Preparing ship...");
+        Assert.Contains("SEED  " + run.Settings.Seed, Game.Screen());
 
         // The in-game part ends the run as the plug-in reports it.
         Core.I.Net.Send(new { t = "finished", score = 2500 });
-        Game.ShowsSoon("FIRST RUN  -  <color=#ffd34d>#1</color> OF 1");
+        Game.ShowsSoon("FIRST RUN  -  #1 OF 1");
         string s = Game.Screen();
         Assert.Contains("$2,500", s);
         Assert.Contains("Your first run counts for the FIRST PLAY board.", s);

@@ -99,11 +99,11 @@ public sealed class Round : IDisposable
     static object Profile(string id, string name, object prefix = null) => new { steam_id = id, name, prefix };
 
     /// <summary>A 1v1 against Bob: match_found and game_start routed, then the ship loads as the host starts.</summary>
-    public void Duel(object settings = null, string kind = "quick")
+    public void Duel(object settings = null, string kind = "quick", bool load = true)
     {
         Route("match_found", new { match_id = "m-duel", kind, you = Profile(Game.Id.ToString(), "Tester"), opponent = Profile(BobId, "Bob"), delay_ms = 0 });
         Route("game_start", new { settings = Settings(settings) });
-        Load();
+        if (load) Load();
     }
 
     /// <summary>A room run with Bob: party_start routed (with teams when given), then the ship loads.</summary>
@@ -494,6 +494,24 @@ public class DirectorMatchTests
 
     static string Playing() => Resources.FindObjectsOfTypeAll<AudioSource>()
         .Where(s => s.name.StartsWith("LCF.MenuMusic") && s.isPlaying).OrderBy(s => s.volume).Select(s => s.clip.name).LastOrDefault();
+
+    [Fact]
+    public void HostingAwayFromTheMenuForfeitsAndAShipThatNeverLoadsAborts()
+    {
+        using var r = new Round();
+        SceneManager.LoadScene("SampleSceneRelay");
+        r.Duel(load: false);
+        r.Sent("forfeit");
+        Assert.Null(Core.I.Match);
+        World.LoadMainMenu();
+
+        r.Duel(load: false);
+        Assert.True(GameDirector.HostedMatch);
+        for (int i = 0; i < 92; i++) HostLoop.Step(1f);
+        Game.ShowsSoon("Failed to load the ship.");
+        Assert.False(GameDirector.InGame);
+        Assert.Null(Core.I.Match);
+    }
 
     [Fact]
     public void DisconnectingFromAnUndecidedMatchForfeits()

@@ -105,8 +105,20 @@ public static class Game
     static void ToMainMenu()
     {
         var core = Core.I;
-        if (core.Match != null || core.Ui.Room.State != null) { core.Net.Send(new { t = "leave" }); core.Match = null; core.Ui.Room.Clear(); }
+        // A match or room the last test left on the server ends here, and its answers land before
+        // the screens close, so that no late result opens over the next test.
+        bool InMatch() { lock (Server.Sync) return Server.Players.TryGetValue(Id.ToString(), out var p) && (p.Match != null || p.Room != null); }
+        if (InMatch())
+        {
+            core.Net.Send(new { t = "forfeit" });
+            core.Net.Send(new { t = "leave" });
+            Until(() => !InMatch(), 10, "the server to drop the last match");
+            Frames(0.3f);
+        }
+        if (core.Match != null || core.Ui.Room.State != null) { core.Match = null; core.Ui.Room.Clear(); }
         core.Ui.CloseAll();
+        // A text field left selected by the last test would swallow the lobby's keys.
+        UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);
         core.Ui.ShowLobby(LCF.UI.LobbyScreen.Mode.Title);
         Until(() => core.Net.Status == Net.LcfClient.State.Authenticated && World.Buttons("DAILY CHALLENGE").Any(), 20, "the main menu");
     }

@@ -59,13 +59,14 @@ static class MatchmakingKit
         Game.Until(() => { lock (Game.Server.Sync) return holds(Game.Server.Players[Me]); }, 10, what);
 
     /// <summary>The player and the peer both queue for ranked; each confirms the offer; the duel is found.</summary>
-    public static void RankedDuel(MatchmakingPeer bob)
+    public static void RankedDuel(Peer bob)
     {
         lock (Game.Server.Sync)
         {
             var me = Game.Server.Players[Me];
             _record ??= (me.Tr, me.RankedGames, me.Games, me.Wins);
         }
+        _profile ??= Core.I.Net.Me;
         Core.I.Net.Send(new { t = "queue_ranked_background" });
         Game.Until(() => Core.I.RankedQueued, 10, "the ranked queue");
         bob.Send(new { t = "queue_ranked_background" });
@@ -76,12 +77,13 @@ static class MatchmakingKit
     }
 
     static (double Tr, int Ranked, long Games, long Wins)? _record;
+    static Profile _profile;
 
     /// <summary>
     /// Ends whatever the player and the peers are in, on the server (every side forfeits, so no
     /// setup step or result arrives later) and in the client; rated duels leave no record behind.
     /// </summary>
-    public static void Leave(params MatchmakingPeer[] peers)
+    public static void Leave(params Peer[] peers)
     {
         var core = Core.I;
         foreach (var peer in peers) peer.Send(new { t = "forfeit" });
@@ -104,11 +106,15 @@ static class MatchmakingKit
                 var me = Game.Server.Players[Me];
                 (me.Tr, me.RankedGames, me.Games, me.Wins) = r;
             }
+            _record = null;
         }
+        if (_profile != null) { core.Net.Me = _profile; _profile = null; core.Ui.OnProfileChanged(); }
+        // A chat field that kept the focus would swallow the lobby's Escape.
+        UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);
         core.Ui.PartyResult.Pending = null; core.Ui.PartyResult.PendingTeamPalette = null;
         core.Match = null;
-        if (GameDirector.InGame)
-            typeof(GameDirector).GetMethod("Cleanup", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core.Director, null);
+        // Also when not yet in game: a host routine still waiting would set HostedMatch later.
+        typeof(GameDirector).GetMethod("Cleanup", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(core.Director, null);
         core.Ui.CloseAll();
     }
 }
@@ -123,17 +129,22 @@ public class MatchmakingRankedTests
     {
         Game.Fresh();
         var gnm = GameNetworkManager.Instance;
+        var was = Core.I.Net.Me;
         try
         {
             MatchmakingKit.OpenRankedPage();
-            Game.ShowsSoon("GAMES WON");
+            // The server refreshes the player's own profile.
+            MatchmakingKit.Route(new { t = "player_profile", updated = true, profile = new { steam_id = MatchmakingKit.Me, name = "Tester",
+                tr = 1234.4, glicko = 1734, rd = 61, rating_hidden = false, rank = "employee", games = 20, wins = 7, position = 3 } });
+            Game.ShowsSoon("1,234TR");
+            Game.ShowsSoon("GLICKO: 1734±61  -  GAMES WON: 7 / 20 (35.00%)");
+            Game.ShowsSoon("№3");
             Game.ShowsSoon("IN QUEUE");
-            Game.ShowsSoon("v81 ONLY");
-            Assert.Contains("TR", Game.Screen());
+            Game.ShowsSoon("LETHAL COMPANY v81 ONLY");
             gnm.gameVersionNum = 73;
             Game.ShowsSoon("RANKED NEEDS LETHAL COMPANY v81  -  YOU ARE ON v73");
         }
-        finally { gnm.gameVersionNum = 81; }
+        finally { gnm.gameVersionNum = 81; Core.I.Net.Me = was; Core.I.Ui.OnProfileChanged(); }
     }
 
     [Fact]
@@ -166,7 +177,7 @@ public class MatchmakingRankedTests
     public void RankedOfferLeavesTheRoomAndFindsTheMatch()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000211);
+        using var bob = new Peer("Bob", 76561190000000211);
         try
         {
             Core.I.Net.Send(new { t = "create_party", options = new { name = "Waiting room", @public = false } });
@@ -186,10 +197,13 @@ public class MatchmakingRankedTests
     public void RankedOfferThatCannotLeaveCancelsTheSearch()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000212);
+        using var bob = new Peer("Bob", 76561190000000212);
+        var before = NetworkManager.Singleton;
         var net = new GameObject("BusyNetwork").AddComponent<NetworkManager>();
         try
         {
+            // A network session that does not shut down keeps the player from leaving.
+            NetworkManager.Singleton = net;
             net.IsListening = true;
             Core.I.Net.Send(new { t = "queue_ranked_background" });
             Game.Until(() => Core.I.RankedQueued, 10, "the ranked queue");
@@ -206,7 +220,7 @@ public class MatchmakingRankedTests
             Assert.False(Core.I.RankedQueued || Core.I.RankedSwitching);
             MatchmakingKit.ServerSoon(p => !p.RankedQueued, "out of the server's queue");
         }
-        finally { UnityEngine.Object.Destroy(net.gameObject); HostLoop.Step(); MatchmakingKit.Leave(bob); }
+        finally { UnityEngine.Object.Destroy(net.gameObject); HostLoop.Step(); NetworkManager.Singleton = before; MatchmakingKit.Leave(bob); }
     }
 }
 
@@ -260,7 +274,7 @@ public class MatchmakingQuickTests
     public void MatchFoundShowsTheVersusWithProfilePeekAndACancelReturnsToTheLobby()
     {
         Game.Fresh();
-        var bob = new MatchmakingPeer("Bob", 76561190000000213);
+        var bob = new Peer("Bob", 76561190000000213);
         try
         {
             Core.I.Net.Send(new { t = "create_room", kind = "private", options = new { } });
@@ -294,7 +308,7 @@ public class MatchmakingSetupTests
     public void DuelSetupVotesBansEventChatThenLoads()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000214);
+        using var bob = new Peer("Bob", 76561190000000214);
         double scale = Game.Server.TimeScale, chance = Game.Server.EventChance;
         Game.Server.TimeScale = 0.3;
         Game.Server.EventChance = 1;
@@ -348,7 +362,7 @@ public class MatchmakingSetupTests
     public void PartySetupMoonChoiceSecretBansFixedEventThenStarts()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000215);
+        using var bob = new Peer("Bob", 76561190000000215);
         double scale = Game.Server.TimeScale;
         Game.Server.TimeScale = 0.6;   // the tie spin must end before the bans open
         try
@@ -376,7 +390,9 @@ public class MatchmakingSetupTests
             Game.Click("JETPACK");
             Game.Click("JETPACK");
             Game.ShowsSoon("Locked in: 1/2");
-            { var sc = Game.Screen(); Assert.True(sc.Contains("YOU: LOCKED"), sc); }
+            // A secret vote shows who has locked in, not what.
+            string picks = Game.Screen();
+            Assert.True(picks.Contains("YOU: LOCKED") && picks.Contains("Bob: choosing..."), picks);
             Assert.DoesNotContain("JETPACK  LOCKED", Game.Screen());
             bob.Send(new { t = "ban_tool", tool = "jetpack" });
             // The reveal names every pick.
@@ -394,7 +410,7 @@ public class MatchmakingSetupTests
     public void SpectatorWatchesTheSetup()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000218);
+        using var bob = new Peer("Bob", 76561190000000218);
         double scale = Game.Server.TimeScale;
         Game.Server.TimeScale = 0.3;
         try
@@ -418,8 +434,8 @@ public class MatchmakingSetupTests
     public void TeamVersusShowsCaptainsAndMembersWaitForTheirCaptain()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000219);
-        using var carol = new MatchmakingPeer("Carol", 76561190000000220);
+        using var bob = new Peer("Bob", 76561190000000219);
+        using var carol = new Peer("Carol", 76561190000000220);
         double scale = Game.Server.TimeScale;
         Game.Server.TimeScale = 0.3;
         try
@@ -572,7 +588,7 @@ public class MatchmakingResultTests
     public void AfterADuelBothChatAndAgreeToARematch()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000216);
+        using var bob = new Peer("Bob", 76561190000000216);
         try
         {
             MatchmakingKit.RankedDuel(bob);
@@ -606,7 +622,7 @@ public class MatchmakingPartyResultTests
     public void PartyResultCeremonyShowsStandingsChatsAndReturnsToTheRoom()
     {
         Game.Fresh();
-        using var bob = new MatchmakingPeer("Bob", 76561190000000217);
+        using var bob = new Peer("Bob", 76561190000000217);
         try
         {
             bob.Send(new { t = "create_party", options = new { name = "Podium", @public = false } });
@@ -640,63 +656,5 @@ public class MatchmakingPartyResultTests
             Assert.DoesNotContain("PERFECT!", Game.Screen());
         }
         finally { Core.I.Net.Send(new { t = "leave" }); Game.Frames(0.3f); MatchmakingKit.Leave(); }
-    }
-}
-
-/// <summary>
-/// The second player, like the harness's Peer, but reaching websocket-sharp only by reflection:
-/// under Mono the test assembly's own reference to it is marked missing when the test types are
-/// first scanned (before the plug-in's resolver exists), while a load by name later succeeds.
-/// </summary>
-public sealed class MatchmakingPeer : IDisposable
-{
-    readonly object _ws;
-    readonly Type _type;
-    readonly System.Collections.Concurrent.ConcurrentQueue<JObject> _inbox = new();
-    readonly System.Collections.Generic.List<JObject> _seen = new();
-    public readonly string SteamId, Name;
-    bool _closed;
-
-    public MatchmakingPeer(string name, ulong steamId)
-    {
-        Game.Boot();
-        Name = name; SteamId = steamId.ToString();
-        var asm = Assembly.Load("websocket-sharp, Version=1.0.1.0, Culture=neutral, PublicKeyToken=5660b08a1845a91e");
-        _type = asm.GetType("WebSocketSharp.WebSocket");
-        _ws = Activator.CreateInstance(_type, "ws://127.0.0.1:" + Game.Server.Port + "/ws", new string[0]);
-        var ev = _type.GetEvent("OnMessage");
-        ev.AddEventHandler(_ws, Delegate.CreateDelegate(ev.EventHandlerType, this,
-            typeof(MatchmakingPeer).GetMethod(nameof(Received), BindingFlags.Instance | BindingFlags.NonPublic)));
-        _type.GetMethod("Connect", Type.EmptyTypes).Invoke(_ws, null);
-        Send(new { t = "hello", steam_id = SteamId, name, version = 10, ticket = "00", integrity = new { plugins = new[] { "mirilio.lcf" } }, game_version = 81 });
-        Wait("welcome");
-    }
-
-    void Received(object sender, EventArgs e) =>
-        _inbox.Enqueue(JObject.Parse((string)e.GetType().GetProperty("Data").GetValue(e)));
-
-    public void Send(object message) =>
-        _type.GetMethod("Send", new[] { typeof(string) }).Invoke(_ws, new object[] { Newtonsoft.Json.JsonConvert.SerializeObject(message) });
-
-    /// <summary>The next message of this type; frames run meanwhile.</summary>
-    public JObject Wait(string type, float seconds = 10)
-    {
-        JObject found = null;
-        Game.Until(() =>
-        {
-            while (_inbox.TryDequeue(out var m)) _seen.Add(m);
-            found = _seen.FirstOrDefault(m => (string)m["t"] == type);
-            if (found != null) _seen.Remove(found);
-            return found != null;
-        }, seconds, "message '" + type + "' to " + Name);
-        return found;
-    }
-
-    public void Dispose()
-    {
-        if (_closed) return;
-        _closed = true;
-        try { Send(new { t = "leave" }); } catch { }
-        _type.GetMethod("Close", Type.EmptyTypes).Invoke(_ws, null);
     }
 }

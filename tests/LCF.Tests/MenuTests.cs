@@ -266,7 +266,7 @@ public class MenuPageTests : MenuTest
             MenuNav.Open("THE PEOPLE BEHIND LCF", "CREDITS");
             Game.Until(() => MenuNav.Shows("Tester"), 10, "the developer's name");
             string screen = Game.Screen();
-            int dev = screen.IndexOf("DEVELOPER"), tester = screen.IndexOf("BETA TESTER"), name = screen.IndexOf("<noparse>Tester</noparse>");
+            int dev = screen.IndexOf("DEVELOPER"), tester = screen.IndexOf("BETA TESTER"), name = screen.IndexOf("\nTester\n");
             Assert.True(dev < name && name < tester, screen);
         }
         finally

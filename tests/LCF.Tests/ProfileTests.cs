@@ -91,7 +91,7 @@ public class ProfileTests
             Game.ShowsSoon("LADDER CHAMPION");
             s = Game.Screen();
             Assert.Contains("Bob", s);
-            Assert.Contains("4<size=55%> / 5", s);
+            Assert.Contains("4 / 5", s.Split('\n'));
             Assert.Contains("wins  -  80.0%", s);
 
             Game.Key("Escape");
@@ -120,8 +120,10 @@ public class ProfileTests
             Game.Click("YOUTUBER");
             Game.Until(() => Core.I.Net.Me.Prefix?.Text == "YT", 10, "the YT prefix");
             Game.ShowsSoon("WORN");
-            // The prefix carries its two colours as a gradient link before your name.
-            Assert.Contains("NOW: <color=#ff0000><link=\"lcfg|#ff0000|#ffe3c4\">[YT]</link></color> <color=#ffe3c4>Tester</color>", Game.Screen());
+            Assert.Contains("NOW: [YT] Tester", Game.Screen());
+            // The prefix carries its two colours as a gradient link.
+            var hint = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.text.Contains("NOW:"));
+            Assert.Contains("<color=#ff0000><link=\"lcfg|#ff0000|#ffe3c4\">[YT]</link></color>", hint.text);
             Assert.Equal(2L, Core.I.Net.Me.WornBadge);
 
             Game.Click("YOUTUBER");

@@ -14,13 +14,15 @@ namespace LCF.Tests;
 /// <summary>Rooms and parties from the lobby (jobs C and D), driven through the screens.</summary>
 public class RoomTests
 {
-    // Booted before a test method is compiled: Peer's field type loads through the plug-in's resolver.
-    public RoomTests() => Game.Boot();
-
     static RoomScreen Room => Core.I.Ui.Room;
     static BepInEx.Configuration.ConfigEntry<bool> Streamer => World.Plugin.Config.Bind("Privacy", "StreamerMode", false, "");
     static BepInEx.Configuration.ConfigEntry<bool> DevMode => World.Plugin.Config.Bind("Dev", "Enabled", false, "");
     static string Code => Room.State?.Code;
+
+    /// <summary>The screen's texts without rich-text tags.</summary>
+    static string Plain() => System.Text.RegularExpressions.Regex.Replace(Game.Screen(), "<[^>]*>", "");
+
+    static void Shows(string text, float seconds = 10) => Game.Until(() => Plain().Contains(text), seconds, "'" + text + "' on screen");
 
     /// <summary>Clicks a lobby bar and lets the page slide finish.</summary>
     static void Go(string title)
@@ -45,18 +47,17 @@ public class RoomTests
     {
         Go("MULTIPLAYER"); Go("CUSTOM GAME");
         Game.Click("PUBLIC ROOM");
-        Game.Until(() => Code != null && !Core.I.Ui.Lobby.Root.gameObject.activeInHierarchy, 10, "the room screen");
+        Game.Until(() => Code != null && Core.I.Ui.IsCurrent(Room.Root.gameObject) && !Core.I.Ui.Lobby.Root.gameObject.activeInHierarchy, 10, "the room screen");
         Tab("Room");
         return Code;
     }
 
     /// <summary>A second player's public room, its code.</summary>
-    static string PeerRoom(RoomPeer peer, string name = null)
+    static string PeerRoom(Peer peer, string name = null)
     {
         peer.Send(new { t = "create_party", options = new { @public = true, name } });
         return (string)peer.Wait("party_state")["code"];
     }
-
 
     /// <summary>The button named <paramref name="name"/> inside the settings row labelled <paramref name="row"/>.</summary>
     static Button Control(string row, string name)
@@ -67,7 +68,7 @@ public class RoomTests
             for (var t = b.transform.parent; t != null; t = t.parent)
                 if (t.name == "Row") { if (t.GetComponentsInChildren<TMP_Text>().Any(x => x.text == row)) return b; break; }
         }
-        throw new Xunit.Sdk.XunitException("no " + name + " in row " + row + "\n" + Game.Screen());
+        throw new Xunit.Sdk.XunitException("no " + name + " in row " + row + "\n" + Plain());
     }
 
     static TMP_InputField InputIn(string row) =>
@@ -79,10 +80,6 @@ public class RoomTests
         Press(UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.gameObject.activeInHierarchy
             && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label)));
 
-    static string Dump(Transform t, string ind = "") =>
-        ind + t.name + "(" + t.gameObject.activeSelf + ":" + (t.GetComponent<TextMeshProUGUI>() != null ? "TMP" : "") + ")\n" +
-        string.Concat(t.Cast<Transform>().Select(c => Dump(c, ind + "  ")));
-
     static void Back() { Game.Click("[Back]"); Game.Frames(0.8f); }
 
     /// <summary>Types a room code into the listing's code field and presses Enter.</summary>
@@ -91,6 +88,7 @@ public class RoomTests
         var field = Field("room code");
         field.text = "";
         field.TypeText(code + "\n");
+        field.text = "";
     }
 
     static TMP_InputField ChatField() => Field("message...");
@@ -101,9 +99,7 @@ public class RoomTests
     static void CardAction(string label)
     {
         Game.Until(() => CardButtons(label).Any(), 5, "card action " + label);
-        var found = CardButtons(label).ToList();
-        if (found.Count > 1) throw new Exception(string.Join("\n---\n", found.Select(b => Dump(b.transform.root))));
-        Press(found[0]);
+        Press(CardButtons(label).Single());
     }
 
     static System.Collections.Generic.IEnumerable<Button> CardButtons(string label) =>
@@ -117,7 +113,7 @@ public class RoomTests
     static PartyMember Member(string name) => Room.State?.Members.FirstOrDefault(m => m.Profile?.Name == name);
 
     /// <summary>Joins a second player to the room by its code and waits until the screen lists them.</summary>
-    static void Joins(RoomPeer peer, string code)
+    static void Joins(Peer peer, string code)
     {
         peer.Send(new { t = "join_room", code });
         peer.Wait("party_state");
@@ -138,6 +134,13 @@ public class RoomTests
 
     static bool InLobby => Code == null && Core.I.Ui.IsCurrent(Core.I.Ui.Lobby.Root.gameObject);
 
+    /// <summary>Leaves from a screen other than the room's (a running game, the party result).</summary>
+    static void LeaveAnyway()
+    {
+        Core.I.Net.Send(new { t = "leave" });
+        Game.Until(() => Code == null, 10, "out of the room");
+    }
+
     static void Leave()
     {
         if (Code == null) return;
@@ -154,7 +157,7 @@ public class RoomTests
         Assert.Equal("custom", room.Kind);
         Assert.Equal(true, (bool?)room.Options["public"]);
         Assert.Equal("Tester's room", (string)room.Options["name"]);
-        string screen = Game.Screen();
+        string screen = Plain();
         Assert.Contains("[v81]", screen);
         Assert.Contains("[Tester's room]", screen);
         Assert.Contains("public room", screen);
@@ -176,10 +179,11 @@ public class RoomTests
         name.TypeText("Quiet den");
         Game.Click("PRIVATE ROOM");
         name.text = "";
-        Game.ShowsSoon("[Quiet den]");
-        Assert.Contains("private room", Game.Screen());
+        Shows("[Quiet den]");
+        Assert.Contains("private room", Plain());
         Assert.False((bool)ServerRoom(Code).Options["public"]);
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
+        bob.Send(new { t = "list_rooms" });
         Assert.DoesNotContain(bob.Wait("rooms")["rooms"], r => (string)r["code"] == Code);
         Leave();
     }
@@ -188,25 +192,29 @@ public class RoomTests
     public void RoomListingShowsRoomsAndJoinsOne()
     {
         Game.Fresh();
-        using var bob = new RoomPeer("Bob", 76561190000000002);
-        using var old = new RoomPeer("Olga", 76561190000000003);
+        using var bob = new Peer("Bob", 76561190000000002);
+        using var old = new Peer("Olga", 76561190000000003);
         string code = PeerRoom(bob, "Bob den");
+        Go("MULTIPLAYER"); Go("ROOM LISTING");
+        Shows("BOB DEN");
+        string screen = Plain();
+        Assert.Contains("[v81] BOB DEN", screen);
+        Assert.Contains("OPEN  -  HOST BOB", screen);
+        Assert.Contains("RANDOM MOON / 3 DEATHS / 2 BANS / EVENT ROLL", screen);
+        Assert.Contains("1/28", screen);
+        // A room of another game version, seen after REFRESH.
         string oldCode = PeerRoom(old, "Old times");
         lock (Game.Server.Sync) Game.Server.Rooms[oldCode].GameVersion = 73;
-        Go("MULTIPLAYER"); Go("ROOM LISTING");
-        Game.ShowsSoon("BOB DEN");
-        string screen = Game.Screen();
-        Assert.Contains("[v81]</color> BOB DEN", screen);
-        Assert.Contains("[v73]</color> OLD TIMES", screen);
-        Assert.Contains("HOST BOB", screen);
-        Assert.Contains("OPEN", screen);
+        Assert.DoesNotContain("OLD TIMES", Plain());
+        Game.Click("REFRESH");
+        Shows("[v73] OLD TIMES");
         Game.Click("OLD TIMES");
-        Game.ShowsSoon("That room plays on Lethal Company v73 (you are on v81).");
+        Shows("That room plays on Lethal Company v73 (you are on v81).");
         Assert.Null(Code);
         Game.Click("BOB DEN");
         Game.Until(() => Code == code, 10, "Bob's room");
-        Game.ShowsSoon("[Bob den]");
-        screen = Game.Screen();
+        Shows("[Bob den]");
+        screen = Plain();
         Assert.Contains("2 Players", screen);
         Assert.Contains("Settings are chosen by the host.", screen);
         Assert.Contains("[Waiting for host]", screen);
@@ -217,15 +225,14 @@ public class RoomTests
     public void JoinByCodeUpperCasesAndMasksInStreamerMode()
     {
         Game.Fresh();
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         string code = PeerRoom(bob);
         try
         {
             Go("MULTIPLAYER"); Go("ROOM LISTING");
             TypeCode("ab1");
             var field = Field("room code");
-            field.text = "";
-            Game.ShowsSoon("Room codes are 6 characters.");
+            Shows("Room codes are 6 characters.");
             Streamer.Value = true;
             Game.Frames(0.1f);
             field.TypeText(code.ToLowerInvariant());
@@ -233,15 +240,16 @@ public class RoomTests
             Assert.Equal(new string('?', 6), field.textComponent.text);
             field.TypeText("\n");
             Game.Until(() => Code == code, 10, "the room by code");
-            Game.ShowsSoon("????");
-            Assert.DoesNotContain(code, Game.Screen());
+            Shows("????");
+            Assert.DoesNotContain(code, Plain());
             Game.Click("click to copy");
             Assert.Equal(code, GUIUtility.systemCopyBuffer);
-            Game.ShowsSoon("Room code copied to clipboard.");
+            Shows("Room code copied to clipboard.");
         }
         finally { Streamer.Value = false; }
         Leave();
     }
+
     [Fact]
     public void SoloTestRoomFromDeveloperModeShowsItsCode()
     {
@@ -257,13 +265,13 @@ public class RoomTests
             Game.Server.TimeScale = 100;
             Go("CUSTOM GAME");
             Go("SOLO TEST  (DEV)");
-            Game.ShowsSoon("SOLO TEST SETTINGS  (vs Dev Bot)");
+            Shows("SOLO TEST SETTINGS  (vs Dev Bot)");
             Game.Click("[Create room]");
-            Game.ShowsSoon("PRIVATE ROOM  -  SHARE THIS CODE");
+            Shows("PRIVATE ROOM  -  SHARE THIS CODE");
             LCF.Server.Room room;
             lock (Game.Server.Sync) room = Game.Server.Rooms.Values.Single(r => r.Members.Any(m => m.P.SteamId == Game.Id.ToString()));
             Assert.Equal("private", room.Kind);
-            Assert.Contains(room.Code, Game.Screen());
+            Assert.Contains(room.Code, Plain());
             Game.Click("[Cancel]");
             Game.Until(() => ServerRoom(room.Code) == null && InLobby, 10, "the lobby after cancelling");
         }
@@ -275,21 +283,22 @@ public class RoomTests
     {
         Game.Fresh();
         CreateOwnRoom();
-        Assert.Contains("Public room", Game.Screen());
+        Assert.Contains("Public room", Plain());
         var row = Control("Public room", "Check").transform.parent.GetComponent<RowHint>();
         row.OnPointerEnter(new PointerEventData(EventSystem.current));
-        Game.ShowsSoon("Listed in ROOM LISTING. Off: join with the code only.");
+        Shows("Listed in ROOM LISTING. Off: join with the code only.");
         row.OnPointerExit(new PointerEventData(EventSystem.current));
         Tab("Match");
-        Game.ShowsSoon("Max deaths");
-        Assert.Contains("Moon rerolls", Game.Screen());
+        Shows("Max deaths");
+        Assert.Contains("Moon rerolls", Plain());
         Tab("Game");
-        Game.ShowsSoon("Win condition");
-        string screen = Game.Screen();
+        Shows("Win condition");
+        string screen = Plain();
         Assert.Contains("Start alert", screen);
         Assert.Contains("Spawn multiplier", screen);
         Assert.Contains("25 minutes", screen);
         Assert.DoesNotContain("\nAugment\n", screen);
+        Tab("Room");
         Leave();
     }
 
@@ -299,14 +308,14 @@ public class RoomTests
         Game.Fresh();
         string code = CreateOwnRoom();
         Press(Control("Public room", "Check"));
-        Game.ShowsSoon("private room");
+        Shows("private room");
         Assert.False((bool)ServerRoom(code).Options["public"]);
         Assert.Equal("custom", (string)ServerRoom(code).Options["preset"]);
         // The server trims the name; its options replace the host's edit once it confirms.
         var name = InputIn("Room name");
         name.ActivateInputField(); Game.Frames(0.05f);
         name.TypeText("  Den  \n");
-        Game.ShowsSoon("[Den]");
+        Shows("[Den]");
         Game.Until(() => InputIn("Room name").text == "Den", 5, "the server's name in the field");
         // A refused slot count is not sent and the field goes back.
         var slots = InputIn("Player slots");
@@ -317,7 +326,7 @@ public class RoomTests
         Assert.Equal(28, (int)ServerRoom(code).Options["max_players"]);
         Press(Control("Mode", "Value"));
         Game.Click("Teams");
-        Game.ShowsSoon("Teams  -  highest team ship value wins");
+        Shows("Teams  -  highest team ship value wins");
         Assert.True(World.Buttons("ADD TEAM").Any());
         Tab("Match");
         Press(Control("Preset", "Value"));
@@ -328,6 +337,32 @@ public class RoomTests
         Game.Until(() => (int)ServerRoom(code).Options["lives"] == 2, 5, "two lives on the server");
         Assert.Equal("custom", (string)ServerRoom(code).Options["preset"]);
         Game.Until(() => Room.State.Options.Lives == 2 && Room.State.Options.Preset == "custom", 5, "the confirmed options");
+        Tab("Room");
+        Leave();
+    }
+
+    [Fact]
+    public void AugmentIsOfferedToABadgeHolder()
+    {
+        Game.Fresh();
+        string code = CreateOwnRoom();
+        try
+        {
+            Tab("Game");
+            Assert.DoesNotContain("\nAugment\n", Plain());
+            // A Developer badge lets the host's room allow augment; the tab is rebuilt with it.
+            Game.Server.GrantBadge(Game.Id.ToString(), 1);
+            Press(Control("Wipe", "Check"));
+            Game.Until(() => Room.State.AllowedModes?.Contains("augment") == true, 5, "augment allowed");
+            Press(Control("Augment", "Check"));
+            Game.Until(() => (string)ServerRoom(code).Options["mode"] == "augment", 5, "augment mode on the server");
+            Tab("Match");
+            Press(Control("Preset", "Value"));
+            Assert.True(World.Buttons("Augment").Any());
+            Game.Key("Escape");
+        }
+        finally { lock (Game.Server.Sync) Game.Server.Players[Game.Id.ToString()].Granted.Remove(1); }
+        Tab("Room");
         Leave();
     }
 
@@ -339,29 +374,25 @@ public class RoomTests
         Press(Control("Mode", "Value"));
         Game.Click("Teams");
         Game.Until(() => Room.State.Options.Teams, 5, "teams");
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         Joins(bob, code);
         Press(Named("Team0"));
         Game.Until(() => Member("Tester")?.Team == 0 && Member("Tester").Captain, 5, "captain of team 0");
-        Assert.Contains("HOST  CPT", Game.Screen());
+        Assert.Contains("HOST  CPT", Plain());
         Game.Click("ADD TEAM");
         Game.Until(() => Room.State.TeamPalette?.Count == 3, 5, "a third team");
-        Assert.NotNull(Named("Team2"));
+        Named("Team2").GetComponent<RowHint>().OnPointerEnter(new PointerEventData(EventSystem.current));
+        Shows("the first to pick captains the team");
         bob.Send(new { t = "party_pick_team", team = 0 });
         Game.Until(() => Member("Bob")?.Team == 0, 5, "Bob in team 0");
-        try { Game.Click("Bob"); }
-        catch (Exception e)
-        {
-            var acts = Room.Root.GetComponentsInChildren<Transform>(true).First(x => x.name == "Actions");
-            throw new Exception(Dump(acts), e);
-        }
+        Game.Click("Bob");
         CardAction("MAKE CAPTAIN");
         Game.Until(() => Member("Bob").Captain && !Member("Tester").Captain, 5, "Bob captain");
-        Game.ShowsSoon("CAPTAIN");
+        Shows("CAPTAIN");
         Game.Click("Bob");
         CardAction("MAKE HOST");
         Game.Until(() => Member("Bob").Host, 5, "Bob host");
-        Game.ShowsSoon("[Waiting for host]");
+        Shows("[Waiting for host]");
         Assert.False(Control("Public room", "Check").interactable);
         Assert.False(World.Buttons("ADD TEAM").Any());
         Leave();
@@ -372,7 +403,7 @@ public class RoomTests
     {
         Game.Fresh();
         string code = CreateOwnRoom();
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         Joins(bob, code);
         Game.Click("Bob");
         CardAction("KICK");
@@ -381,7 +412,7 @@ public class RoomTests
         Assert.Equal(2, ServerRoom(code).Members.Count);
         CardAction("CONFIRM KICK?");
         Assert.Equal("You were kicked from the room.", (string)bob.Wait("party_left")["reason"]);
-        Game.ShowsSoon("Bob was kicked");
+        Shows("Bob was kicked");
         Joins(bob, code);
         Game.Click("Bob");
         CardAction("BAN");
@@ -396,13 +427,13 @@ public class RoomTests
     public void KickedPlayerIsBackInTheLobbyWithTheReason()
     {
         Game.Fresh();
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         string code = PeerRoom(bob);
         Go("MULTIPLAYER"); Go("ROOM LISTING");
         TypeCode(code);
         Game.Until(() => Code == code, 10, "Bob's room");
         bob.Send(new { t = "party_kick", steam_id = Game.Id.ToString() });
-        Game.ShowsSoon("You were kicked from the room.");
+        Shows("You were kicked from the room.");
         Game.Until(() => InLobby && World.Buttons("REFRESH").Any(), 5, "the room listing again");
     }
 
@@ -412,13 +443,26 @@ public class RoomTests
         Game.Fresh();
         string code = CreateOwnRoom();
         Game.Click("[Role: Player]");
-        Game.ShowsSoon("[Role: Spectator]");
+        Shows("[Role: Spectator]");
         Assert.True(ServerRoom(code).Members[0].Spectator);
-        Assert.Contains("HOST  SPEC", Game.Screen());
-        Assert.Contains("+1 spectating", Game.Screen());
+        Assert.Contains("HOST  SPEC", Plain());
+        Assert.Contains("+1 spectating", Plain());
         Game.Click("[Role: Spectator]");
-        Game.ShowsSoon("[Role: Player]");
+        Shows("[Role: Player]");
         Assert.False(ServerRoom(code).Members[0].Spectator);
+        // With the two player slots taken, a spectator cannot turn player.
+        Game.Click("[Role: Player]");
+        Shows("[Role: Spectator]");
+        var slots = InputIn("Player slots");
+        slots.ActivateInputField(); Game.Frames(0.05f);
+        slots.TypeText("2\n");
+        Game.Until(() => Room.State.Options.MaxPlayers == 2, 5, "two player slots");
+        using var bob = new Peer("Bob", 76561190000000002);
+        using var carl = new Peer("Carl", 76561190000000004);
+        Joins(bob, code);
+        Joins(carl, code);
+        Shows("[Spectator - player slots full]");
+        Assert.False(World.Buttons("[Spectator - player slots full]").Any());
         Leave();
     }
 
@@ -427,25 +471,25 @@ public class RoomTests
     {
         Game.Fresh();
         string code = CreateOwnRoom();
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         Joins(bob, code);
-        Game.ShowsSoon("Bob joined the room");
+        Shows("Bob joined the room");
         var chat = ChatField();
         Game.Key("Slash");
         Game.Until(() => chat.isFocused, 2, "the chat field focused by '/'");
         chat.TypeText("hello room\n");
-        bob.Wait("party_chat", m => (string)m["text"] == "hello room");
-        Game.ShowsSoon("hello room");
+        while ((string)bob.Wait("party_chat")["text"] != "hello room") { }
+        Shows("hello room");
         bob.Send(new { t = "chat", text = "hi Tester" });
-        Game.ShowsSoon("hi Tester");
+        Shows("hi Tester");
         Leave();
         bob.Send(new { t = "chat", text = "while you were away" });
         ToListing();
         TypeCode(code);
         Game.Until(() => Code == code, 10, "the room again");
         bob.Send(new { t = "chat", text = "welcome back" });
-        Game.ShowsSoon("welcome back");
-        string screen = Game.Screen();
+        Shows("welcome back");
+        string screen = Plain();
         Assert.DoesNotContain("hello room", screen);
         Assert.DoesNotContain("while you were away", screen);
         Leave();
@@ -456,12 +500,14 @@ public class RoomTests
     {
         Game.Fresh();
         double scale = Game.Server.TimeScale;
+        (long Games, long Wins) record;
+        lock (Game.Server.Sync) { var me = Game.Server.Players[Game.Id.ToString()]; record = (me.Games, me.Wins); }
         string code = CreateOwnRoom();
         try
         {
             Game.Server.TimeScale = 0.05;
             ChatField().TypeText("gl hf\n");
-            Game.ShowsSoon("gl hf");
+            Shows("gl hf");
             Game.Click("[Start  -  1 player]");
             Game.Until(() => Core.I.Match?.IsParty == true, 10, "the party setup");
             Assert.Equal(Game.Id.ToString(), Core.I.Match.Me.SteamId);
@@ -476,6 +522,12 @@ public class RoomTests
             Game.Until(() => { lock (Game.Server.Sync) return !ServerRoom(code).InGame; }, 10, "the run to end");
             Game.Server.TimeScale = scale;
         }
+        // The party result follows in the main menu, with the room's chat.
+        Game.Until(() => Core.I.Ui.PartyResult.Root.gameObject.activeInHierarchy, 10, "the party result");
+        Game.Until(() => Core.I.Ui.PartyResult.Root.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Contains("gl hf")), 5, "the room chat in the party result");
+        LeaveAnyway();
+        // The run's record is taken back, so that no other test sees a won game.
+        lock (Game.Server.Sync) { var me = Game.Server.Players[Game.Id.ToString()]; me.Games = record.Games; me.Wins = record.Wins; }
     }
 
     [Fact]
@@ -485,12 +537,12 @@ public class RoomTests
         Go("MULTIPLAYER");
         Game.Click("QUICK PLAY");
         Game.Until(() => Room.State?.Kind == "quick", 10, "the quick play room");
-        Game.ShowsSoon("[Waiting for 2 players]");
-        Assert.Contains("quickplay", Game.Screen());
-        Assert.DoesNotContain("click to copy", Game.Screen());
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        Shows("[Waiting for 2 players]");
+        Assert.Contains("quickplay", Plain());
+        Assert.DoesNotContain("click to copy", Plain());
+        using var bob = new Peer("Bob", 76561190000000002);
         bob.Send(new { t = "queue_quick" });
-        Game.ShowsSoon("Starts in 1");
+        Shows("Starts in 1");
         // Escape does not leave a quick play room.
         Game.Key("Escape"); Game.Key("Escape");
         Assert.Equal("quick", Room.State?.Kind);
@@ -515,7 +567,7 @@ public class RoomTests
     {
         Game.Fresh();
         double scale = Game.Server.TimeScale;
-        using var bob = new RoomPeer("Bob", 76561190000000002);
+        using var bob = new Peer("Bob", 76561190000000002);
         string code = PeerRoom(bob);
         try
         {
@@ -523,11 +575,11 @@ public class RoomTests
             bob.Send(new { t = "party_start" });
             bob.Wait("party_setup");
             Go("MULTIPLAYER"); Go("ROOM LISTING");
-            Game.ShowsSoon("IN GAME");
+            Shows("IN GAME");
             TypeCode(code);
             Game.Until(() => Code == code, 10, "the running room");
             Game.Until(() => { lock (Game.Server.Sync) return ServerRoom(code).Match.Phase != "setup"; }, 20, "the setup to end");
-            Game.ShowsSoon("[Spectate the game]");
+            Shows("[Spectate the game]");
             Game.Click("[Spectate the game]");
             Game.Until(() => Core.I.Match?.IsSpectator == true, 10, "the watch session");
         }
@@ -535,78 +587,11 @@ public class RoomTests
         {
             Game.Server.TimeScale = scale;
             bob.Send(new { t = "forfeit" });
+            // The result reaches the watcher too; it is let in before leaving, which drops it.
+            Game.Until(() => { lock (Game.Server.Sync) return !ServerRoom(code).InGame; }, 10, "the run to end");
+            Game.Frames(0.3f);
             Core.I.Match = null;
+            LeaveAnyway();
         }
-    }
-
-}
-
-/// <summary>
-/// A second player like the harness's Peer, over the framework's own WebSocket client: this test
-/// assembly never names websocket-sharp, whose reference Mono gives up on for good when it is
-/// touched before the plug-in's resolver exists.
-/// </summary>
-public sealed class RoomPeer : IDisposable
-{
-    readonly System.Net.WebSockets.ClientWebSocket _ws = new();
-    readonly System.Collections.Concurrent.ConcurrentQueue<Newtonsoft.Json.Linq.JObject> _inbox = new();
-    readonly System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> _seen = new();
-    public readonly string SteamId, Name;
-    string _fault;
-
-    public RoomPeer(string name, ulong steamId)
-    {
-        Game.Boot();
-        Name = name; SteamId = steamId.ToString();
-        _ws.ConnectAsync(new Uri("ws://127.0.0.1:" + Game.Server.Port + "/ws"), System.Threading.CancellationToken.None).Wait(5000);
-        System.Threading.Tasks.Task.Run(Receive);
-        Send(new { t = "hello", steam_id = SteamId, name, version = 10, ticket = "00", integrity = new { plugins = new[] { "mirilio.lcf" } }, game_version = 81 });
-        Wait("welcome");
-    }
-
-    async System.Threading.Tasks.Task Receive()
-    {
-        var buffer = new byte[1 << 16];
-        var text = new System.IO.MemoryStream();
-        try
-        {
-            while (_ws.State == System.Net.WebSockets.WebSocketState.Open)
-            {
-                var r = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
-                if (r.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) break;
-                text.Write(buffer, 0, r.Count);
-                if (!r.EndOfMessage) continue;
-                _inbox.Enqueue(Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(text.ToArray())));
-                text.SetLength(0);
-            }
-        }
-        catch (Exception e) { _fault = e.ToString(); }
-    }
-
-    public void Send(object message)
-    {
-        var bytes = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(message));
-        lock (_ws) _ws.SendAsync(new ArraySegment<byte>(bytes), System.Net.WebSockets.WebSocketMessageType.Text, true, System.Threading.CancellationToken.None).Wait(5000);
-    }
-
-    /// <summary>The next message of this type; frames run meanwhile.</summary>
-    public Newtonsoft.Json.Linq.JObject Wait(string type, Func<Newtonsoft.Json.Linq.JObject, bool> which = null, float seconds = 10)
-    {
-        Newtonsoft.Json.Linq.JObject found = null;
-        Game.Until(() =>
-        {
-            while (_inbox.TryDequeue(out var m)) _seen.Add(m);
-            found = _seen.FirstOrDefault(m => (string)m["t"] == type && (which == null || which(m)));
-            if (found != null) _seen.Remove(found);
-            return found != null;
-        }, seconds, "message '" + type + "' to " + Name + " (seen: " + string.Join(", ", _seen.Select(m => (string)m["t"])) + ") " + _ws.State + " " + _fault);
-        return found;
-    }
-
-    public void Dispose()
-    {
-        try { Send(new { t = "leave" }); } catch { }
-        try { _ws.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None).Wait(2000); } catch { }
-        _ws.Dispose();
     }
 }

@@ -17,7 +17,8 @@ namespace LCF.Tests;
 
 /// <summary>
 /// The stand-in objects of one game: netcode, the round, the HUD, four player objects (slot 0 is
-/// the host's body, the rest unused server-owned seats), a breaker box and one loose scrap item.
+/// the host's body, the rest unused server-owned seats), a breaker box, a loose scrap item, a big
+/// door, an enemy and the time of day.
 /// </summary>
 sealed class SpectateShip : IDisposable
 {
@@ -103,14 +104,22 @@ sealed class SpectateShip : IDisposable
         return go.AddComponent<T>();
     }
 
-    /// <summary>The game's way back to the menu after leaving a game: netcode stops, the menu scene loads.</summary>
+    /// <summary>Connected to a game: the game's ship scene replaces the menu (these objects stand for it).</summary>
+    public void EnterGameScene()
+    {
+        foreach (var go in _all) UnityEngine.Object.DontDestroyOnLoad(go);
+        SceneManager.LoadScene("SampleSceneRelay");
+    }
+
+    /// <summary>The game's way back to the menu after leaving a game: netcode stops, the ship scene goes, the menu loads.</summary>
     public void BackToMenu()
     {
         Nm.Shutdown();
+        foreach (var go in _all) if (go != null && go != Nm.gameObject) UnityEngine.Object.DestroyImmediate(go);
         World.LoadMainMenu();
     }
 
-    /// <summary>Spawns the item and the door on the current netcode session (a shutdown forgets spawned objects).</summary>
+    /// <summary>Spawns the item, the door and the enemy on the current netcode session (a shutdown forgets spawned objects).</summary>
     public void SpawnObjects()
     {
         Item.GetComponent<NetworkObject>().Spawn();
@@ -149,6 +158,8 @@ static class Spec
 
     public static void Callback(string name, ulong client) =>
         typeof(GameNetworkManager).GetMethod(name, Any).Invoke(GameNetworkManager.Instance, new object[] { client });
+
+    public static HashSet<ulong> Watchers => (HashSet<ulong>)typeof(SpectateJoin).GetField("_watchers", Any).GetValue(Core.I.Joiner);
 
     public static HashSet<ulong> SpecClients => (HashSet<ulong>)typeof(SpectateJoin).GetField("SpecClients", Any).GetValue(null);
 
@@ -195,7 +206,6 @@ public class SpectateHostTests
     [Fact]
     public void SpectateHostAdmitsOnlyWatchersAndGivesThemNoPlayerSlot()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateHostAdmitsOnlyWatchersAndGivesThemNoPlayerSlotAfterBoot();
     }
@@ -209,6 +219,7 @@ public class SpectateHostTests
         using var ship = new SpectateShip(Game.Id);
         core.Match = Spec.Session("spec-host", false, core.Net.Me);
         string bobPayload = "81," + BobId + ",lcfspec";
+        LCF.Server.Match played = null;
         try
         {
             var lobby = (object)new Steamworks.Data.Lobby();
@@ -216,17 +227,31 @@ public class SpectateHostTests
             gnm.currentLobby = (Steamworks.Data.Lobby)lobby;
             Spec.Hosting(true);
             ship.Nm.StartHost();
+            ship.Sor.inShipPhase = false;             // the host's ship is on the moon
             Assert.Equal(64, gnm.currentLobby.Value.MaxMembers);
             // Nobody has asked to watch yet: Bob is a stranger to this game.
             Assert.Equal("LCF: you are not a spectator of this match.", Spec.Approve(11, bobPayload).Reason);
 
-            // The server names who watches this match (party_watchers); a list for another match counts for nothing.
-            core.Joiner.SetWatchers("another-match", new[] { BobId.ToString() });
-            Assert.Equal("LCF: you are not a spectator of this match.", Spec.Approve(11, bobPayload).Reason);
-            core.Joiner.SetWatchers("spec-host", new[] { BobId.ToString() });
+            // Bob, whose run in this match is over, asks to watch: the server names him to the host.
+            using (var bob = new Peer("Bob", BobId))
+            {
+                lock (Game.Server.Sync)
+                {
+                    played = new LCF.Server.Match { Id = "spec-host", Kind = "custom", Party = true, Phase = "playing" };
+                    played.Entries.Add(new LCF.Server.Entry { P = Game.Server.Players[Game.Id.ToString()] });
+                    played.Entries.Add(new LCF.Server.Entry { P = Game.Server.Players[bob.SteamId], Finished = true });
+                    Game.Server.Matches[played.Id] = played;
+                    Game.Server.Players[bob.SteamId].Match = played;
+                }
+                bob.Send(new { t = "party_watch" });
+                bob.Wait("party_watch");
+                Game.Until(() => Spec.Watchers.Contains(BobId), 5, "the watcher list");
+                lock (Game.Server.Sync) Game.Server.Players[bob.SteamId].Match = null;   // his leave forfeits nothing
+            }
 
             Assert.StartsWith("Game version mismatch", Spec.Approve(11, "80," + BobId + ",lcfspec").Reason);
             var ok = Spec.Approve(11, bobPayload);
+            Assert.Equal("", ok.Reason);
             Assert.True(ok.Approved);
             Assert.False(ok.CreatePlayerObject);
             // A player's own connection is left to the game's approval.
@@ -271,6 +296,12 @@ public class SpectateHostTests
         }
         finally
         {
+            lock (Game.Server.Sync)
+                if (played != null)
+                {
+                    Game.Server.Matches.Remove(played.Id);
+                    foreach (var p in Game.Server.Players.Values) if (p.Match == played) p.Match = null;
+                }
             Spec.Reset();
         }
     }
@@ -283,7 +314,6 @@ public class SpectateCountTests
     [Fact]
     public void SpectateHostCountsWhoWatchesEachPlayerAndKeepsItsPlayerMoving()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateHostCountsAfterBoot();
     }
@@ -315,6 +345,7 @@ public class SpectateCountTests
             core.Joiner.SetWatchers("spec-count", new[] { WatcherId.ToString() });
             Spec.Hosting(true);
             ship.Nm.StartHost();
+            ship.Sor.inShipPhase = false;             // the host's ship is on the moon
             gnm.localPlayerController = host;
             // A teammate plays slot 1 from client 12; a spectator connects as client 7 and lands.
             ship.P[1].isPlayerControlled = true;
@@ -322,7 +353,7 @@ public class SpectateCountTests
             ship.P[1].actualClientId = 12;
             ship.Nm.Clients[12] = new NetworkClient { ClientId = 12 };
             ship.Nm.Clients[7] = new NetworkClient { ClientId = 7 };
-            Assert.True(Spec.Approve(7, "81," + WatcherId + ",lcfspec").Approved);
+            Assert.Equal("", Spec.Approve(7, "81," + WatcherId + ",lcfspec").Reason);
             ship.Nm.LocalClientId = 7;
             Spec.Send("LCF.SpecC", 0, new byte[] { 1 });
             ship.Nm.LocalClientId = 0;
@@ -357,10 +388,15 @@ public class SpectateJoinTests
 {
     const ulong BobId = 76561190000000161, CarlId = 76561190000000163;
 
+    static LCF.Server.Member MeInRoom(string code)
+    {
+        lock (Game.Server.Sync)
+            return Game.Server.Rooms.TryGetValue(code, out var r) ? r.Members.Find(x => x.P.SteamId == Game.Id.ToString()) : null;
+    }
+
     [Fact]
     public void SpectateRoomSpectatorJoinsTheWatchedGameAndGetsItsState()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateRoomSpectatorJoinsTheWatchedGameAndGetsItsStateAfterBoot();
     }
@@ -372,6 +408,8 @@ public class SpectateJoinTests
         var core = Core.I;
         var gnm = GameNetworkManager.Instance;
         using var ship = new SpectateShip(BobId);
+        using var bob = new Peer("Bob", BobId);
+        using var carl = new Peer("Carl", CarlId);
         var packets = new List<byte[]>();
         var fromSpectator = new List<byte>();
         var powered = new List<bool>();
@@ -382,6 +420,7 @@ public class SpectateJoinTests
             core.Joiner.SetWatchers("spec-stream", new[] { Game.Id.ToString() });
             Spec.Hosting(true);
             ship.Nm.StartHost();
+            ship.Sor.inShipPhase = false;             // the host's ship is on the moon
             ship.SpawnObjects();
             ship.P[0].health = 57;
             ship.P[0].isInsideFactory = true;
@@ -393,7 +432,7 @@ public class SpectateJoinTests
             ship.Door.isDoorOpen = ship.DoorTrigger.boolValue = true;
             ship.Enemy.currentBehaviourStateIndex = 2;
             ship.Enemy.enemyHP = 1;
-            Assert.True(Spec.Approve(7, "81," + Game.Id + ",lcfspec").Approved);
+            Assert.Equal("", Spec.Approve(7, "81," + Game.Id + ",lcfspec").Reason);
             ship.Nm.CustomMessagingManager.RegisterNamedMessageHandler("LCF.SpecS", (_, r) => packets.Add(Spec.Read(r)));
             ship.Nm.LocalClientId = 7;
             Spec.Send("LCF.SpecC", 0, new byte[] { 1 });
@@ -425,17 +464,21 @@ public class SpectateJoinTests
             ship.Item.scrapValue = 0;
             ship.Item.isInFactory = false;
             ship.Door.isDoorOpen = ship.DoorTrigger.boolValue = false;
+            ship.Sor.inShipPhase = true;
             ship.Enemy.currentBehaviourStateIndex = 0;
             ship.Enemy.enemyHP = 3;
             ship.Rm.onPowerSwitch.AddListener(on => powered.Add(on));
 
-            // A room spectator watches Bob's run (party_watch): the watch starts from the loading screen.
-            var m = Spec.Session("spec-stream", true, new Profile { SteamId = BobId.ToString(), Name = "Bob" },
-                new Profile { SteamId = CarlId.ToString(), Name = "Carl" });
-            m.Scores = new List<PartyPlayerState> { new() { SteamId = BobId.ToString(), Score = 300 } };
-            core.Match = m;
-            core.Ui.ShowLoading(m);
-            core.Joiner.Begin(m);
+            // A room spectator is sent to watch when Bob's and Carl's runs start (party_watch).
+            bob.Send(new { t = "create_party", options = new { moon = "Experimentation", ban_count = 0, @event = "none" } });
+            string code = (string)bob.Wait("party_state")["code"];
+            core.Net.Send(new { t = "join_room", code });
+            carl.Send(new { t = "join_room", code });
+            Game.Until(() => MeInRoom(code) != null, 10, "in the room");
+            core.Net.Send(new { t = "party_spectate", on = true });
+            Game.Until(() => MeInRoom(code).Spectator && Game.Server.Rooms[code].Members.Count == 3, 10, "spectating in the room");
+            Game.Server.TimeScale = 0.05;
+            bob.Send(new { t = "party_start" });
             Game.ShowsSoon("Joining Bob's game to watch...", 15);
             Assert.True(core.Match.IsSpectator);
             Assert.True(ship.Nm.IsListening);
@@ -452,6 +495,7 @@ public class SpectateJoinTests
             });
             var reports = new List<byte[]>();
             ship.Nm.CustomMessagingManager.RegisterNamedMessageHandler("LCF.SpecTarget1", (_, r) => reports.Add(Spec.Read(r)));
+            ship.EnterGameScene();
             ship.Nm.IsConnectedClient = true;
             Game.ShowsSoon("In Bob's game - waiting for their ship to land...");
             Assert.Equal(new byte[] { 2 }, fromSpectator);
@@ -460,7 +504,7 @@ public class SpectateJoinTests
             Game.ShowsSoon("Loading Experimentation...");
             SceneManager.LoadScene("Level1Experimentation", LoadSceneMode.Additive);
             Game.Until(() => SpectateJoin.WatchingNow, 20, "watching");
-            Assert.Equal(4242, ship.Sor.randomMapSeed);
+            Assert.Equal(core.Match.Settings.Seed, ship.Sor.randomMapSeed);    // the facility from the match's seed
             Assert.True(ship.Rm.dungeonCompletedGenerating);
             Assert.Contains((byte)1, fromSpectator);
 
@@ -487,11 +531,11 @@ public class SpectateJoinTests
             // It tells the host whom its camera is on.
             var report = reports.Last();
             Assert.Equal(BobId, Bytes.R32(report, 1) | (ulong)Bytes.R32(report, 5) << 32);
-            Assert.Equal("spec-stream", System.Text.Encoding.UTF8.GetString(report, 17, report.Length - 17));
+            Assert.Equal(core.Match.MatchId, System.Text.Encoding.UTF8.GetString(report, 17, report.Length - 17));
 
             // Esc opens the pause menu with the games to watch; picking Carl's leaves Bob's game for it.
             Game.Key("Escape");
-            Game.ShowsSoon("WATCHING");
+            Game.ShowsSoon("Pick a player.");
             Game.Click("CARL");
             Game.ShowsSoon("Switching to Carl's game...");
             Game.Frames(0.05f);
@@ -501,9 +545,10 @@ public class SpectateJoinTests
             Game.ShowsSoon("Joining Carl's game to watch...");
             Assert.True(ship.Nm.IsListening);
 
-            // The match ends: the watch stops.
-            m.Phase = MatchPhase.Over;
-            core.Director.OnMatchOver();
+            // Both runs end, the server decides the match: the watch stops.
+            bob.Send(new { t = "forfeit" });
+            carl.Send(new { t = "forfeit" });
+            Game.Until(() => core.Match == null || core.Match.Decided, 10, "the result");
             Game.Frames(0.2f);
             Assert.False(ship.Nm.IsListening);
             Assert.False(GameDirector.SpectatorClient);
@@ -512,6 +557,8 @@ public class SpectateJoinTests
         }
         finally
         {
+            Game.Server.TimeScale = 1;
+            core.Net.Send(new { t = "leave" });
             Spec.Reset();
         }
     }
@@ -519,7 +566,6 @@ public class SpectateJoinTests
     [Fact]
     public void SpectateAfterYourShipLeftEarlyWatchesAnotherPlayer()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateAfterShipLeftAfterBoot();
     }
@@ -537,6 +583,7 @@ public class SpectateJoinTests
             core.Match = m;
             Spec.Hosting(true);
             ship.Nm.StartHost();
+            ship.Sor.inShipPhase = false;             // the host's ship is on the moon
             gnm.localPlayerController = ship.P[0];
             clock.normalizedTimeOfDay = 0.1f;
             ship.Sor.ShipHasLeft();
@@ -559,7 +606,6 @@ public class SpectateJoinTests
     [Fact]
     public void SpectateJoinRetriesAnotherGameThenGivesUpAndCancels()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateJoinRetriesAnotherGameThenGivesUpAndCancelsAfterBoot();
     }
@@ -623,7 +669,6 @@ public class SpectateChatTests
     [Fact]
     public void SpectateChatShowsTheSpectatorsOwnLineInsteadOfTheGamesChat()
     {
-        Game.Boot(); // before Fresh, whose code loads the client's socket types
         Game.Fresh();
         SpectateChatAfterBoot();
     }
