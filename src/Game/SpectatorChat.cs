@@ -90,9 +90,9 @@ namespace LCF.Game
         // still use chat.
         internal static void Tick(HUDManager hud)
         {
-            // A different HUDManager instance drops the saved list without restoring it, because
-            // those elements belong to the old HUD.
-            if (_hiddenFor != null && _hiddenFor != hud) { _hiddenFor = null; _hidden = null; }
+            // A different HUDManager instance (also one whose old HUD was destroyed with its scene)
+            // drops the saved list without restoring it, because those elements belong to the old HUD.
+            if (!ReferenceEquals(_hiddenFor, null) && _hiddenFor != hud) { _hiddenFor = null; _hidden = null; }
             if (Applies(GameNetworkManager.Instance?.localPlayerController))
             {
                 var cg = hud.HUDContainer != null ? hud.HUDContainer.GetComponent<CanvasGroup>() : null;

@@ -661,8 +661,19 @@ public class Ui : MonoBehaviour
 
     private bool LoadingCancelShown => _loadingCancelAction != null && LoadingVisible;
 
+    private Coroutine _loadingFade;
+
     public void ShowLoading(MatchSession m)
     {
+        // A fade-out left running by HideLoading would close this screen again when it ends.
+        if (_loadingFade != null)
+        {
+            StopCoroutine(_loadingFade);
+            _loadingFade = null;
+            var g = UiKit.Group(_loading.transform);
+            g.alpha = 1f;
+            g.blocksRaycasts = true;
+        }
         // Clears any cancel action left from a previous load.
         SetLoadingCancel(null);
         CrossfadeTo(_loading, 0.45f);
@@ -705,7 +716,7 @@ public class Ui : MonoBehaviour
         if (_loading == null || !_loading.activeSelf) return;
         // Closes only if loading is still current, so a screen shown during the 1.2 s fade is left
         // open.
-        StartCoroutine(FadeOutThen(_loading, 1.2f, () => { if (_current == _loading) CloseAll(); }));
+        _loadingFade = StartCoroutine(FadeOutThen(_loading, 1.2f, () => { if (_current == _loading) CloseAll(); }));
     }
 
     public IEnumerator FadeOutThen(GameObject go, float duration, Action then)

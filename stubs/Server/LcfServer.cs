@@ -15,7 +15,8 @@ namespace LCF.Server;
 
 public partial class LcfServer
 {
-    public const int Protocol = 10;
+    /// <summary>The protocol welcome reports (a test sets another to play an older or newer server).</summary>
+    public int Protocol { get; set; } = 10;
 
     readonly object _sync = new object();
     readonly List<(DateTime Due, Action Act)> _timers = new List<(DateTime, Action)>();

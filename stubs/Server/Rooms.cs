@@ -198,6 +198,23 @@ public partial class LcfServer
         QuickCheck(r);
     }
 
+    /// <summary>Closes a room by hand (a moderator's close): every member is sent back with the reason.</summary>
+    public void CloseRoom(string code, string reason)
+    {
+        lock (_sync)
+        {
+            if (!Rooms.TryGetValue(code, out var r)) return;
+            Rooms.Remove(code);
+            foreach (var x in r.Members)
+            {
+                x.P.Room = null;
+                if (r.Party) Send(x.P, "party_left", new { reason });
+            }
+            r.Members.Clear();
+            r.StartAt = null;
+        }
+    }
+
     void PassCaptain(Room r, int? team)
     {
         if (team == null || r.Members.Any(x => x.Team == team && x.Captain)) return;

@@ -367,6 +367,7 @@ public class DirectorMatchTests
     {
         using var r = new Round();
         r.Party(scoreMode: "held");
+        Game.ShowsSoon("WAITING FOR ALL PLAYERS");
         r.GoAndLand();
         var a = r.AddScrap(80, inShip: false);
         r.Sync(a, r.AddScrap(500, inShip: false));
@@ -496,6 +497,72 @@ public class DirectorMatchTests
         .Where(s => s.name.StartsWith("LCF.MenuMusic") && s.isPlaying).OrderBy(s => s.volume).Select(s => s.clip.name).LastOrDefault();
 
     [Fact]
+    public void MenuClicksPlayTheGamesButtonSounds()
+    {
+        Game.Fresh();
+        var gnm = GameNetworkManager.Instance;
+        try
+        {
+            gnm.buttonPressSFX = new AudioClip { name = "Press" };
+            MenuNav.Open("MULTIPLAYER", "MULTIPLAYER");
+            Assert.Same(gnm.buttonPressSFX, LastSound());
+            gnm.buttonCancelSFX = new AudioClip { name = "Cancel" };
+            MenuNav.Back("MAIN MENU");
+            Assert.Same(gnm.buttonCancelSFX, LastSound());
+        }
+        finally { gnm.buttonPressSFX = gnm.buttonCancelSFX = null; }
+    }
+
+    static AudioClip LastSound() => Resources.FindObjectsOfTypeAll<AudioSource>().Single(s => s.name == "LCF.Audio").lastPlayedOneShot;
+
+    [Fact]
+    public void CruiserWaitsOnTheMagnetUnlessBannedAndItsScrapCounts()
+    {
+        using var r = new Round();
+        r.Duel();
+        OfferCruiser();
+        r.GoAndLand();
+        var car = Assert.Single(UnityEngine.Object.FindObjectsOfType<VehicleController>());
+        Assert.True(car.magnetedToShip && car.ignitionStarted && car.GetComponent<NetworkObject>().IsSpawned);
+        var load = r.AddScrap(70, inShip: false);
+        load.transform.SetParent(car.transform, false);
+        r.Sync(load, r.AddScrap(100));
+        r.Sent("score", m => (long)m["value"] == 170 && (long)m["final_score"] == 100);
+        Core.I.Director.LeaveToMenu();
+        World.LoadMainMenu();
+
+        r.Duel(new { banned = new[] { "cruiser" } });
+        OfferCruiser();
+        r.Ready();
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<VehicleController>());
+    }
+
+    // The terminal's buyable cruiser: a prefab kept inactive, as the game keeps its prefabs.
+    static void OfferCruiser()
+    {
+        var holder = new GameObject("Vehicles");
+        holder.SetActive(false);
+        var prefab = new GameObject("Cruiser");
+        prefab.transform.SetParent(holder.transform, false);
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<VehicleController>();
+        UnityEngine.Object.FindObjectOfType<Terminal>().buyableVehicles = new[] { new BuyableVehicle { vehiclePrefab = prefab } };
+    }
+
+    [Fact]
+    public void KillModeScoresTheEnemiesKilled()
+    {
+        using var r = new Round();
+        r.Duel(new { win_condition = "kills" });
+        r.GoAndLand();
+        r.Sync(r.AddScrap(150));
+        var bug = new GameObject("Bug").AddComponent<HoarderBugAI>();
+        r.Rm.SpawnedEnemies.Add(bug);
+        bug.isEnemyDead = true;
+        r.Sent("score", m => (long)m["value"] == 1 && (long)m["final_score"] == 1);
+    }
+
+    [Fact]
     public void HostingAwayFromTheMenuForfeitsAndAShipThatNeverLoadsAborts()
     {
         using var r = new Round();
@@ -587,6 +654,37 @@ public class DirectorMatchTests
         Assert.DoesNotContain("$345", Game.Screen());
         r.Me.inTerminalMenu = false;
         Game.ShowsSoon("$345");
+    }
+
+    [Fact]
+    public void PartyHudBarShowsThePlaceAndTheNearestRival()
+    {
+        using var r = new Round();
+        r.Party();
+        r.GoAndLand();
+        r.Sync(r.AddScrap(120));
+        Round.Route("party_scores", new { players = new[] { new { steam_id = Round.BobId, name = "Bob", score = 300 }, new { steam_id = Game.Id.ToString(), name = "Tester", score = 120 } } });
+        Game.ShowsSoon("$120");
+        var s = Game.Screen();
+        Assert.Contains("2ND/2", s);
+        Assert.Contains("$300  1ST  Bob", s);
+    }
+
+    [Fact]
+    public void DailyRunLandsAtOnceAndShowsItsPaceOnTheHud()
+    {
+        using var r = new Round();
+        Round.Route("daily_go", new { match_id = "m-daily", lives = 3, day = "2031-03-07", first = true });
+        Round.Route("game_start", new { settings = Round.Settings(null) });
+        r.Load();
+        Game.ShowsSoon("The ship lands as soon as it is ready");
+        r.GoAndLand();
+        r.Sync(r.AddScrap(120));
+        Game.ShowsSoon("DAILY BOARD LOADING");
+        Assert.Equal("m-daily", (string)r.Sent("daily_pace")["match_id"]);
+        Round.Route("daily_pace", new { match_id = "m-daily", day = "2031-03-07", first = true, entries = new[] { new { steam_id = Round.BobId, name = "Bob", score = 500 } } });
+        Game.ShowsSoon("FIRST PACE 2ND");
+        Assert.Contains("$500  1ST  Bob", Game.Screen());
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Example;
 using LCF;
+using LCF.Game;
 using LCF.Server;
 using UnityEngine;
 using Xunit;
@@ -116,6 +117,9 @@ public static class Game
             Frames(0.3f);
         }
         if (core.Match != null || core.Ui.Room.State != null) { core.Match = null; core.Ui.Room.Clear(); }
+        core.Ui.PartyResult.Pending = null; core.Ui.PartyResult.PendingTeamPalette = null;
+        // The director's own clean-up, so that no host routine of the last test runs on.
+        typeof(GameDirector).GetMethod("Cleanup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(core.Director, null);
         core.Ui.CloseAll();
         // A text field left selected by the last test would swallow the lobby's keys.
         UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);

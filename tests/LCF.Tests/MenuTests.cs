@@ -49,6 +49,25 @@ static class MenuNav
         World.Plugin.Config.Bind(section, key, fallback, "");
 
     public static bool Shows(string text) => Game.Screen().Contains(text);
+
+    /// <summary>Routes a server message as Core routes what the socket hands it.</summary>
+    public static void Route(string t, object body)
+    {
+        var m = Newtonsoft.Json.Linq.JObject.FromObject(body);
+        m["t"] = t;
+        typeof(Core).GetMethod("Route", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Core.I, new object[] { t, m });
+    }
+
+    /// <summary>Counts the messages of this type the server hears from the plug-in while the action runs.</summary>
+    public static void Hear(string type, Action<Func<int>> act)
+    {
+        int count = 0;
+        string me = Game.Id.ToString();
+        Action<string, Newtonsoft.Json.Linq.JObject> heard = (id, m) => { if (id == me && (string)m["t"] == type) System.Threading.Interlocked.Increment(ref count); };
+        Game.Server.Received += heard;
+        try { act(() => System.Threading.Volatile.Read(ref count)); }
+        finally { Game.Server.Received -= heard; }
+    }
 }
 
 /// <summary>
@@ -137,6 +156,69 @@ public class MenuConnectionTests : MenuTest
     }
 
     [Fact]
+    public void PingsTheServerEveryFifteenSeconds()
+    {
+        Game.Fresh();
+        MenuNav.Hear("ping", pings =>
+        {
+            // Virtual time: half-second frames, with a pause for the socket.
+            bool Step() { HostLoop.Step(0.5f); System.Threading.Thread.Sleep(10); return false; }
+            Game.Until(() => Step() || pings() > 0, 20, "the first ping");
+            int first = pings();
+            float from = Time.realtimeSinceStartup;
+            Game.Until(() => Step() || pings() > first, 20, "the next ping");
+            Assert.InRange(Time.realtimeSinceStartup - from, 12f, 16.5f);
+        });
+    }
+
+    [Fact]
+    public void ALoginAfterALostLinkDropsTheRoomAndWarnsOfAnOlderServer()
+    {
+        Game.Fresh();
+        try
+        {
+            Core.I.Ui.ShowLobby(LobbyScreen.Mode.Create);
+            MenuNav.Open("CUSTOM GAME", "MULTIPLAYER / CUSTOM GAME");
+            MenuNav.Press("PRIVATE ROOM", () => Core.I.Ui.Room.State != null, "the room");
+            Game.Until(() => Core.I.Ui.IsCurrent(Core.I.Ui.Room.Root.gameObject), 5, "the room screen");
+            Game.Server.Protocol = 9;
+            Core.I.Net.Reconnect();
+            Game.ShowsSoon("LCF server is outdated (protocol 9, mod 10).");
+            Game.Until(() => Core.I.Ui.Room.State == null && Core.I.Ui.Lobby.Root.gameObject.activeInHierarchy, 5, "the lobby instead of the room");
+            Assert.True(Core.I.Net.Ready);
+        }
+        finally
+        {
+            Game.Server.Protocol = 10;
+            Core.I.Net.Reconnect();
+            Game.Until(() => Core.I.Net.Ready && Core.I.Net.LastError == null, 10, "a clean login");
+        }
+    }
+
+    [Fact]
+    public void QuittingTheGameMidMatchForfeitsIt()
+    {
+        Game.Fresh();
+        var quit = typeof(Application).GetProperty(nameof(Application.QuitRequested));
+        MenuNav.Hear("forfeit", forfeits =>
+        {
+            try
+            {
+                Core.I.Match = new MatchSession { MatchId = "quit-test", Kind = "ranked", Phase = MatchPhase.Playing };
+                Application.Quit();
+                Core.I.Match = null;
+                Game.Until(() => forfeits() == 1, 5, "the forfeit");
+            }
+            finally
+            {
+                Core.I.Match = null;
+                quit.SetValue(null, false);
+                Game.Until(() => Core.I.Net.Ready, 10, "the connection");
+            }
+        });
+    }
+
+    [Fact]
     public void UnapprovedModsGetTheRejectionNotice()
     {
         Game.Fresh();
@@ -218,6 +300,46 @@ public class MenuTakeoverTests : MenuTest
     }
 
     [Fact]
+    public void TheGamesSettingsKeepTheLobbyAwayUntilTheyClose()
+    {
+        Game.Fresh();
+        var menu = World.Menu;
+        var settings = menu.menuButtons.GetComponentsInChildren<Button>(true).Single(b => b.name == "> Settings");
+        var label = settings.GetComponentInChildren<TMPro.TMP_Text>();
+        // The game's settings panel: a full-screen panel its button opens.
+        var panel = new GameObject("SettingsPanel", typeof(RectTransform));
+        panel.transform.SetParent(menu.menuButtons.transform.parent, false);
+        var rt = (RectTransform)panel.transform;
+        rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
+        panel.SetActive(false);
+        UnityEngine.Events.UnityAction open = () => panel.SetActive(true);
+        settings.onClick.AddListener(open);
+        var lobby = Core.I.Ui.Lobby.Root.gameObject;
+        try
+        {
+            MenuNav.Open("CONFIG", "CONFIG");
+            MenuNav.Press("VANILLA", () => panel.activeSelf, "the game's settings");
+            Game.Frames(1f);
+            Assert.False(lobby.activeInHierarchy);
+            panel.SetActive(false);
+            Game.Until(() => lobby.activeInHierarchy, 5, "the lobby back");
+
+            // A game build without the button: the lobby only says so.
+            label.text = "> Options";
+            MenuNav.Open("CONFIG", "CONFIG");
+            MenuNav.Press("VANILLA", () => MenuNav.Shows("'Settings' is not available here."), "the toast");
+            Assert.True(lobby.activeInHierarchy);
+        }
+        finally
+        {
+            settings.onClick.RemoveListener(open);
+            label.text = "> Settings";
+            UnityEngine.Object.Destroy(panel);
+            Game.Frames(0.1f);
+        }
+    }
+
+    [Fact]
     public void TheMainMenuShowsTheGamesLogo()
     {
         Game.Fresh();
@@ -273,6 +395,26 @@ public class MenuPageTests : MenuTest
         {
             lock (Game.Server.Sync) Game.Server.Developers.Remove(me);
         }
+    }
+
+    [Fact]
+    public void MultiplayerCountersFollowTheServerWhileThePageIsOpen()
+    {
+        Game.Fresh();
+        MenuNav.Open("MULTIPLAYER", "MULTIPLAYER");
+        int Rooms() => int.Parse(Regex.Match(Game.Screen(), @"\[ (\d+) ROOMS? \]").Groups[1].Value);
+        bool Soon(Func<bool> done) { HostLoop.Step(0.5f); System.Threading.Thread.Sleep(5); return done(); }
+        Game.Until(() => Soon(() => Regex.IsMatch(Game.Screen(), @"\[ \d+ ROOMS? \]")), 10, "the room counter");
+        int before = Rooms();
+        using (var bob = new Peer("Bob", 76561190000000002))
+        {
+            // Bob alone in quick play: one more listed room, one player in it; no click here.
+            bob.Send(new { t = "queue_quick" });
+            bob.Wait("party_state");
+            Game.Until(() => Soon(() => MenuNav.Shows("[ 1 IN ROOM ]") && Rooms() == before + 1), 10, "the counters with Bob");
+        }
+        Game.Until(() => Soon(() => MenuNav.Shows("[ 0 IN ROOM ]") && Rooms() == before), 10, "the counters without Bob");
+        Assert.Equal("MULTIPLAYER", MenuNav.Page());
     }
 
     [Fact]
@@ -415,6 +557,63 @@ public class MenuArtTests : MenuTest
             Core.I.Match = null;
             augments.Reset();
             Game.Frames(0.1f);
+        }
+    }
+}
+
+public class MenuFeedbackTests : MenuTest
+{
+    [Fact]
+    public void ToastsStackAndGoAwayByThemselves()
+    {
+        Game.Fresh();
+        MenuNav.Route("error", new { message = "First trouble" });
+        MenuNav.Route("error", new { message = "Second trouble" });
+        Game.ShowsSoon("Second trouble");
+        Assert.Contains("First trouble", Game.Screen());
+        var heights = UnityEngine.Object.FindObjectsOfType<Image>().Where(i => i.name == "Toast"
+            && i.GetComponentInChildren<TMPro.TMP_Text>().text.EndsWith(" trouble")).Select(i => i.rectTransform.anchoredPosition.y).ToList();
+        Assert.Equal(2, heights.Distinct().Count());
+        // 3.5 s shown, then a short fade (virtual time).
+        for (int i = 0; i < 10; i++) HostLoop.Step(0.5f);
+        Game.Frames(0.1f);
+        Assert.DoesNotContain("trouble", Game.Screen());
+    }
+
+    [Fact]
+    public void BadColoursFromTheServerLeaveTheRoomWhole()
+    {
+        Game.Fresh();
+        var room = Core.I.Ui.Room;
+        try
+        {
+            MenuNav.Route("party_state", new
+            {
+                code = "HUE123", kind = "custom", game_version = 81,
+                options = new { name = "Paint", @public = false, teams = true },
+                team_palette = new[] { new { team = 0, name = "Red", color = "#ff0000" }, new { team = 1, name = "Mud", color = "brown-ish" }, new { team = 2, name = "Void", color = (string)null } },
+                members = new[] { new { profile = new { steam_id = Game.Id.ToString(), name = "Tester" }, host = true, team = 1 } },
+            });
+            MenuNav.Route("party_chat", new { steam_id = "76561190000000002", name = "Bob", text = "hi there", prefix = new { text = "ACE", colors = new[] { "nope", "#12" } } });
+            Game.Until(() => Core.I.Ui.IsCurrent(room.Root.gameObject), 5, "the room screen");
+            Game.ShowsSoon("[Paint]");
+            // The last room's team buttons go at the end of a frame.
+            Game.Frames(0.1f);
+            string screen = Game.Screen();
+            Assert.Contains("Teams  -  highest team ship value wins", screen);
+            Assert.Contains("Tester", screen);
+            Assert.Contains("[ACE] Bob  hi there", screen);
+            var teams = room.Root.GetComponentsInChildren<Image>().Where(i => i.name.StartsWith("Team")).ToList();
+            Assert.Equal(Color.red, teams.First(i => i.name == "Team0").color);
+            Assert.All(new[] { "Team1", "Team2" }, n => Assert.Contains(teams, i => i.name == n));
+            var chat = room.Root.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Contains("[ACE]")).ToList();
+            Assert.NotEmpty(chat);
+            Assert.All(chat, t => Assert.DoesNotContain("nope", t.text));
+        }
+        finally
+        {
+            room.Clear();
+            Game.Fresh();
         }
     }
 }

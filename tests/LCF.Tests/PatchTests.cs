@@ -123,6 +123,9 @@ public sealed class PatchShip : IDisposable
 
 public class PatchShipPhaseTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchShipPhaseTests() => Game.Boot();
+
     [Fact]
     public void ShipPhaseHoldsTheLeverAndStartsWithNoCreditsIntroOrTravel()
     {
@@ -164,6 +167,9 @@ public class PatchShipPhaseTests
 
 public class PatchEnemyTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchEnemyTests() => Game.Boot();
+
     [Fact]
     public void SpawnTablesFollowTheMatchAndAreRestoredAfter()
     {
@@ -252,6 +258,9 @@ public class PatchEnemyTests
 
 public class PatchEventTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchEventTests() => Game.Boot();
+
     [Fact]
     public void MeteorShowerAndSingleItemDayFollowTheEvents()
     {
@@ -363,6 +372,9 @@ public class PatchEventTests
 
 public class PatchShipTravelTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchShipTravelTests() => Game.Boot();
+
     [Fact]
     public void ShipStaysOnAWipeAndTravelsInstantly()
     {
@@ -395,6 +407,9 @@ public class PatchShipTravelTests
 
 public class PatchPlayerTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchPlayerTests() => Game.Boot();
+
     [Fact]
     public void SoloMicStaysMutedAndScrapKeepsItsOriginAndGiftValue()
     {
@@ -440,6 +455,9 @@ public class PatchPlayerTests
 
 public class PatchFurnitureTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchFurnitureTests() => Game.Boot();
+
     static string LayoutFile => Path.Combine(Game.ConfigDir, "mirilio.lcf.furniture.json");
 
     [Fact]
@@ -518,6 +536,9 @@ public class PatchFurnitureTests
 
 public class PatchMenuTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public PatchMenuTests() => Game.Boot();
+
     [Fact]
     public void MenuPatchesSkipTheIntrosAndBlockVanillaLobbies()
     {

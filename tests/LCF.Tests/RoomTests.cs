@@ -14,6 +14,9 @@ namespace LCF.Tests;
 /// <summary>Rooms and parties from the lobby (jobs C and D), driven through the screens.</summary>
 public class RoomTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public RoomTests() => Game.Boot();
+
     static RoomScreen Room => Core.I.Ui.Room;
     static BepInEx.Configuration.ConfigEntry<bool> Streamer => World.Plugin.Config.Bind("Privacy", "StreamerMode", false, "");
     static BepInEx.Configuration.ConfigEntry<bool> DevMode => World.Plugin.Config.Bind("Dev", "Enabled", false, "");
@@ -131,6 +134,26 @@ public class RoomTests
         }, 10, "the way to the room listing");
         if (!World.Buttons("REFRESH").Any()) Go("ROOM LISTING");
     }
+
+    /// <summary>A player's games and wins on the server, kept apart from the test bodies (see Harness: server types load after the boot).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static (long, long) Record(string id) { lock (Game.Server.Sync) { var p = Game.Server.Players[id]; return (p.Games, p.Wins); } }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void SetRecord(string id, (long, long) r) { lock (Game.Server.Sync) { var p = Game.Server.Players[id]; (p.Games, p.Wins) = r; } }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static bool InRun() { lock (Game.Server.Sync) return Game.Server.Players[Game.Id.ToString()].Match != null; }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void CloseRoom(string code) => Game.Server.CloseRoom(code, "The room was closed.");
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void Forfeit() => Core.I.Net.Send(new { t = "forfeit" });
+
+    /// <summary>Sets the server's time scale, returns the old one.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static double Scale(double to) { double old = Game.Server.TimeScale; Game.Server.TimeScale = to; return old; }
 
     static bool InLobby => Code == null && Core.I.Ui.IsCurrent(Core.I.Ui.Lobby.Root.gameObject);
 
@@ -593,5 +616,138 @@ public class RoomTests
             Core.I.Match = null;
             LeaveAnyway();
         }
+    }
+
+    [Fact]
+    public void RoomListingRefreshesByItself()
+    {
+        Game.Fresh();
+        using var bob = new Peer("Bob", 76561190000000002);
+        Go("MULTIPLAYER"); Go("ROOM LISTING");
+        PeerRoom(bob, "Late den");
+        Game.Frames(0.3f);
+        Assert.DoesNotContain("LATE DEN", Plain());
+        // No REFRESH click: the open listing asks again within 8 s of (virtual) time.
+        float from = Time.realtimeSinceStartup;
+        Game.Until(() => { HostLoop.Step(0.5f); return Plain().Contains("LATE DEN"); }, 10, "the new room without REFRESH");
+        Assert.True(Time.realtimeSinceStartup - from < 9f);
+    }
+
+    [Fact]
+    public void ClosedRoomSendsEveryoneBackWithTheReason()
+    {
+        Game.Fresh();
+        string code = CreateOwnRoom();
+        using var bob = new Peer("Bob", 76561190000000002);
+        Joins(bob, code);
+        CloseRoom(code);
+        Assert.Equal("The room was closed.", (string)bob.Wait("party_left")["reason"]);
+        Shows("The room was closed.");
+        Game.Until(() => InLobby, 5, "the lobby");
+        Assert.Null(ServerRoom(code));
+    }
+
+    [Fact]
+    public void QuickPlayCountdownRunsOutIntoTheSetup()
+    {
+        Game.Fresh();
+        using var bob = new Peer("Bob", 76561190000000002);
+        var mine = Record(Game.Id.ToString());
+        var bobs = Record(bob.SteamId);
+        // The server's 15 s countdown becomes 3 s.
+        double scale = Scale(0.2);
+        try
+        {
+            Go("MULTIPLAYER");
+            Game.Click("QUICK PLAY");
+            Game.Until(() => Room.State?.Kind == "quick", 10, "the quick play room");
+            TMP_Text start = null;
+            Game.Until(() => (start = Room.Root.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.text == "[Waiting for 2 players]")) != null, 5, "the waiting label");
+            bob.Send(new { t = "queue_quick" });
+            var seen = new System.Collections.Generic.List<string>();
+            Game.Until(() =>
+            {
+                string label = System.Text.RegularExpressions.Regex.Replace(start.text, "<[^>]*>", "");
+                if (seen.LastOrDefault() != label) seen.Add(label);
+                return Core.I.Match?.IsParty == true;
+            }, 10, "the quick play setup");
+            Assert.Equal(new[] { "3  STARTING", "2  STARTING", "1  STARTING", "[Starting...]" },
+                seen.SkipWhile(l => l != "3  STARTING").Take(4));
+            Assert.Equal("quick", Core.I.Match.Kind);
+            Assert.Equal(2, Core.I.Match.PartyPlayers.Count);
+            Game.Until(() => Core.I.Ui.Setup.Root.gameObject.activeInHierarchy, 10, "the setup screen");
+        }
+        finally
+        {
+            // Bob leaves first, so that no second countdown starts after the run.
+            bob.Send(new { t = "forfeit" });
+            bob.Send(new { t = "leave" });
+            Forfeit();
+            Game.Until(() => !InRun(), 10, "the run to end");
+            Scale(scale);
+        }
+        Game.Until(() => Core.I.Ui.PartyResult.Root.gameObject.activeInHierarchy, 10, "the party result");
+        LeaveAnyway();
+        SetRecord(Game.Id.ToString(), mine);
+        SetRecord(bob.SteamId, bobs);
+    }
+
+    [Fact]
+    public void RowsThatHangOnAChoiceFollowIt()
+    {
+        Game.Fresh();
+        string code = CreateOwnRoom();
+        Tab("Match");
+        Assert.Contains("Moon rerolls", Plain());
+        Press(Control("Moon", "Value"));
+        Game.Click("Experimentation");
+        Game.Until(() => (string)ServerRoom(code).Options["moon"] == "Experimentation", 5, "the moon on the server");
+        Game.Until(() => !Plain().Contains("Moon rerolls"), 5, "the rerolls row gone");
+        Tab("Game");
+        Assert.Contains("Event count", Plain());
+        Assert.DoesNotContain("Event detail", Plain());
+        Assert.DoesNotContain("Speedrun target", Plain());
+        Press(Control("Event", "Value"));
+        Game.Click("Weather");
+        Shows("Event detail");
+        Assert.DoesNotContain("Event count", Plain());
+        Press(Control("Event detail", "Value"));
+        Game.Click("Stormy");
+        Game.Until(() => (string)ServerRoom(code).Options["event_detail"] == "stormy", 5, "the weather on the server");
+        Assert.Equal("weather", (string)ServerRoom(code).Options["event"]);
+        Press(Control("Win condition", "Value"));
+        Game.Click("Speedrun");
+        Shows("Speedrun target");
+        Game.Until(() => (string)ServerRoom(code).Options["win_condition"] == "speedrun", 5, "speedrun on the server");
+        Tab("Room");
+        Leave();
+    }
+
+    [Fact]
+    public void RoomClosedDuringItsRunKeepsTheRun()
+    {
+        Game.Fresh();
+        var record = Record(Game.Id.ToString());
+        string code = CreateOwnRoom();
+        double scale = Scale(0.05);
+        try
+        {
+            Game.Click("[Start  -  1 player]");
+            Game.Until(() => Core.I.Ui.Setup.Root.gameObject.activeInHierarchy, 10, "the setup screen");
+            CloseRoom(code);
+            Shows("The room was closed.");
+            Assert.Null(Code);
+            Assert.True(Core.I.Match?.IsParty == true);
+            Assert.False(Core.I.Ui.Lobby.Root.gameObject.activeInHierarchy);
+        }
+        finally
+        {
+            Forfeit();
+            Game.Until(() => !InRun(), 10, "the run to end");
+            Scale(scale);
+            SetRecord(Game.Id.ToString(), record);
+        }
+        // The run's result still comes, so that it does not open over the next test.
+        Game.Until(() => Core.I.Ui.PartyResult.Root.gameObject.activeInHierarchy, 10, "the party result");
     }
 }

@@ -201,6 +201,9 @@ static class Spec
 
 public class SpectateHostTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateHostTests() => Game.Boot();
+
     const ulong BobId = 76561190000000161;
 
     [Fact]
@@ -309,6 +312,9 @@ public class SpectateHostTests
 
 public class SpectateCountTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateCountTests() => Game.Boot();
+
     const ulong WatcherId = 76561190000000171, MateId = 76561190000000172;
 
     [Fact]
@@ -386,6 +392,9 @@ public class SpectateCountTests
 
 public class SpectateJoinTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateJoinTests() => Game.Boot();
+
     const ulong BobId = 76561190000000161, CarlId = 76561190000000163;
 
     static LCF.Server.Member MeInRoom(string code)
@@ -666,6 +675,9 @@ public class SpectateJoinTests
 
 public class SpectateChatTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateChatTests() => Game.Boot();
+
     [Fact]
     public void SpectateChatShowsTheSpectatorsOwnLineInsteadOfTheGamesChat()
     {
@@ -699,6 +711,189 @@ public class SpectateChatTests
         finally
         {
             UnityEngine.Object.DestroyImmediate(field.gameObject);
+            Spec.Reset();
+        }
+    }
+}
+
+public class SpectateControlTests
+{
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateControlTests() => Game.Boot();
+
+    internal const ulong BobId = 76561190000000161, CarlId = 76561190000000163;
+
+    /// <summary>A room spectator of Bob's and Carl's runs: it joins Bob's game (the higher score), whose ship is already down, and watches.</summary>
+    internal static MatchSession WatchBob(SpectateShip ship)
+    {
+        var core = Core.I;
+        var m = Spec.Session("spec-keys", true, new Profile { SteamId = BobId.ToString(), Name = "Bob" }, new Profile { SteamId = CarlId.ToString(), Name = "Carl" });
+        m.Scores = new List<PartyPlayerState> { new() { SteamId = BobId.ToString(), Score = 300 }, new() { SteamId = CarlId.ToString(), Score = 100 } };
+        core.Match = m;
+        core.Ui.ShowLoading(m);
+        core.Joiner.Begin(m);
+        Game.ShowsSoon("Joining Bob's game to watch...");
+        ship.EnterGameScene();
+        ship.Nm.IsConnectedClient = true;
+        Game.ShowsSoon("waiting for their ship to land");
+        ship.Sor.inShipPhase = false;
+        ship.Sor.shipDoorsEnabled = true;
+        Spec.Send("LCF.SpecS", 7, new byte[] { 2 });
+        SceneManager.LoadScene("Level1Experimentation", LoadSceneMode.Additive);
+        Game.Until(() => SpectateJoin.WatchingNow, 10, "watching");
+        return m;
+    }
+
+    [Fact]
+    public void SpectateControlsClickToTheNextPlayerAndEHopsToTheNextGame()
+    {
+        Game.Fresh();
+        SpectateControlsAfterBoot();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void SpectateControlsAfterBoot()
+    {
+        using var ship = new SpectateShip(BobId);
+        ship.P[0].playerUsername = "Bob";
+        ship.P[1].GetComponent<NetworkObject>().OwnerClientId = 5;   // Bob's teammate Dana plays slot 1
+        ship.P[1].playerUsername = "Dana";
+        try
+        {
+            WatchBob(ship);
+            Game.Until(() => ship.Hud.spectatingPlayerText.text == "(Spectating: Bob)", 3, "the camera on Bob");
+            // A click moves the camera to the next living player of that game.
+            UnityEngine.InputSystem.Mouse.current.leftButton.Press();
+            Game.Until(() => ship.Hud.spectatingPlayerText.text == "(Spectating: Dana)", 3, "the camera on Dana");
+            // E leaves Bob's game for the next one that can be watched (even before the loading screen has faded out).
+            UnityEngine.InputSystem.Keyboard.Press(UnityEngine.InputSystem.Key.E);
+            Game.ShowsSoon("Switching to Carl's game...");
+            Assert.False(SpectateJoin.WatchingNow);
+            ship.BackToMenu();
+            Game.Frames(1.3f);
+            Assert.Contains("Joining Carl's game to watch...", Game.Screen());
+            Assert.True(ship.Nm.IsListening);
+        }
+        finally
+        {
+            Spec.Reset();
+        }
+    }
+
+    [Fact]
+    public void SpectateStopsWhenTheWatchedGameDropsItOrNothingIsLeftToWatch()
+    {
+        Game.Fresh();
+        SpectateStopsAfterBoot();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void SpectateStopsAfterBoot()
+    {
+        var core = Core.I;
+        using var ship = new SpectateShip(BobId);
+        var sent = new List<string>();
+        Action<string, Newtonsoft.Json.Linq.JObject> heard = (id, msg) => { if (id == Game.Id.ToString()) lock (sent) sent.Add((string)msg["t"]); };
+        Game.Server.Received += heard;
+        bool Unwatched() { lock (sent) return sent.Contains("party_unwatch"); }
+        try
+        {
+            // Bob's game drops the spectator: the game leaves it, and the watch does not come back.
+            WatchBob(ship);
+            GameNetworkManager.Instance.Disconnect();
+            ship.BackToMenu();
+            Game.Until(Unwatched, 5, "party_unwatch");
+            Assert.Null(core.Match);
+            Assert.False(core.Joiner.Busy);
+            Assert.False(GameDirector.SpectatorClient);
+            Game.Frames(0.5f);
+            Assert.False(ship.Nm.IsListening);
+
+            // Bob finishes while the watch is on its way to his game, and Carl already has: nothing is left.
+            lock (sent) sent.Clear();
+            var m = Spec.Session("spec-none", true, new Profile { SteamId = BobId.ToString(), Name = "Bob" }, new Profile { SteamId = CarlId.ToString(), Name = "Carl" });
+            m.Scores = new List<PartyPlayerState> { new() { SteamId = BobId.ToString() }, new() { SteamId = CarlId.ToString(), Done = true } };
+            core.Match = m;
+            core.Ui.ShowLoading(m);
+            core.Joiner.Begin(m);
+            Assert.True(core.Joiner.Busy);
+            m.Scores[0].Done = true;
+            Game.Until(Unwatched, 5, "party_unwatch");
+            Assert.Null(core.Match);
+            Assert.False(core.Joiner.Busy);
+            Assert.False(ship.Nm.IsListening);
+            Assert.Contains("LCF spectate: no game left to watch", Game.Log.ToString());
+        }
+        finally
+        {
+            Game.Server.Received -= heard;
+            Spec.Reset();
+        }
+    }
+}
+
+public class SpectateChatKeyTests
+{
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public SpectateChatKeyTests() => Game.Boot();
+
+    [Fact]
+    public void SpectateChatKeyOpensTheBoxEscClosesItNotTheMenuAndTheHudKeepsOnlyChat()
+    {
+        Game.Fresh();
+        SpectateChatKeysAfterBoot();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void SpectateChatKeysAfterBoot()
+    {
+        using var ship = new SpectateShip(SpectateControlTests.BobId);
+        var field = new GameObject("ChatField").AddComponent<TMP_InputField>();
+        var inventory = new HUDElement { canvasGroup = new GameObject("Inventory").AddComponent<CanvasGroup>(), targetAlpha = 1f };
+        UnityEngine.Object.DontDestroyOnLoad(field.gameObject);   // parts of the HUD: they stay with it in the game's scene
+        UnityEngine.Object.DontDestroyOnLoad(inventory.canvasGroup.gameObject);
+        ship.Hud.chatTextField = field;
+        ship.Hud.HUDElements = new[] { ship.Hud.Chat, inventory };
+        HUDManager hud = null;
+        try
+        {
+            SpectateControlTests.WatchBob(ship);
+            var me = ship.P[3];
+            var menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+            // Watching, the HUD shows only the chat.
+            Assert.Equal(0f, inventory.canvasGroup.alpha);
+            // The chat key opens the box; while typing, E is a letter and not a hop.
+            UnityEngine.InputSystem.Keyboard.Press(UnityEngine.InputSystem.Key.Slash);
+            Game.Frames(0.05f);
+            Assert.True(me.isTypingChat);
+            UnityEngine.InputSystem.Keyboard.Press(UnityEngine.InputSystem.Key.E);
+            Game.Frames(0.05f);
+            Assert.True(SpectateJoin.WatchingNow);
+            // Esc closes the chat and leaves the pause menu shut; the next Esc opens it.
+            UnityEngine.InputSystem.Keyboard.Press(UnityEngine.InputSystem.Key.Escape);
+            Game.Frames(0.05f);
+            Assert.False(me.isTypingChat);
+            Assert.False(menu.isMenuOpen);
+            UnityEngine.InputSystem.Keyboard.Press(UnityEngine.InputSystem.Key.Escape);
+            Game.Frames(0.05f);
+            Assert.True(menu.isMenuOpen);
+            // Another game's HUD (the last one went with its scene) is cleared the same way.
+            UnityEngine.Object.DestroyImmediate(ship.Hud.gameObject);
+            hud = new GameObject("NextHUD").AddComponent<HUDManager>();
+            hud.HUDElements = new[] { hud.Chat, inventory };
+            inventory.canvasGroup.alpha = 1f;
+            Game.Frames(0.05f);
+            Assert.Equal(0f, inventory.canvasGroup.alpha);
+            // The watch over, the HUD comes back.
+            Core.I.Director.EndSpectatorClient();
+            Game.Frames(0.05f);
+            Assert.Equal(1f, inventory.canvasGroup.alpha);
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(field.gameObject);
+            UnityEngine.Object.DestroyImmediate(inventory.canvasGroup.gameObject);
+            if (hud != null) UnityEngine.Object.DestroyImmediate(hud.gameObject);
             Spec.Reset();
         }
     }

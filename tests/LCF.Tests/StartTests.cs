@@ -9,6 +9,9 @@ namespace LCF.Tests;
 
 public class StartTests
 {
+    // Booted before a test method is compiled: its server and network types load only after the boot.
+    public StartTests() => Game.Boot();
+
     [Fact]
     public void PluginStartsAsTheLoaderStartsIt()
     {

@@ -25,9 +25,18 @@ public class HUDManager : NetworkBehaviour
     public AudioClip addToScrapTotalSFX, displayCollectedScrapSFX, finishAddingToTotalSFX, globalNotificationSFX, levelDecreaseSFX;
     public AudioClip levelIncreaseSFX, reachedQuotaSFX, scanSFX, shipAlarmHornSFX;
     public AudioClip[] warningSFX = new AudioClip[0];
+    public HUDElement[] HUDElements = new HUDElement[0];
 
     void Awake() => Instance = this;
-    [MethodImpl(NoInlining)] void Update() { }
+
+    // The game's input actions: the chat key (/) and Esc reach the HUD's handlers.
+    [MethodImpl(NoInlining)]
+    void Update()
+    {
+        var kb = Keyboard.current;
+        if (kb.slashKey.wasPressedThisFrame) EnableChat_performed(new InputAction.CallbackContext(true));
+        if (kb.escapeKey.wasPressedThisFrame) OpenMenu_performed(new InputAction.CallbackContext(true));
+    }
     [MethodImpl(NoInlining)] void EnableChat_performed(InputAction.CallbackContext context) { }
     [MethodImpl(NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { }
     [MethodImpl(NoInlining)] void SubmitChat_performed(InputAction.CallbackContext context) { }
@@ -40,6 +49,13 @@ public class HUDManager : NetworkBehaviour
         if (chatText != null) chatText.text = string.Join("\n", ChatMessageHistory);
     }
     public void ClearControlTips() { }
+    // Shows the element at endAlpha at once (the stand-in does not fade).
+    public void PingHUDElement(HUDElement element, float delay, float startAlpha = 1f, float endAlpha = 1f)
+    {
+        if (element == null) return;
+        element.targetAlpha = endAlpha;
+        if (element.canvasGroup != null) element.canvasGroup.alpha = endAlpha;
+    }
     public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey) { }
     public void HideHUD(bool hide) { }
     public void RemoveSpectateUI() { }
@@ -72,6 +88,7 @@ public class QuickMenuManager : MonoBehaviour
 public class Terminal : NetworkBehaviour
 {
     public Item[] buyableItemsList = new Item[0];
+    public BuyableVehicle[] buyableVehicles = new BuyableVehicle[0];
     public int groupCredits, numberOfItemsInDropship, startingCreditsAmount = 60;
     [MethodImpl(NoInlining)] void Start() => groupCredits = startingCreditsAmount;
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)

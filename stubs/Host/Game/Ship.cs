@@ -1,4 +1,4 @@
-// Stand-in for the host game's ship, furniture and door classes: plain state for the plug-in's code; not the real game.
+// Stand-in for the host game's ship, furniture, cruiser and door classes: plain state for the plug-in's code; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
@@ -60,4 +60,15 @@ public class EntranceTeleport : NetworkBehaviour
         var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (p != null && exitPoint != null) p.transform.position = exitPoint.position;
     }
+}
+
+public class BuyableVehicle { public GameObject vehiclePrefab; }
+
+// The cruiser: only the state the plug-in reads by name (the magnet and the ignition).
+public class VehicleController : NetworkBehaviour
+{
+    public bool carDestroyed, magnetedToShip, ignitionStarted;
+    public void StartMagneting() => magnetedToShip = true;
+    public void SetIgnition(bool started) => ignitionStarted = started;
+    public void StartIgnitionServerRpc(int driverId) { }
 }

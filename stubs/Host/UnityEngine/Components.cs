@@ -32,7 +32,9 @@ namespace UnityEngine
 
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        /// <summary>Stand-in only: the clip of the last PlayOneShot on this source.</summary>
+        public AudioClip lastPlayedOneShot { get; private set; }
+        public void PlayOneShot(AudioClip clip, float volumeScale) => lastPlayedOneShot = clip;
     }
 
     public sealed class Camera : Behaviour
