@@ -319,7 +319,8 @@ public class MatchmakingSetupTests
             Game.ShowsSoon("MOON ROLL");
             // Both reroll: a new moon with one reroll fewer.
             Game.Click("[Reroll (2)]");
-            Game.ShowsSoon("You voted REROLL");
+            // The own line, or the server's status that follows it at once.
+            Game.Until(() => Game.Screen() is var s && (s.Contains("You voted REROLL") || s.Contains("You: REROLL")), 10, "the own reroll vote");
             bob.Send(new { t = "vote_moon", reroll = true });
             Game.ShowsSoon("[Reroll (1)]");
             Game.Click("[Accept]");
@@ -364,7 +365,7 @@ public class MatchmakingSetupTests
         Game.Fresh();
         using var bob = new Peer("Bob", 76561190000000215);
         double scale = Game.Server.TimeScale;
-        Game.Server.TimeScale = 0.6;   // the tie spin must end before the bans open
+        Game.Server.TimeScale = 1.0;   // the tie spin must end before the bans open, and a slow machine still gets to vote
         try
         {
             bob.Send(new { t = "create_party", options = new { name = "Bob's room", @public = false, moon = "vote",
@@ -381,7 +382,7 @@ public class MatchmakingSetupTests
 
             Game.ShowsSoon("Pick one moon");
             Game.Click("VOW");
-            Game.ShowsSoon("You voted VOW");
+            Game.Until(() => Game.Screen() is var s && (s.Contains("You voted VOW") || s.Contains("VOW: 1")), 10, "the own moon vote");
             bob.Send(new { t = "choose_moon", moon = "Titan" });
             Game.ShowsSoon("TIE!");
             Game.ShowsSoon("LOCKED IN", 20);
