@@ -106,6 +106,10 @@ public static class Game
     static void ToMainMenu()
     {
         var core = Core.I;
+        // A ranked hand-off of the last test must not send its activity_left into this one.
+        var handoff = typeof(Core).GetField("_rankedHandoff", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        if (handoff.GetValue(core) is Coroutine running) { core.StopCoroutine(running); handoff.SetValue(core, null); }
+        if (core.RankedQueued || core.RankedSwitching) core.CancelRanked();
         // A match or room the last test left on the server ends here, and its answers land before
         // the screens close, so that no late result opens over the next test.
         bool InMatch() { lock (Server.Sync) return Server.Players.TryGetValue(Id.ToString(), out var p) && (p.Match != null || p.Room != null); }

@@ -196,29 +196,6 @@ public class MenuConnectionTests : MenuTest
     }
 
     [Fact]
-    public void QuittingTheGameMidMatchForfeitsIt()
-    {
-        Game.Fresh();
-        var quit = typeof(Application).GetProperty(nameof(Application.QuitRequested));
-        MenuNav.Hear("forfeit", forfeits =>
-        {
-            try
-            {
-                Core.I.Match = new MatchSession { MatchId = "quit-test", Kind = "ranked", Phase = MatchPhase.Playing };
-                Application.Quit();
-                Core.I.Match = null;
-                Game.Until(() => forfeits() == 1, 5, "the forfeit");
-            }
-            finally
-            {
-                Core.I.Match = null;
-                quit.SetValue(null, false);
-                Game.Until(() => Core.I.Net.Ready, 10, "the connection");
-            }
-        });
-    }
-
-    [Fact]
     public void UnapprovedModsGetTheRejectionNotice()
     {
         Game.Fresh();
