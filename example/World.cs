@@ -35,6 +35,8 @@ public static class World
         GameNetworkManager.Instance = gnm;
         UnityEngine.Object.DontDestroyOnLoad(gnm.gameObject);
 
+        // The main menu's objects come with its scene, before the plug-in hears of the load.
+        SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == "MainMenu") BuildMainMenu(); };
         // The player's setting points the plug-in at the given server before it starts.
         new BepInEx.Configuration.ConfigFile(Path.Combine(configDir, Plugin.Guid + ".cfg")).Bind("Server", "Url", server, "").Value = server;
         var loader = new GameObject("BepInEx_Manager");
@@ -45,9 +47,10 @@ public static class World
         LoadMainMenu();
     }
 
-    public static void LoadMainMenu()
+    public static void LoadMainMenu() => SceneManager.LoadScene("MainMenu");
+
+    static void BuildMainMenu()
     {
-        SceneManager.LoadScene("MainMenu");
         var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
         Menu = new GameObject("MenuManager").AddComponent<MenuManager>();
         Menu.menuButtons = Panel(canvas.transform, "MenuContainer", true);
@@ -173,8 +176,10 @@ public static class World
     public static bool Click(string label)
     {
         var b = Buttons(label).FirstOrDefault();
-        b?.onClick.Invoke();
-        return b != null;
+        if (b == null) return false;
+        // The click may destroy the button (a scene load), so it is not asked again afterwards.
+        b.onClick.Invoke();
+        return true;
     }
 
     public static bool Type(string text)

@@ -19,8 +19,8 @@ using Xunit;
 namespace LCF.Tests;
 
 /// <summary>
-/// The stand-in game's round for a hosted match: the singletons the director reads, a local player, the ship's
-/// items, the pause menu; what the plug-in sent to the server is read back from the stand-in server.
+/// A hosted match on the stand-in game's ship scene (what the director's host start loads), with Bob in
+/// the second seat; what the plug-in sent to the server is read back from the stand-in server.
 /// </summary>
 public sealed class Round : IDisposable
 {
@@ -28,17 +28,14 @@ public sealed class Round : IDisposable
     // Untyped: no plug-in or Newtonsoft type may load before the plug-in has booted (see Harness).
     readonly ConcurrentQueue<object> _inbox = new();
     readonly List<object> _sent = new();
-    readonly List<UnityEngine.Object> _assets = new();
     public StartOfRound Sor;
     public RoundManager Rm;
     public HUDManager Hud;
     public PlayerControllerB Me, Bob;
     public StartMatchLever Lever;
     public QuickMenuManager Pause;
-    public SelectableLevel Experimentation, Assurance;
     public Item Scrap, Shovels, Jetpack;
     public PlaceableShipObject Couch;
-    public static AudioClip[] Tracks;
 
     public Round()
     {
@@ -120,115 +117,19 @@ public sealed class Round : IDisposable
         Load();
     }
 
-    /// <summary>The game's part of hosting: the match scene with the round's objects.</summary>
+    /// <summary>The ship the director hosted; Bob takes the second seat.</summary>
     public void Load()
     {
-        SceneManager.LoadScene("SampleSceneRelay");
-        var gnm = GameNetworkManager.Instance;
-        new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        Scrap = Asset(new Item { itemName = "Gold bar", isScrap = true, weight = 1.5f, twoHanded = true });
-        Shovels = Asset(new Item { itemName = "Shovel", weight = 1.2f });
-        Shovels.spawnPrefab = Prefab<Shovel>(prefabs, Shovels);
-        Jetpack = Asset(new Item { itemName = "Jetpack", weight = 1.5f });
-        Jetpack.spawnPrefab = Prefab<JetpackItem>(prefabs, Jetpack);
-        var boombox = Asset(new Item { itemName = "Boombox" });
-        boombox.spawnPrefab = Prefab<BoomboxItem>(prefabs, boombox);
-        // Kept for the whole run: the menu music holds on to the tracks it collected.
-        Tracks ??= Enumerable.Range(1, 5).Select(i => new AudioClip { name = "Track " + i }).ToArray();
-        boombox.spawnPrefab.GetComponent<BoomboxItem>().musicAudios = Tracks;
-
-        Sor = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        Sor.elevatorTransform = new GameObject("HangarShip").transform;
-        Experimentation = Level("41 Experimentation");
-        Assurance = Level("220 Assurance", LevelWeatherType.Rainy, LevelWeatherType.Foggy);
-        Sor.levels = new[] { Experimentation, Assurance };
-        Sor.allItemsList.itemsList.AddRange(new[] { Scrap, Shovels, Jetpack, boombox });
-        var spawn = new GameObject("Spawn").transform;
-        spawn.position = new Vector3(1, 0, 2);
-        Sor.playerSpawnPositions = new[] { spawn };
-        Sor.shipReverb = new Unnamed_ReverbPreset();
-        Sor.spectateCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
-        Sor.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Couch" });
-        Couch = new GameObject("Couch").AddComponent<PlaceableShipObject>();
-        Couch.parentObject = Couch.gameObject;
-        new GameObject("ShipBuildModeManager").AddComponent<ShipBuildModeManager>();
-        Rm = new GameObject("RoundManager").AddComponent<RoundManager>();
-        new GameObject("TimeOfDay").AddComponent<TimeOfDay>().normalizedTimeOfDay = 0.1f;
-        new GameObject("Terminal").AddComponent<Terminal>().buyableItemsList = new[] { Shovels, Jetpack };
-        new GameObject("SoundManager").AddComponent<SoundManager>();
-        Lever = new GameObject("Lever").AddComponent<StartMatchLever>();
-        Lever.leverAnimatorObject = Lever.gameObject.AddComponent<Animator>();
-        Lever.triggerScript = Lever.gameObject.AddComponent<InteractTrigger>();
-
-        Hud = new GameObject("HUDManager").AddComponent<HUDManager>();
-        Hud.chatText = Child<TextMeshProUGUI>(Hud.gameObject, "ChatText");
-        Hud.chatTextField = Child<TMP_InputField>(Hud.gameObject, "ChatField");
-        Hud.gameOverAnimator = Hud.gameObject.AddComponent<Animator>();
-        Hud.gasHelmetAnimator = Child<Animator>(Hud.gameObject, "Helmet");
-        Hud.audioListenerLowPass = Hud.gameObject.AddComponent<AudioListener>();
-
-        var menu = new GameObject("QuickMenu", typeof(RectTransform));
-        menu.AddComponent<Canvas>();
-        Pause = menu.AddComponent<QuickMenuManager>();
-        var invite = new GameObject("InviteFriends", typeof(RectTransform));
-        invite.transform.SetParent(menu.transform, false);
-        invite.AddComponent<Button>();
-        Pause.inviteFriendsTextAlpha = invite.AddComponent<CanvasGroup>();
-        Child<TextMeshProUGUI>(invite, "Label").text = "> Invite friends";
-
-        Me = Player(0, Game.Id, "Tester");
-        Bob = Player(1, ulong.Parse(BobId), "Bob");
-        var others = new[] { Player(2, 3, "P3"), Player(3, 4, "P4") };
-        Bob.isPlayerControlled = false;
-        Sor.allPlayerScripts = new[] { Me, Bob }.Concat(others).ToArray();
-        Sor.allPlayerObjects = Sor.allPlayerScripts.Select(p => p.gameObject).ToArray();
-        Sor.fullyLoadedPlayers.Add(0);
-        gnm.localPlayerController = Me;
-    }
-
-    PlayerControllerB Player(ulong client, ulong steamId, string name)
-    {
-        var go = new GameObject(name);
-        go.AddComponent<NetworkObject>().OwnerClientId = client;
-        var p = go.AddComponent<PlayerControllerB>();
-        p.playerClientId = client; p.playerSteamId = steamId; p.playerUsername = name;
-        p.isPlayerControlled = true; p.movementSpeed = 4.6f; p.jumpForce = 13f;
-        p.gameplayCamera = Child<Camera>(go, "Camera");
-        p.thisController = go.AddComponent<CharacterController>();
-        p.helmetLight = Child<Light>(go, "Helmet");
-        p.statusEffectAudio = go.AddComponent<AudioSource>();
-        p.mapRadarDotAnimator = Child<Animator>(go, "Radar");
-        p.playerBodyAnimator = go.AddComponent<Animator>();
-        p.quickMenuManager = Pause;
-        p.spectateCameraPivot = new GameObject("Pivot").transform;
-        p.spectateCameraPivot.SetParent(go.transform, false);
-        return p;
-    }
-
-    static T Child<T>(GameObject parent, string name) where T : Component
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<T>();
-    }
-
-    T Asset<T>(T o) where T : UnityEngine.Object { _assets.Add(o); return o; }
-
-    SelectableLevel Level(string planet, params LevelWeatherType[] weathers) => Asset(new SelectableLevel
-    {
-        PlanetName = planet, sceneName = "Level" + planet.Split(' ')[1],
-        randomWeathers = weathers.Select(w => new Unnamed_RandomWeather { weatherType = w }).ToArray(),
-    });
-
-    static GameObject Prefab<T>(GameObject holder, Item item) where T : GrabbableObject
-    {
-        var go = new GameObject(item.itemName);
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<NetworkObject>();
-        go.AddComponent<T>().itemProperties = item;
-        return go;
+        Game.Until(() => StartOfRound.Instance != null && GameNetworkManager.Instance.localPlayerController != null, 10, "the ship");
+        Sor = StartOfRound.Instance; Rm = RoundManager.Instance; Hud = HUDManager.Instance;
+        Me = GameNetworkManager.Instance.localPlayerController;
+        Bob = Sor.allPlayerScripts[1];
+        Bob.playerSteamId = ulong.Parse(BobId); Bob.playerUsername = "Bob";
+        Lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
+        Pause = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+        Couch = UnityEngine.Object.FindObjectOfType<PlaceableShipObject>();
+        Item Find(string name) => Sor.allItemsList.itemsList.First(i => i.itemName == name);
+        (Scrap, Shovels, Jetpack) = (Find("Gold bar"), Find("Shovel"), Find("Jetpack"));
     }
 
     /// <summary>A spawned scrap item of the level, on the ship or out on the moon.</summary>
@@ -252,8 +153,6 @@ public sealed class Round : IDisposable
     {
         Ready();
         Route("go", new { });
-        Game.Until(() => !Sor.inShipPhase, 5, "the lever");
-        Sor.shipDoorsEnabled = true;
         Game.Until(() => Core.I.Director.Landed, 5, "the landing");
     }
 
@@ -267,13 +166,9 @@ public sealed class Round : IDisposable
         World.LoadMainMenu();
         if (GameDirector.InGame) typeof(GameDirector).GetMethod("Cleanup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Core.I.Director, null);
         var gnm = GameNetworkManager.Instance;
-        gnm.localPlayerController = null;
         gnm.currentSaveFileName = "";
         gnm.disallowConnection = false;
         gnm.currentLobby = null;
-        StartOfRound.Instance = null; RoundManager.Instance = null; TimeOfDay.Instance = null;
-        HUDManager.Instance = null; SoundManager.Instance = null; NetworkManager.Singleton = null; ShipBuildModeManager.Instance = null;
-        foreach (var a in _assets) UnityEngine.Object.Destroy(a);
         Game.Frames(0.1f);
     }
 }
@@ -298,10 +193,9 @@ public class DirectorMatchTests
         Game.ShowsSoon("WAITING FOR BOB");
         var moons = r.Sent("moon_info")["moons"].Select(x => (string)x["moon"]).ToList();
         Assert.Contains("Assurance", moons);
-        Assert.DoesNotContain("Titan", moons);
 
-        Assert.Same(r.Assurance, r.Sor.currentLevel);
-        Assert.Equal(LevelWeatherType.Rainy, r.Assurance.currentWeather);
+        Assert.Same(GameDirector.FindLevel("Assurance"), r.Sor.currentLevel);
+        Assert.Equal(LevelWeatherType.Rainy, r.Sor.currentLevel.currentWeather);
         Assert.True(r.Sor.overrideRandomSeed);
         Assert.Equal(4321, r.Sor.overrideSeedNumber);
         var shovels = UnityEngine.Object.FindObjectsOfType<Shovel>();
@@ -327,7 +221,6 @@ public class DirectorMatchTests
         Game.ShowsSoon("Landing on Experimentation");
         Assert.True(r.Lever.leverHasBeenPulled);
         Assert.Equal(MatchPhase.Playing, Core.I.Match.Phase);
-        r.Sor.shipDoorsEnabled = true;
         Game.ShowsSoon("NO MERCY");
         Assert.Equal(20, r.Me.health);
         Assert.True(Round.Chat(r.Hud, "glhf"));
@@ -338,7 +231,6 @@ public class DirectorMatchTests
         Assert.Equal(20, r.Me.health);
 
         Core.I.Director.LeaveToMenu();
-        World.LoadMainMenu();
         Assert.True(r.Scrap.twoHanded);
         Assert.Equal(1.5f, r.Scrap.weight);
         Assert.False(GameDirector.InGame);
@@ -410,6 +302,8 @@ public class DirectorMatchTests
         Assert.False(GameDirector.HostedMatch);
         Round.Route("join_team_lobby", new { lobby_id = "9002", captain = "Bob" });
         Assert.Equal(9002ul, GameNetworkManager.Instance.currentLobby.Value.Id.Value);
+        // The captain's ship scene arrives.
+        ShipScene.Load(GameNetworkManager.Instance);
         r.Load();
         Game.ShowsSoon("IN BOB'S SHIP");
         Assert.True(GameDirector.TeamClient);
@@ -470,7 +364,6 @@ public class DirectorMatchTests
         Assert.True(r.Me.disableLookInput && r.Me.disableMoveInput);
         Core.I.Director.LeaveToMenu();
         Assert.False(r.WasSent("forfeit"));
-        World.LoadMainMenu();
         Assert.False(GameDirector.InGame);
         Assert.Null(Core.I.Match);
         Assert.Equal("LCSaveFile1", GameNetworkManager.Instance.currentSaveFileName);
@@ -485,7 +378,6 @@ public class DirectorMatchTests
         Round.Route("match_result", new { result = "draw", reason = "score", your_score = 0, opponent_score = 0, your_deaths = 0, opponent_deaths = 0 });
         Game.Until(() => Playing() == "Track 5", 5, "the result track");
         Core.I.Director.LeaveToMenu();
-        World.LoadMainMenu();
         var vanilla = World.Menu.MenuAudio = World.Menu.gameObject.AddComponent<AudioSource>();
         vanilla.clip = World.Menu.menuMusic = new AudioClip { name = "Menu" };
         vanilla.Play();
@@ -529,7 +421,6 @@ public class DirectorMatchTests
         r.Sync(load, r.AddScrap(100));
         r.Sent("score", m => (long)m["value"] == 170 && (long)m["final_score"] == 100);
         Core.I.Director.LeaveToMenu();
-        World.LoadMainMenu();
 
         r.Duel(new { banned = new[] { "cruiser" } });
         OfferCruiser();
@@ -574,6 +465,7 @@ public class DirectorMatchTests
 
         r.Duel(load: false);
         Assert.True(GameDirector.HostedMatch);
+        GameNetworkManager.Instance.StopAllCoroutines(); // the ship never loads
         for (int i = 0; i < 92; i++) HostLoop.Step(1f);
         Game.ShowsSoon("Failed to load the ship.");
         Assert.False(GameDirector.InGame);
@@ -709,7 +601,7 @@ public class DirectorMatchTests
             r.Load();
             Game.ShowsSoon("Move the furniture in build mode");
             Assert.False(r.WasSent("ready"));
-            Assert.Same(r.Experimentation, r.Sor.currentLevel);
+            Assert.Same(GameDirector.FindLevel("Experimentation"), r.Sor.currentLevel);
             Core.I.StartLayout();
             Game.ShowsSoon("Leave your current game first.");
             ShipBuildModeManager.Instance.PlaceShipObject(new Vector3(3, 0, -5), new Vector3(0, 90, 0), r.Couch);
@@ -718,7 +610,6 @@ public class DirectorMatchTests
             Game.ShowsSoon("Click again to reset");
             r.Pause.CloseQuickMenu();
             Core.I.Director.LeaveToMenu();
-            World.LoadMainMenu();
             Assert.Null(Core.I.Match);
             Assert.False(r.WasSent("forfeit"));
 

@@ -122,8 +122,10 @@ public static class Game
         }
         if (core.Match != null || core.Ui.Room.State != null) { core.Match = null; core.Ui.Room.Clear(); }
         core.Ui.PartyResult.Pending = null; core.Ui.PartyResult.PendingTeamPalette = null;
-        // The director's own clean-up, so that no host routine of the last test runs on.
+        // The director's own clean-up, so that no host routine (nor the game's ship load) of the last test runs on.
         typeof(GameDirector).GetMethod("Cleanup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(core.Director, null);
+        GameNetworkManager.Instance.StopAllCoroutines();
+        if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "MainMenu") World.LoadMainMenu();
         core.Ui.CloseAll();
         // A text field left selected by the last test would swallow the lobby's keys.
         UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);

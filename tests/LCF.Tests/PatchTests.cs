@@ -18,19 +18,19 @@ using Xunit;
 namespace LCF.Tests;
 
 /// <summary>
-/// The stand-in game's ship and round in the main menu, then a match hosted the way Core starts it on
-/// game_start (the session with its settings, then Director.BeginMatch). Dispose goes back to the menu as
-/// a disconnect does, which ends the match (GameDirector's cleanup) and destroys the scene's objects.
+/// A match hosted the way Core starts it on game_start (the session with its settings, then
+/// Director.BeginMatch) on the stand-in game's ship scene. Dispose goes back to the menu as a disconnect
+/// does, which ends the match (GameDirector's cleanup) and destroys the scene's objects.
 /// </summary>
 public sealed class PatchShip : IDisposable
 {
-    public readonly NetworkManager Net;
-    public readonly StartOfRound Sor;
-    public readonly RoundManager Rm;
-    public readonly TimeOfDay Tod;
-    public readonly Terminal Terminal;
-    public readonly PlayerControllerB Me;
-    public readonly SelectableLevel Level;
+    public NetworkManager Net => NetworkManager.Singleton;
+    public StartOfRound Sor => StartOfRound.Instance;
+    public RoundManager Rm => RoundManager.Instance;
+    public TimeOfDay Tod => TimeOfDay.Instance;
+    public Terminal Terminal => UnityEngine.Object.FindObjectOfType<Terminal>();
+    public PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
+    public SelectableLevel Level => Sor.levels[0];
     public MatchSession Match;
     readonly string _saveName;
     readonly HostSettings _hostSettings;
@@ -40,33 +40,8 @@ public sealed class PatchShip : IDisposable
     {
         Game.Boot(); // before Fresh: Fresh's own code loads websocket-sharp, which only the booted plug-in resolves
         Game.Fresh();
-        Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        NetworkManager.Singleton = Net;
         var gnm = GameNetworkManager.Instance;
         (_saveName, _hostSettings, _disallow) = (gnm.currentSaveFileName, gnm.lobbyHostSettings, gnm.disallowConnection);
-        Level = new SelectableLevel();
-        Level.PlanetName = "41 Experimentation";
-        Level.randomWeathers = new[] { LevelWeatherType.Rainy, LevelWeatherType.Stormy, LevelWeatherType.Foggy }
-            .Select(w => new Unnamed_RandomWeather { weatherType = w }).ToArray();
-        Level.maxEnemyPowerCount = 4; Level.maxOutsideEnemyPowerCount = 6; Level.maxDaytimeEnemyPowerCount = 2;
-        Sor = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        Sor.levels = new[] { Level };
-        Sor.currentLevel = Level;
-        Sor.randomMapSeed = 4321;
-        Sor.elevatorTransform = new GameObject("HangarShip").transform;
-        Sor.elevatorTransform.position = new Vector3(10, 0, 0);
-        var me = new GameObject("Player");
-        me.AddComponent<NetworkObject>();
-        Me = me.AddComponent<PlayerControllerB>();
-        Me.isPlayerControlled = true; Me.playerSteamId = Game.Id;
-        Sor.localPlayerController = Me;
-        Sor.allPlayerScripts = new[] { Me };
-        Sor.fullyLoadedPlayers.Add(0);
-        GameNetworkManager.Instance.localPlayerController = Me;
-        Rm = new GameObject("RoundManager").AddComponent<RoundManager>();
-        Rm.currentLevel = Level;
-        Tod = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
-        Terminal = new GameObject("Terminal").AddComponent<Terminal>();
     }
 
     public MatchSession Host(GameSettings settings, MatchPhase phase = MatchPhase.Playing)
@@ -79,6 +54,7 @@ public sealed class PatchShip : IDisposable
         Core.I.Match = Match;
         Core.I.Director.BeginMatch(Match);
         Assert.True(GameDirector.HostedMatch && GameDirector.Active, "the match ship is hosted");
+        Game.ShowsSoon("PREPARING SHIP");
         return Match;
     }
 
@@ -113,11 +89,8 @@ public sealed class PatchShip : IDisposable
         _ended = true;
         Core.I.Match = null;
         var gnm = GameNetworkManager.Instance;
-        gnm.localPlayerController = null;
         World.LoadMainMenu();
         (gnm.currentSaveFileName, gnm.lobbyHostSettings, gnm.disallowConnection) = (_saveName, _hostSettings, _disallow);
-        StartOfRound.Instance = null; RoundManager.Instance = null; TimeOfDay.Instance = null;
-        NetworkManager.Singleton = null;
     }
 }
 
@@ -130,12 +103,8 @@ public class PatchShipPhaseTests
     public void ShipPhaseHoldsTheLeverAndStartsWithNoCreditsIntroOrTravel()
     {
         using var ship = new PatchShip();
-        var lever = new GameObject("Lever").AddComponent<StartMatchLever>();
-        lever.leverAnimatorObject = lever.gameObject.AddComponent<Animator>();
-        lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
-        var other = new SelectableLevel();
-        ship.Sor.levels = new[] { ship.Level, other };
         ship.Host(new GameSettings { Seed = 777, Moon = "Experimentation", Weather = "stormy" }, MatchPhase.Loading);
+        var lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
         Assert.True(ship.Net.IsServer, "the director's own host start goes through");
 
         PatchShip.Call(ship.Terminal, "Start");
@@ -174,6 +143,10 @@ public class PatchEnemyTests
     public void SpawnTablesFollowTheMatchAndAreRestoredAfter()
     {
         using var ship = new PatchShip();
+        var settings = new GameSettings { Moon = "Experimentation", SpawnMult = 2, NoEnemyCap = true, InvincibleEnemies = false, MinInside = 2 };
+        ship.Host(settings);
+        var level = ship.Level;
+        (level.maxEnemyPowerCount, level.maxOutsideEnemyPowerCount, level.maxDaytimeEnemyPowerCount) = (4, 6, 2);
         var bug = PatchShip.Enemy("Hoarding bug", 50);
         var coil = PatchShip.Enemy("Coil-head", 50);
         coil.canDie = false;
@@ -187,8 +160,6 @@ public class PatchEnemyTests
         }).ToArray();
         ship.Rm.allEnemyVents = vents;
         var enemy = bug.enemyPrefab.GetComponent<EnemyAI>();
-        var settings = new GameSettings { Moon = "Experimentation", SpawnMult = 2, NoEnemyCap = true, InvincibleEnemies = false, MinInside = 2 };
-        ship.Host(settings);
 
         PatchShip.Call(ship.Rm, "RefreshEnemyVents");
         Assert.Equal(new[] { 1f, 2f, 3f }, ship.Rm.allEnemyVents.Select(v => v.transform.position.x));
@@ -224,13 +195,14 @@ public class PatchEnemyTests
         ship.Dispose();
         Assert.Equal(1, bug.MaxCount);
         Assert.False(coil.spawningDisabled);
-        Assert.Equal(2, ship.Level.maxDaytimeEnemyPowerCount);
+        Assert.Equal(2, level.maxDaytimeEnemyPowerCount);
     }
 
     [Fact]
     public void InfestationAndIndoorFogShapeTheInsideSpawns()
     {
         using var ship = new PatchShip();
+        ship.Host(new GameSettings { Moon = "Experimentation", Events = { PatchShip.Event("infestation"), PatchShip.Event("indoor_fog") } });
         var bug = PatchShip.Enemy("Hoarding bug", 1);
         var others = new[] { PatchShip.Enemy("Bracken", 1000), PatchShip.Enemy("Thumper", 1000) };
         ship.Level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = others[0], rarity = 1000 });
@@ -239,7 +211,6 @@ public class PatchEnemyTests
         var fog = new GameObject("IndoorFog").AddComponent<Light>();
         fog.gameObject.SetActive(false);
         ship.Rm.indoorFog = fog;
-        ship.Host(new GameSettings { Moon = "Experimentation", Events = { PatchShip.Event("infestation"), PatchShip.Event("indoor_fog") } });
 
         ship.Rm.RefreshEnemiesList();
         Assert.True(fog.gameObject.activeSelf);
@@ -265,9 +236,9 @@ public class PatchEventTests
     public void MeteorShowerAndSingleItemDayFollowTheEvents()
     {
         using var ship = new PatchShip();
+        var settings = ship.Host(new GameSettings { Moon = "Experimentation" }).Settings;
         ship.Level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = PatchShip.Scrap("Bottles"), rarity = 50 });
         ship.Level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = PatchShip.Scrap("Airhorn"), rarity = 50 });
-        var settings = ship.Host(new GameSettings { Moon = "Experimentation" }).Settings;
 
         ship.Tod.meteorShowerAtTime = 0.4f;
         PatchShip.Call(ship.Tod, "DecideRandomDayEvents");
@@ -298,12 +269,13 @@ public class PatchEventTests
     public void BooombersAndGoldRushReplaceTheScrapForTheSpawnOnly()
     {
         using var ship = new PatchShip();
-        var egg = PatchShip.Scrap("Easter egg", typeof(StunGrenadeItem));
-        var gold = PatchShip.Scrap("Gold bar");
-        ship.Sor.allItemsList.itemsList.AddRange(new[] { PatchShip.Scrap("Bottles"), gold, egg });
-        var pool = ship.Level.spawnableScrap;
-        pool.Add(new SpawnableItemWithRarity { spawnableItem = ship.Sor.allItemsList.itemsList[0], rarity = 100 });
         var settings = ship.Host(new GameSettings { Moon = "Experimentation", Events = { PatchShip.Event("gold_rush") } }).Settings;
+        var egg = PatchShip.Scrap("Easter egg", typeof(StunGrenadeItem));
+        var bottles = PatchShip.Scrap("Bottles");
+        var gold = ship.Sor.allItemsList.itemsList.Single(i => i.itemName == "Gold bar");
+        ship.Sor.allItemsList.itemsList.AddRange(new[] { bottles, egg });
+        var pool = ship.Level.spawnableScrap;
+        pool.Add(new SpawnableItemWithRarity { spawnableItem = bottles, rarity = 100 });
 
         PatchShip.Call(ship.Rm, "SpawnScrapInLevel");
         Assert.All(ship.Rm.spawnedScrapItems, i => Assert.Same(gold, i));
@@ -320,6 +292,11 @@ public class PatchEventTests
     public void DarknessFireExitsAndOutsideMetaApplyWhenTheLevelIsReady()
     {
         using var ship = new PatchShip();
+        ship.Host(new GameSettings
+        {
+            Moon = "Experimentation",
+            Events = { PatchShip.Event("darkness"), PatchShip.Event("no_fire_exit"), PatchShip.Event("outside_meta") },
+        });
         var breaker = new GameObject("Breaker").AddComponent<BreakerBox>();
         var switched = new List<bool>();
         ship.Rm.onPowerSwitch.AddListener(switched.Add);
@@ -339,11 +316,6 @@ public class PatchEventTests
         ship.Level.OutsideEnemies.Add(new SpawnableEnemyWithRarity { enemyType = bees, rarity = 10 });
         ship.Rm.outsideAINodes = new[] { new GameObject("Node1"), new GameObject("Node2") };
         ship.Rm.currentMaxOutsidePower = 3;
-        ship.Host(new GameSettings
-        {
-            Moon = "Experimentation",
-            Events = { PatchShip.Event("darkness"), PatchShip.Event("no_fire_exit"), PatchShip.Event("outside_meta") },
-        });
 
         PatchShip.Call(ship.Rm, "SetPowerOffAtStart");
         Assert.False(breaker.isPowerOn);
@@ -414,6 +386,7 @@ public class PatchPlayerTests
     public void SoloMicStaysMutedAndScrapKeepsItsOriginAndGiftValue()
     {
         using var ship = new PatchShip();
+        ship.Host(new GameSettings { Moon = "Experimentation" });
         var voice = new GameObject("Voice").AddComponent<Dissonance.DissonanceComms>();
         ship.Sor.voiceChatModule = voice;
         GrabbableObject Item(bool inFactory, int value)
@@ -430,7 +403,6 @@ public class PatchPlayerTests
         var outside = Item(false, 20);
         var gift = Item(false, 40);
         var box = new GameObject("Gift").AddComponent<GiftBoxItem>();
-        ship.Host(new GameSettings { Moon = "Experimentation" });
 
         PatchShip.Call(ship.Sor, "Update");
         Assert.True(voice.IsMuted);
@@ -464,32 +436,27 @@ public class PatchFurnitureTests
     public void FurnitureIsRememberedResetFromThePauseMenuAndFilteredOnSync()
     {
         using var ship = new PatchShip();
-        ship.Sor.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Record player" });
-        var builder = new GameObject("BuildMode").AddComponent<ShipBuildModeManager>();
-        var piece = new GameObject("RecordPlayer").AddComponent<PlaceableShipObject>();
-        piece.parentObject = piece.gameObject;
-        var broken = new GameObject("Broken").AddComponent<PlaceableShipObject>();
-        var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
-        var invite = new GameObject("Invite", typeof(RectTransform));
-        invite.transform.SetParent(menu.transform, false);
-        var button = invite.AddComponent<Button>();
-        menu.inviteFriendsTextAlpha = invite.AddComponent<CanvasGroup>();
-        var label = new GameObject("Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-        label.transform.SetParent(invite.transform, false);
-        label.text = "> Invite friends";
         Core.I.StartLayout();
         Assert.True(GameDirector.HostedMatch && Core.I.Match.IsLayout);
+        Game.ShowsSoon("PREPARING SHIP");
+        ship.Sor.elevatorTransform.position = new Vector3(10, 0, 0);
+        var builder = ShipBuildModeManager.Instance;
+        var piece = UnityEngine.Object.FindObjectOfType<PlaceableShipObject>();
+        var broken = new GameObject("Broken").AddComponent<PlaceableShipObject>();
+        var menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+        var button = menu.inviteFriendsTextAlpha.GetComponent<Button>();
+        var label = button.GetComponentInChildren<TextMeshProUGUI>(true);
 
         PatchShip.Call(ship.Sor, "SyncShipUnlockablesServerRpc");
         Assert.Equal(new[] { piece }, ship.Sor.syncedShipObjects);
         Assert.Contains("excluded 1 invalid map/furniture object(s)", Game.Log.ToString());
 
         builder.PlaceShipObject(new Vector3(12, 0, 3), new Vector3(0, 90, 0), piece);
-        var saved = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(LayoutFile))["Record player"];
+        var saved = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(LayoutFile))["Couch"];
         Assert.Equal(new[] { 2f, 0f, 3f }, saved["pos"].ToObject<float[]>());
         Assert.Equal(new[] { 12f, 0f, 3f }, saved["wpos"].ToObject<float[]>());
         builder.ResetShipObjectToDefaultPosition(piece);
-        Assert.DoesNotContain("Record player", File.ReadAllText(LayoutFile));
+        Assert.DoesNotContain("Couch", File.ReadAllText(LayoutFile));
 
         builder.PlaceShipObject(new Vector3(12, 0, 3), new Vector3(0, 90, 0), piece);
         ship.Sor.unlockablesList.unlockables[0].inStorage = true;

@@ -1,4 +1,5 @@
 // Stand-in for the host game's HUD, menus, terminal, boot and connection classes: plain state for the plug-in's code; not the real game.
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -8,6 +9,7 @@ using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using static System.Runtime.CompilerServices.MethodImplOptions;
 
 public class HUDElement { public CanvasGroup canvasGroup; public float targetAlpha; }
@@ -38,7 +40,14 @@ public class HUDManager : NetworkBehaviour
         if (kb.escapeKey.wasPressedThisFrame) OpenMenu_performed(new InputAction.CallbackContext(true));
     }
     [MethodImpl(NoInlining)] void EnableChat_performed(InputAction.CallbackContext context) { }
-    [MethodImpl(NoInlining)] void OpenMenu_performed(InputAction.CallbackContext context) { }
+    // Esc opens the living local player's pause menu, or closes it when open.
+    [MethodImpl(NoInlining)]
+    void OpenMenu_performed(InputAction.CallbackContext context)
+    {
+        var menu = GameNetworkManager.Instance?.localPlayerController?.quickMenuManager;
+        if (menu == null || GameNetworkManager.Instance.localPlayerController.isPlayerDead) return;
+        if (menu.isMenuOpen) menu.CloseQuickMenu(); else menu.OpenQuickMenu();
+    }
     [MethodImpl(NoInlining)] void SubmitChat_performed(InputAction.CallbackContext context) { }
 
     // Appends the line to the history and shows the history in the chat text.
@@ -80,9 +89,11 @@ public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
     public CanvasGroup inviteFriendsTextAlpha;
-    [MethodImpl(NoInlining)] public void OpenQuickMenu() => isMenuOpen = true;
-    [MethodImpl(NoInlining)] public void CloseQuickMenu() => isMenuOpen = false;
-    [MethodImpl(NoInlining)] public void LeaveGameConfirm() { }
+    // Stand-in: the panel shown while the menu is open.
+    public GameObject menuContainer;
+    [MethodImpl(NoInlining)] public void OpenQuickMenu() { isMenuOpen = true; if (menuContainer != null) menuContainer.SetActive(true); }
+    [MethodImpl(NoInlining)] public void CloseQuickMenu() { isMenuOpen = false; if (menuContainer != null) menuContainer.SetActive(false); }
+    [MethodImpl(NoInlining)] public void LeaveGameConfirm() => GameNetworkManager.Instance?.Disconnect();
 }
 
 public class Terminal : NetworkBehaviour
@@ -122,12 +133,21 @@ public class GameNetworkManager : MonoBehaviour
     public AudioClip buttonCancelSFX, buttonPressSFX, buttonSelectSFX, buttonTuneSFX;
 
     void Awake() => Instance = this;
-    // Starts the netcode host.
-    [MethodImpl(NoInlining)] public void StartHost() { NetworkManager.Singleton?.StartHost(); }
+    // Starts the netcode host: the ship scene loads on the next frame, as the game's own start takes a moment.
+    [MethodImpl(NoInlining)] public void StartHost() => StartCoroutine(LoadShip());
+    IEnumerator LoadShip() { yield return null; ShipScene.Load(this); }
     // Sets the connection data, then starts the netcode client (which never connects by itself).
     [MethodImpl(NoInlining)] public void StartClient(SteamId steamId) { SetConnectionDataBeforeConnecting(); NetworkManager.Singleton?.StartClient(); }
     [MethodImpl(NoInlining)] public void JoinLobby(Lobby lobby, SteamId id) => currentLobby = lobby;
-    [MethodImpl(NoInlining)] public void Disconnect() => currentLobby = null;
+    // Leaving a game stops netcode and goes back to the main menu.
+    [MethodImpl(NoInlining)]
+    public void Disconnect()
+    {
+        currentLobby = null;
+        if (SceneManager.GetActiveScene().name == "MainMenu") return;
+        NetworkManager.Singleton?.Shutdown();
+        SceneManager.LoadScene("MainMenu");
+    }
     [MethodImpl(NoInlining)] void SetConnectionDataBeforeConnecting() { }
     [MethodImpl(NoInlining)] void ConnectionApproval(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response) { }
     [MethodImpl(NoInlining)] void Singleton_OnClientConnectedCallback(ulong clientId) => connectedPlayers++;

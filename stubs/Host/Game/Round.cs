@@ -40,7 +40,8 @@ public class StartOfRound : NetworkBehaviour
 
     void Awake() => Instance = this;
     [MethodImpl(NoInlining)] void Update() { }
-    [MethodImpl(NoInlining)] public void StartGame() => inShipPhase = false;
+    // The ship leaves orbit and lands: the doors open after the landing sequence.
+    [MethodImpl(NoInlining)] public void StartGame() { inShipPhase = false; StartCoroutine(openingDoorsSequence()); }
     [MethodImpl(NoInlining)] public void ShipLeave() => shipIsLeaving = true;
     [MethodImpl(NoInlining)] public void ShipLeaveAutomatically(bool leavingOnMidnight) => ShipLeave();
     [MethodImpl(NoInlining)] public void ShipHasLeft() { shipIsLeaving = false; shipHasLanded = false; inShipPhase = true; }
