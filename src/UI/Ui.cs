@@ -775,6 +775,26 @@ public class Ui : MonoBehaviour
         if (_banner != null) _banner.gameObject.SetActive(false);
     }
 
+    private TextMeshProUGUI _spectate;
+
+    // The line of text shown while watching another player; built on first use.
+    public void ShowSpectate(string text)
+    {
+        Build();
+        if (_spectate == null)
+        {
+            _spectate = UiKit.RawLabel(_overlay, "", 34, UiKit.Text);
+            UiKit.At(_spectate.rectTransform, .5f, 0, 0, 120, 1600, 50);
+        }
+        _spectate.text = text;
+        _spectate.gameObject.SetActive(true);
+    }
+
+    public void HideSpectate()
+    {
+        if (_spectate != null) _spectate.gameObject.SetActive(false);
+    }
+
     public void ShowResult(MatchSession m)
     {
         // Alerts are cleared first so none overlap the result screen.
