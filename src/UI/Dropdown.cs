@@ -171,7 +171,7 @@ public static class Dropdown
             // Orange check mark on the selected row.
             if (isCur)
             {
-                var ck = UiKit.Box(rowBg.rectTransform, UiKit.Orange, "Check", edge: false).rectTransform;
+                var ck = UiKit.Box(rowBg.rectTransform, UiKit.Orange, "Check").rectTransform;
                 UiKit.At(ck, 0f, 0.5f, 14f, 0f, 12f, 12f);
             }
 

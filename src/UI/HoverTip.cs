@@ -92,7 +92,7 @@ public class HoverTip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         {
             if (_tip != null) UnityEngine.Object.Destroy(_tip.gameObject);
             _canvas = root;
-            _tip = UiKit.Box(root, UiKit.Hex("#1a0000"), "LCF Tooltip", edge: false).rectTransform;
+            _tip = UiKit.Box(root, UiKit.Hex("#1a0000"), "LCF Tooltip").rectTransform;
             _tip.anchorMin = _tip.anchorMax = new Vector2(0.5f, 0.5f);
             UiKit.Frame(_tip, UiKit.Orange, 2f);
             _label = UiKit.Label(_tip, "", 20f, UiKit.Hex("#ffe3c4"),

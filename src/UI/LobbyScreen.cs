@@ -152,7 +152,7 @@ namespace LCF.UI
             // Every page builds top-down: the header (page name + a one-line page description), then
             // each paragraph at the height its lines need, then the control - all flush left.
             _title = NewPage(pages, "MAIN MENU", "LCF 0.2.7  -  LETHAL COMPANY 1V1 LEAGUE");
-            _logo = _title.Add(UiKit.Box(_title.Root, Color.white, "Logo", false, false));
+            _logo = _title.Add(UiKit.Box(_title.Root, Color.white, "Logo", false));
             _logo.preserveAspect = true;
             UiKit.At(_logo.rectTransform, 0f, 1f, 120f, -86f, 820f, 330f);
             // Add ran before At moved the logo, so store the real home here or the slide parks the

@@ -106,11 +106,11 @@ public static class UiKit
     /// <summary>A thin bar down the right side of area that drives and follows scroll.</summary>
     public static void VScrollbar(RectTransform area, ScrollRect scroll, float width = 12f)
     {
-        var track = Box(area, Window, "Scrollbar", true, false);
+        var track = Box(area, Window, "Scrollbar", true);
         var rt = track.rectTransform;
         rt.anchorMin = new Vector2(1f, 0f); rt.anchorMax = Vector2.one; rt.pivot = new Vector2(1f, 0.5f);
         rt.sizeDelta = new Vector2(width, 0f); rt.anchoredPosition = Vector2.zero;
-        var handle = Box(rt, Muted, "Handle", true, false);
+        var handle = Box(rt, Muted, "Handle", true);
         Fill(handle.rectTransform);
         var bar = track.gameObject.AddComponent<Scrollbar>();
         bar.handleRect = handle.rectTransform;
@@ -129,41 +129,13 @@ public static class UiKit
 
     // ---------- panels ----------
 
-    /// <summary>
-    /// A coloured panel. Only a clickable box takes the pointer; edge gives it the kit's rimmed
-    /// face instead of a flat fill.
-    /// </summary>
-    public static Image Box(Transform parent, Color color, string name, bool clickable = true, bool edge = true)
+    /// <summary>A coloured panel. Only a clickable box takes the pointer.</summary>
+    public static Image Box(Transform parent, Color color, string name, bool clickable = true)
     {
         var img = Rect(name, parent).gameObject.AddComponent<Image>();
         img.color = color;
         img.raycastTarget = clickable;
-        if (edge)
-        {
-            img.sprite = Rim();
-            img.type = Image.Type.Sliced;
-        }
         return img;
-    }
-
-    static Sprite? _rim;
-
-    /// <summary>White inside, a darker 1-unit rim: sliced, it tints to each box's colour.</summary>
-    static Sprite Rim()
-    {
-        if (_rim != null) return _rim;
-        var tex = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "LCF rim" };
-        var px = new Color32[16];
-        for (int i = 0; i < 16; i++)
-            px[i] = i % 4 == 0 || i % 4 == 3 || i < 4 || i >= 12 ? new Color32(150, 150, 150, 255) : new Color32(255, 255, 255, 255);
-        tex.SetPixels32(px);
-        tex.filterMode = FilterMode.Point;
-        tex.Apply();
-        Object.DontDestroyOnLoad(tex);
-        _rim = Sprite.Create(tex, new UnityEngine.Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f), 100f, 0,
-            SpriteMeshType.FullRect, new Vector4(1, 1, 1, 1));
-        Object.DontDestroyOnLoad(_rim);
-        return _rim;
     }
 
     /// <summary>A terminal panel with a thin outline. A panel that scrolls takes the pointer.</summary>
@@ -185,13 +157,13 @@ public static class UiKit
 
     static void Edge(RectTransform rt, string name, Vector2 min, Vector2 max, Vector2 size, Color color)
     {
-        var e = Box(rt, color, name, false, false).rectTransform;
+        var e = Box(rt, color, name, false).rectTransform;
         e.anchorMin = min; e.anchorMax = max; e.pivot = (min + max) * 0.5f;
         e.sizeDelta = size; e.anchoredPosition = Vector2.zero;
     }
 
     /// <summary>The full-screen background a screen is built on; it also keeps clicks off the game.</summary>
-    public static void Backdrop(Transform root) => Fill(Box(root, Bg, "Backdrop", true, false).rectTransform);
+    public static void Backdrop(Transform root) => Fill(Box(root, Bg, "Backdrop", true).rectTransform);
 
     /// <summary>A framed window centred in parent, with its title on a tab above the top edge.</summary>
     public static RectTransform Card(Transform parent, string title, float width, float height)
@@ -363,7 +335,7 @@ public static class UiKit
 
     static Image Icon(Transform parent, string name, float size)
     {
-        var img = Box(parent, Color.clear, name, false, false);
+        var img = Box(parent, Color.clear, name, false);
         img.rectTransform.sizeDelta = new Vector2(size, size);
         img.preserveAspect = true;
         return img;
