@@ -272,8 +272,6 @@ namespace Unity.Netcode
 
     public class NetworkVariable<T>
     {
-        public NetworkVariable(T value = default) { Value = value; }
-
         public virtual T Value { get; set; }
     }
 }

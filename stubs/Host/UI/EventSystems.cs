@@ -25,8 +25,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData : AbstractEventData
     {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public EventSystem eventSystem { get; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -48,15 +47,7 @@ namespace UnityEngine.EventSystems
         private bool _selecting;
 
         /// <summary>The first enabled event system.</summary>
-        public static EventSystem current
-        {
-            get => Systems.Count > 0 ? Systems[0] : null;
-            set
-            {
-                if (value == null || !Systems.Remove(value)) return;
-                Systems.Insert(0, value);
-            }
-        }
+        public static EventSystem current => Systems.Count > 0 ? Systems[0] : null;
 
         public GameObject currentSelectedGameObject => _selected;
 

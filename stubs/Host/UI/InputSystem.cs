@@ -92,9 +92,9 @@ namespace UnityEngine.InputSystem
         /// <summary>Always present: the stand-in host has one mouse.</summary>
         public static Mouse current { get; } = new Mouse();
 
-        /// <summary>Motion and wheel since the last frame; set with Set(...), back to zero at the end of the frame.</summary>
-        public Vector2Control delta { get; } = new Vector2Control(perFrame: true);
-        public Vector2Control scroll { get; } = new Vector2Control(perFrame: true);
+        /// <summary>Motion and wheel since the last frame: the stand-in mouse does not move.</summary>
+        public Vector2Control delta { get; } = new Vector2Control();
+        public Vector2Control scroll { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
@@ -172,20 +172,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class Vector2Control : InputControl<Vector2>
     {
-        private readonly bool _perFrame;
-        private Vector2 _value;
-
-        public Vector2Control() { }
-        internal Vector2Control(bool perFrame) { _perFrame = perFrame; }
-
-        public override Vector2 ReadValue() => _value;
-
-        /// <summary>Stand-in: sets the value; a per-frame value (mouse delta, wheel) goes back to zero at the end of the frame.</summary>
-        public void Set(Vector2 value)
-        {
-            _value = value;
-            if (_perFrame) AtEndOfFrame(() => _value = Vector2.zero);
-        }
+        public override Vector2 ReadValue() => Vector2.zero;
     }
 
     public class StickControl : Vector2Control { }

@@ -28,10 +28,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public bool preserveAspect { get; set; }
     }
 
@@ -134,12 +131,11 @@ namespace UnityEngine.UI
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
-        private float _value, _size = 0.2f;
+        private float _value;
 
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
         public float value { get => _value; set => _value = Mathf.Clamp01(value); }
-        public float size { get => _size; set => _size = Mathf.Clamp01(value); }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -218,7 +214,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
@@ -232,11 +227,4 @@ namespace UnityEngine.UI
     }
 
     public class GraphicRaycaster : BaseRaycaster { }
-
-    /// <summary>Layout is not computed here, so a rebuild has nothing to do.</summary>
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the engine's application, screen, cursor, legacy input and immediate-mode GUI statics: plain state; not the real engine.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -12,10 +11,6 @@ namespace UnityEngine
         public static string LastOpenedUrl { get; private set; }
         /// <summary>Stand-in only: set once Quit was called.</summary>
         public static bool QuitRequested { get; private set; }
-
-        public static bool isPlaying => true;
-        public static string version { get; set; } = "1.0";
-        public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "host-persistent");
 
         public static void OpenURL(string url) => LastOpenedUrl = url;
 

@@ -1,5 +1,4 @@
 // Stand-in for the engine's canvas, texture and sprite types: plain state for the plug-in's UI code; not the real engine.
-using System;
 
 namespace UnityEngine
 {
@@ -8,14 +7,10 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum SpriteMeshType { FullRect, Tight }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
-        /// <summary>Raised before the canvases are drawn: once a frame and by ForceUpdateCanvases (layout hooks here).</summary>
-        public static event Action willRenderCanvases;
-
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public Camera worldCamera { get; set; }
@@ -34,8 +29,7 @@ namespace UnityEngine
             }
         }
 
-        public static void ForceUpdateCanvases() => RaiseWillRender();
-        internal static void RaiseWillRender() => willRenderCanvases?.Invoke();
+        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -56,17 +50,14 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
         public void LoadRawTextureData(byte[] data) { }
-        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -115,11 +106,8 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-            => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine.Events
     {
         private protected readonly List<Delegate> listeners = new();
 
-        public void RemoveAllListeners() => listeners.Clear();
         private protected void Add(Delegate call) { if (call != null) listeners.Add(call); }
         private protected void Remove(Delegate call) => listeners.Remove(call);
         private protected Delegate[] Snapshot() => listeners.ToArray();
@@ -28,7 +27,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Snapshot()) a(arg0); }
     }
 }

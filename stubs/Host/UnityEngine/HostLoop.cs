@@ -14,8 +14,6 @@ namespace UnityEngine
 
         /// <summary>Raised at the end of every frame, after pending destroys (per-frame resets hook here).</summary>
         public static event Action EndOfFrame;
-        /// <summary>Raised for every exception thrown by a message or coroutine (they are also written to stderr).</summary>
-        public static event Action<Exception> Error;
 
         public static void Step(float dt = 1f / 60f)
         {
@@ -39,15 +37,9 @@ namespace UnityEngine
             Each(list, m => m.LateUpdate);
             GUI.Drawn.Clear();
             Each(list, m => m.OnGUI);
-            Guard(Canvas.RaiseWillRender);
             Guard(Rendering.RenderPipelineManager.RenderCameras);
             Object.ProcessPendingDestroys();
             EndOfFrame?.Invoke();
-        }
-
-        public static void Run(float seconds, float dt = 1f / 60f)
-        {
-            for (float t = 0f; t < seconds - dt * 0.5f; t += dt) Step(dt);
         }
 
         private static void Each(Behaviour[] list, Func<Messages, MethodInfo> pick)
@@ -84,7 +76,6 @@ namespace UnityEngine
         internal static void Report(Exception e)
         {
             Console.Error.WriteLine(e);
-            Error?.Invoke(e);
         }
 
         internal static void SendToAll(string message)

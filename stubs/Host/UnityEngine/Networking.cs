@@ -26,7 +26,6 @@ namespace UnityEngine.Networking
         private volatile bool _done;
 
         public string url { get; set; }
-        public string method { get; set; } = "GET";
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; } = new();
         public Result result { get; private set; }

@@ -14,7 +14,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => parentInternal; set => SetParent(value, true); }
+        public Transform parent => parentInternal;
         public Transform root { get { var t = this; while (t.parentInternal != null) t = t.parentInternal; return t; } }
         public int childCount => children.Count;
 
