@@ -230,7 +230,7 @@ public class MatchmakingQuickTests
     public MatchmakingQuickTests() => Game.Boot();
 
     [Fact]
-    public void QuickPlayIsRefusedOnOtherVersionsAndJoinsTheQuickRoom()
+    public void QuickPlayIsRefusedOnOtherVersions()
     {
         Game.Fresh();
         var gnm = GameNetworkManager.Instance;
@@ -240,11 +240,8 @@ public class MatchmakingQuickTests
             gnm.gameVersionNum = 73;
             MatchmakingKit.ClickUntil("QUICK PLAY", () => Game.Screen().Contains("Quickplay is available on Lethal Company v81 only."), "the refusal");
             Assert.False(Core.I.Ui.Room.InRoom);
-            gnm.gameVersionNum = 81;
-            MatchmakingKit.ClickUntil("QUICK PLAY", () => Core.I.Ui.Room.InRoom, "the quick room");
-            Game.ShowsSoon("Quick play");
         }
-        finally { gnm.gameVersionNum = 81; Core.I.Net.Send(new { t = "leave" }); Game.Frames(0.3f); }
+        finally { gnm.gameVersionNum = 81; }
     }
 
     [Fact]

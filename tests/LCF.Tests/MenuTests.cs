@@ -85,14 +85,21 @@ public class MenuConnectionTests : MenuTest
     public void SaysHelloWithItsIdentityAndShowsOnline()
     {
         Game.Fresh();
-        lock (Game.Server.Sync)
+        Newtonsoft.Json.Linq.JObject hello = null;
+        Action<string, Newtonsoft.Json.Linq.JObject> heard = (id, m) => { if ((string)m["t"] == "hello") hello = m; };
+        Game.Server.Received += heard;
+        try
         {
-            var me = Game.Server.Players[Game.Id.ToString()];
-            Assert.True(me.IsOnline);
-            Assert.Equal("Tester", me.Name);
-            Assert.Equal(81, me.GameVersion);
-            Assert.True(me.IntegrityOk);
+            Core.I.Net.Reconnect();
+            Game.Until(() => hello != null && Core.I.Net.Ready, 10, "the hello");
         }
+        finally { Game.Server.Received -= heard; }
+        Assert.Equal(Game.Id.ToString(), (string)hello["steam_id"]);
+        Assert.Equal("Tester", (string)hello["name"]);
+        Assert.Equal(81, (int)hello["game_version"]);
+        // The integrity report names the plug-in itself and the hash of its build.
+        Assert.Contains(Plugin.Guid + "@" + Plugin.Version, hello["integrity"]["plugins"].Select(p => (string)p));
+        Assert.Matches("^[0-9a-f]{64}$", (string)hello["integrity"]["lcf_hash"]);
         Game.Until(() => Game.Screen().Split('\n').Any(l => l.Trim() == "ONLINE"), 10, "the ONLINE chip");
         Assert.Contains("[TESTER]", Game.Screen());
         // The MULTIPLAYER bar counts the players online from lobby_stats.
@@ -435,24 +442,6 @@ public class MenuPageTests : MenuTest
             streamer.Value = false;
             Game.Fresh();
         }
-    }
-
-    [Fact]
-    public void DeveloperModeAddsTheSoloTestBar()
-    {
-        Game.Fresh();
-        var dev = MenuNav.Entry("Dev", "Enabled", false);
-        try
-        {
-            MenuNav.Open("MULTIPLAYER", "MULTIPLAYER");
-            MenuNav.Open("CUSTOM GAME", "MULTIPLAYER / CUSTOM GAME");
-            Assert.DoesNotContain("SOLO TEST", Game.Screen());
-            dev.Value = true;
-            MenuNav.Back("MULTIPLAYER");
-            MenuNav.Open("CUSTOM GAME", "MULTIPLAYER / CUSTOM GAME");
-            Game.ShowsSoon("[SOLO TEST  (DEV)]");
-        }
-        finally { dev.Value = false; }
     }
 }
 

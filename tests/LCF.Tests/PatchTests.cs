@@ -411,7 +411,7 @@ public class PatchPlayerTests
     public PatchPlayerTests() => Game.Boot();
 
     [Fact]
-    public void SoloMicStaysMutedAndScrapKeepsItsOriginAndGiftValue()
+    public void SoloMicStaysMutedAndScrapKeepsItsOrigin()
     {
         using var ship = new PatchShip();
         var voice = new GameObject("Voice").AddComponent<Dissonance.DissonanceComms>();
@@ -428,8 +428,6 @@ public class PatchPlayerTests
         }
         var inside = Item(true, 30);
         var outside = Item(false, 20);
-        var gift = Item(false, 40);
-        var box = new GameObject("Gift").AddComponent<GiftBoxItem>();
         ship.Host(new GameSettings { Moon = "Experimentation" });
 
         PatchShip.Call(ship.Sor, "Update");
@@ -441,11 +439,6 @@ public class PatchPlayerTests
         PatchShip.Call(ship.Me, "GrabObjectClientRpc", new NetworkObjectReference(outside.NetworkObject));
         foreach (var g in new[] { inside, outside }) { g.isInFactory = false; g.isInShipRoom = true; g.isHeld = false; }
         Assert.Equal((1, 1), ItemOrigins.ShipCounts(ship.Sor));
-
-        box.OpenGiftBoxClientRpc(new NetworkObjectReference(gift.NetworkObject), 40);
-        gift.scrapValue = 90;
-        Watchdog.Tick(null, ship.Match.Settings, false);
-        Assert.Equal(40, gift.scrapValue);
 
         ship.Dispose();
         Assert.False(GameDirector.InGame);

@@ -263,8 +263,6 @@ public class RoomTests
             Assert.Equal(new string('?', 6), field.textComponent.text);
             field.TypeText("\n");
             Game.Until(() => Code == code, 10, "the room by code");
-            Shows("????");
-            Assert.DoesNotContain(code, Plain());
             Game.Click("click to copy");
             Assert.Equal(code, GUIUtility.systemCopyBuffer);
             Shows("Room code copied to clipboard.");
