@@ -184,7 +184,8 @@ public static class World
 
     public static bool Type(string text)
     {
-        var fields = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().Where(f => Visible(f.gameObject)).ToList();
+        var fields = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().Where(f => Visible(f.gameObject))
+            .OrderByDescending(f => f.GetComponentInParent<Canvas>()?.sortingOrder ?? 0).ToList();
         var field = fields.FirstOrDefault(f => f.isFocused) ?? fields.FirstOrDefault();
         if (field == null) return false;
         field.text = text;

@@ -117,13 +117,13 @@ public sealed class Round : IDisposable
         Load();
     }
 
-    /// <summary>The ship the director hosted; Bob takes the second seat.</summary>
+    /// <summary>The ship the director hosted or joined; Bob takes the first seat that is not the local player's.</summary>
     public void Load()
     {
         Game.Until(() => StartOfRound.Instance != null && GameNetworkManager.Instance.localPlayerController != null, 10, "the ship");
         Sor = StartOfRound.Instance; Rm = RoundManager.Instance; Hud = HUDManager.Instance;
         Me = GameNetworkManager.Instance.localPlayerController;
-        Bob = Sor.allPlayerScripts[1];
+        Bob = Sor.allPlayerScripts.First(p => p != Me);
         Bob.playerSteamId = ulong.Parse(BobId); Bob.playerUsername = "Bob";
         Lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
         Pause = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
@@ -274,10 +274,9 @@ public class DirectorMatchTests
     public void TeamCaptainOpensTheShipToTeammates()
     {
         using var r = new Round();
-        GameNetworkManager.Instance.currentLobby = Compat.MakeLobby(9001);
         var team = new { team = 0, captain = Game.Id.ToString(), members = new[] { Game.Id.ToString(), Round.BobId } };
         r.Party(teams: new object[] { team });
-        Assert.Equal("9001", (string)r.Sent("party_lobby")["lobby_id"]);
+        Assert.Equal(GameNetworkManager.Instance.currentLobby.Value.Id.Value.ToString(), (string)r.Sent("party_lobby")["lobby_id"]);
         Assert.True(GameNetworkManager.Instance.currentLobby.Value.Invisible);
         Game.ShowsSoon("WAITING FOR TEAMMATES  1/2");
         Assert.False(GameNetworkManager.Instance.disallowConnection);
@@ -302,9 +301,8 @@ public class DirectorMatchTests
         Assert.False(GameDirector.HostedMatch);
         Round.Route("join_team_lobby", new { lobby_id = "9002", captain = "Bob" });
         Assert.Equal(9002ul, GameNetworkManager.Instance.currentLobby.Value.Id.Value);
-        // The captain's ship scene arrives.
-        ShipScene.Load(GameNetworkManager.Instance);
         r.Load();
+        Assert.False(NetworkManager.Singleton.IsHost);
         Game.ShowsSoon("IN BOB'S SHIP");
         Assert.True(GameDirector.TeamClient);
         r.Sor.inShipPhase = false; r.Sor.shipDoorsEnabled = true;

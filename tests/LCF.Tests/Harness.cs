@@ -125,6 +125,7 @@ public static class Game
         // The director's own clean-up, so that no host routine (nor the game's ship load) of the last test runs on.
         typeof(GameDirector).GetMethod("Cleanup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(core.Director, null);
         GameNetworkManager.Instance.StopAllCoroutines();
+        GameNetworkManager.Instance.currentLobby = null;
         if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != "MainMenu") World.LoadMainMenu();
         core.Ui.CloseAll();
         // A text field left selected by the last test would swallow the lobby's keys.

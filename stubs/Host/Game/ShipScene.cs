@@ -1,10 +1,11 @@
-// Stand-in for the host game's ship scene ("SampleSceneRelay") that hosting loads: the round's objects as plain
+// Stand-in for the host game's ship scene ("SampleSceneRelay") that hosting or joining loads: the round's objects as plain
 // state (the moons, the ship's tools, the local player and three empty seats, the HUD, the pause menu); no
 // physics, no AI, no rendering; nothing moves or dies by itself. Not the real game.
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using Steamworks;
+using Steamworks.Data;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -18,13 +19,28 @@ public static class ShipScene
     // Kept for the whole run, as the game's own clips are.
     static AudioClip[] _tracks;
 
-    /// <summary>The game's part of hosting: netcode starts, the ship scene replaces the menu, the local player is loaded.</summary>
-    public static void Load(GameNetworkManager gnm)
+    // Lobby ids as Steam's look: the lobby account type over a running number.
+    static ulong _lastLobby = 0x0186000000000000;
+
+    /// <summary>The game's part of hosting (a Steam lobby opens, netcode starts as host) or of joining a lobby (a
+    /// connected client in the second seat): the ship scene replaces the menu, the local player is loaded.</summary>
+    public static void Load(GameNetworkManager gnm, bool host = true)
     {
         foreach (var a in Assets) Object.DestroyImmediate(a);
         Assets.Clear();
         SceneManager.LoadScene("SampleSceneRelay");
-        (NetworkManager.Singleton ?? new GameObject("NetworkManager").AddComponent<NetworkManager>()).StartHost();
+        var nm = NetworkManager.Singleton ?? new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        if (host)
+        {
+            gnm.currentLobby = new Lobby { Id = ++_lastLobby };
+            nm.StartHost();
+        }
+        else
+        {
+            nm.StartClient();
+            nm.IsConnectedClient = true;
+            nm.LocalClientId = 1;
+        }
 
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
@@ -91,10 +107,10 @@ public static class ShipScene
 
         sor.allPlayerScripts = Enumerable.Range(0, 4).Select(i => Player((ulong)i, pause)).ToArray();
         sor.allPlayerObjects = sor.allPlayerScripts.Select(p => p.gameObject).ToArray();
-        var me = sor.allPlayerScripts[0];
+        var me = sor.allPlayerScripts[nm.LocalClientId];
         me.playerSteamId = SteamClient.SteamId; me.playerUsername = SteamClient.Name; me.isPlayerControlled = true;
         sor.localPlayerController = gnm.localPlayerController = me;
-        sor.fullyLoadedPlayers.Add(0);
+        sor.fullyLoadedPlayers.Add(nm.LocalClientId);
     }
 
     // A player seat: empty until someone takes it.
