@@ -361,7 +361,7 @@ public partial class LcfServer
                 place = i + 1, steam_id = r.Lead.P.SteamId, name = m.TeamMode ? "Team " + TeamNames[(r.Lead.Team ?? 0) % TeamNames.Length] : r.Lead.P.Name,
                 score = r.Lead.Score, deaths = r.All.Sum(e => e.Deaths), status = r.Lead.Status, team = r.Lead.Team,
                 tiebreak = r.Tie, finish_ms = r.Lead.Finished ? r.Lead.FinishMs : (long?)null, completed = r.Lead.Finished,
-                perfect_bonus = Perfect(m, r.Lead), members = m.TeamMode ? r.All.Select(e => e.P.SteamId).ToList() : new List<string>(),
+                perfect_bonus = Perfect(m, r.Lead), members = m.TeamMode ? r.All.Select(e => e.P.Name).ToList() : new List<string>(),
             }));
             foreach (var e in r.All)
             {

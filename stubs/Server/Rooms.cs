@@ -424,6 +424,6 @@ public partial class LcfServer
         var e = match?.E(p);
         if (match == null || e == null || !match.TeamMode || !e.Captain) return;
         foreach (var x in match.Entries.Where(x => x.Team == e.Team && x != e))
-            Send(x.P, "join_team_lobby", new { lobby_id = (string?)m["lobby_id"], captain = p.SteamId });
+            Send(x.P, "join_team_lobby", new { lobby_id = (string?)m["lobby_id"], captain = p.Name });
     }
 }

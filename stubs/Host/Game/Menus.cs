@@ -135,10 +135,10 @@ public class GameNetworkManager : MonoBehaviour
     void Awake() => Instance = this;
     // Starts the netcode host: the ship scene loads on the next frame, as the game's own start takes a moment.
     [MethodImpl(NoInlining)] public void StartHost() => StartCoroutine(LoadShip(true));
-    IEnumerator LoadShip(bool host) { yield return null; ShipScene.Load(this, host); }
+    IEnumerator LoadShip(bool host) { yield return host ? null : new WaitForSecondsRealtime(1f); ShipScene.Load(this, host); }
     // Sets the connection data, then starts the netcode client (which never connects by itself).
     [MethodImpl(NoInlining)] public void StartClient(SteamId steamId) { SetConnectionDataBeforeConnecting(); NetworkManager.Singleton?.StartClient(); }
-    // Entering the lobby connects to its host, whose ship scene arrives on the next frame: here the ship is
+    // Entering the lobby connects to its host, whose ship scene arrives a second later: here the ship is
     // this process's own copy, as nothing of the host's game travels between processes.
     [MethodImpl(NoInlining)] public void JoinLobby(Lobby lobby, SteamId id) { currentLobby = lobby; StartCoroutine(LoadShip(false)); }
     // Leaving a game stops netcode and goes back to the main menu.
