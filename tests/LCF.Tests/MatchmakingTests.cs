@@ -215,7 +215,8 @@ public class MatchmakingRankedTests
             MatchmakingKit.Route(new { t = "party_left", reason = "Frozen out" });
             Game.Frames(0.5f);
             Assert.DoesNotContain("Frozen out", Game.Screen());
-            for (int i = 0; i < 85; i++) HostLoop.Step(1f);
+            // Seconds pass until the switch gives up (80 s); the toast shows for about four of them.
+            for (int i = 0; i < 85 && !Game.Screen().Contains("Could not leave the current game"); i++) HostLoop.Step(1f);
             Game.ShowsSoon("Could not leave the current game");
             Assert.False(Core.I.RankedQueued || Core.I.RankedSwitching);
             MatchmakingKit.ServerSoon(p => !p.RankedQueued, "out of the server's queue");
