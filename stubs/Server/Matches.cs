@@ -100,7 +100,7 @@ public partial class LcfServer
     void ActivityLeft(Player p, JObject m)
     {
         if (p.Room != null) LeaveRoom(p, null, notify: false);
-        if (Busy(p)) Forfeit(p, "forfeit");
+        if (Busy(p) && p.Match!.Id == (string?)m["match_id"]) Forfeit(p, "forfeit");
         Unwatch(p, m);
     }
 
