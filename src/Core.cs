@@ -348,7 +348,8 @@ public class Core : MonoBehaviour
     {
         if (Match == null || !Match.IsParty) return;
         string who = (string)m["steam_id"];
-        string name = (string)m["name"] ?? "?";
+        // Angle brackets are removed, as in opponent chat, so a name cannot open rich-text tags.
+        string name = ((string)m["name"] ?? "?").Replace("<", "").Replace(">", "");
         int? team = (int?)m["team"];
         bool outOfGame = (bool?)m["out"] == true;
         // A death without a team uses the warning colour instead of a team colour.

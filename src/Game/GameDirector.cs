@@ -898,10 +898,10 @@ namespace LCF.Game
             }
             foreach (var r in FindObjectsOfType<RagdollGrabbableObject>())
             {
-                // Bodies someone is carrying are left alone. Despawn is used only on ragdolls this
-                // client owns; others are destroyed locally.
+                // Bodies someone is carrying are left alone. Only the server may despawn; a
+                // client destroys its copy locally.
                 if (r == null || Compat.Int(r, "bodyID", -1) != clientId || (r.isHeld && r.playerHeldBy != null)) continue;
-                if (r.NetworkObject != null && r.NetworkObject.IsSpawned && r.NetworkObject.IsOwner)
+                if (r.NetworkObject != null && r.NetworkObject.IsSpawned && r.IsServer)
                     r.NetworkObject.Despawn();
                 else
                     Destroy(r.gameObject);
@@ -969,7 +969,7 @@ namespace LCF.Game
                 if (rag == null || Compat.Int(rag, "bodyID", -1) != clientId) continue;
                 bool held = rag.isHeld && rag.playerHeldBy != null;
                 if (held) continue; // somebody is carrying it
-                if (rag.NetworkObject != null && rag.NetworkObject.IsSpawned)
+                if (rag.NetworkObject != null && rag.NetworkObject.IsSpawned && rag.IsServer)
                     rag.NetworkObject.Despawn();
                 else
                     Destroy(rag.gameObject);

@@ -278,7 +278,9 @@ public sealed class SpectateLink
     {
         if (_incoming.TryGetValue(c.Id, out ulong id))
         {
-            Deliver(id, data, size);
+            // A call the transport identified still gets the dialer's hello, which is no payload.
+            if (size != HelloSize || data == IntPtr.Zero || Marshal.ReadByte(data) != Hello)
+                Deliver(id, data, size);
             return;
         }
         // Connections that are neither identified nor waiting for a hello are ignored without

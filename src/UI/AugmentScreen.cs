@@ -409,6 +409,12 @@ public sealed class AugmentScreen
             _pending = null;
         }
 
+        // A late confirmation of an earlier round leaves the newer offer on screen.
+        if (Visible && _offer != null && _offer.Round > picked.Round)
+        {
+            return;
+        }
+
         // The confirmed round is not the one on screen (for example, resolved without a click), so
         // hide at once without the collect animation.
         if (!Visible || _offer == null || _offer.Round != picked.Round)

@@ -554,7 +554,9 @@ namespace LCF.UI
         public static void Set(TMP_Text target, string source, bool localize = true)
         {
             if (target == null) return;
-            LocalizationBinding binding = target.GetComponent<LocalizationBinding>() ?? target.gameObject.AddComponent<LocalizationBinding>();
+            // Compared with ==, as the engine's placeholder for a missing component is not a real null.
+            LocalizationBinding binding = target.GetComponent<LocalizationBinding>();
+            if (binding == null) binding = target.gameObject.AddComponent<LocalizationBinding>();
             source = source ?? "";
             // Repeating the same call only refreshes. The shown text is recorded as rendered so it
             // isn't taken as a new source, and revision -1 forces one translation.

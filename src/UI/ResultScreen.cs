@@ -334,7 +334,7 @@ public class ResultScreen
                 if (up) SoundFx.RankUp(); else SoundFx.Slam();
                 var bt = badge.transform;
                 yield return Tween.Run(0.5f, k => bt.localScale = Vector3.one * Mathf.LerpUnclamped(1.8f, 1f, Ease.OutElastic(k)));
-                if (up) Burst(stage, 60, rating.anchoredPosition);
+                if (up) Burst(stage, 60, stage.InverseTransformPoint(rating.position));
             }
         }
 

@@ -40,9 +40,9 @@ public sealed class RoomCountdown
     public bool TakeChime(double now)
     {
         var s = Seconds(now);
-        // Only seconds 3 to 1 chime, and the last chimed second never chimes again. A same-room
-        // re-sync while running keeps that memory.
-        if (s < 1 || s > 3 || s == _lastChime)
+        // Only seconds 3 to 1 chime, and neither the last chimed second nor one above it chimes
+        // again. A same-room re-sync while running keeps that memory.
+        if (s < 1 || s > 3 || (_lastChime > 0 && s >= _lastChime))
         {
             return false;
         }

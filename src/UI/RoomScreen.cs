@@ -1177,7 +1177,7 @@ namespace LCF.UI
                     return;
                 string sid = profile.SteamId;
                 bool other = sid != Core.I.Net.Me?.SteamId;
-                bool host = _owner.CanEdit;
+                bool host = _owner.IsHost && !_owner.IsQuick;
                 bool open = _owner.State != null && !_owner.State.InGame;
                 var actions = new List<ProfilePopup.Action2>();
                 // Kick and ban are offered only to the host and only before the match starts. Make

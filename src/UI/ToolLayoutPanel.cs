@@ -74,8 +74,12 @@ namespace LCF.UI
                 "DefaultLayout")).GetComponent<RectTransform>(), 1f, 0f, -54f, 140f, 370f, 58f);
             UiKit.At(FitButton(UiKit.Btn(card, "CLOSE", Hide, UiKit.Text, 23f, "CloseLayout")).GetComponent<RectTransform>(), 1f, 0f, -54f, 64f, 370f, 58f);
             // Any deactivation of the root, including from a parent, drops the draft. Hide's own
-            // SetActive(false) also lands here, which is why Hide checks activeSelf.
-            _root.gameObject.AddComponent<ToolLayoutLifetime>().Disabled = Hide;
+            // SetActive(false) also lands here, which is why Hide checks activeSelf. The engine
+            // refuses that SetActive while a parent deactivates, so a panel that comes back with
+            // its parent reads the saved layout again, as Show does.
+            var lifetime = _root.gameObject.AddComponent<ToolLayoutLifetime>();
+            lifetime.Disabled = Hide;
+            lifetime.Enabled = () => { if (_draft == null) Show(); };
             // Starts hidden with a null draft, so drag, Save and Default do nothing until Show.
             Hide();
         }
@@ -262,7 +266,8 @@ namespace LCF.UI
 
     public sealed class ToolLayoutLifetime : MonoBehaviour
     {
-        public System.Action Disabled;
+        public System.Action Disabled, Enabled;
+        void OnEnable() => Enabled?.Invoke();
         void OnDisable() => Disabled?.Invoke();
     }
 }

@@ -898,7 +898,7 @@ public class Ui : MonoBehaviour
         if (_notice != null) _notice.gameObject.SetActive(false);
     }
 
-    private int _toastCount;
+    private readonly List<int> _toastSlots = new();
 
     public void Toast(string msg, Color color)
     {
@@ -909,8 +909,11 @@ public class Ui : MonoBehaviour
 
     private IEnumerator ToastRoutine(string msg, Color color)
     {
-        // Positions cycle through four heights: 40, 110, 180 and 250. A fifth toast reuses 40.
-        int slot = _toastCount++;
+        // Each toast takes the lowest slot no visible toast holds, over four heights: 40, 110, 180
+        // and 250. A fifth toast while four are up reuses 40.
+        int slot = 0;
+        while (_toastSlots.Contains(slot)) slot++;
+        _toastSlots.Add(slot);
         var box = UiKit.At(UiKit.Box(_overlay, UiKit.Item, "Toast", false).rectTransform, .5f, 0, 0, 40 + 70 * (slot % 4), 1000, 60);
         var band = UiKit.Box(box, color, "Edge", false).rectTransform;
         band.anchorMin = new Vector2(0, 0); band.anchorMax = new Vector2(0, 1); band.pivot = new Vector2(0, 0.5f);
@@ -921,7 +924,7 @@ public class Ui : MonoBehaviour
         yield return Tween.Wait(3.5f);
         yield return Tween.Fade(g, 1, 0, 0.4f);
         Destroy(box.gameObject);
-        // Decrements when a toast expires so later toasts start from lower positions again.
-        _toastCount--;
+        // An expired toast frees its slot for later toasts.
+        _toastSlots.Remove(slot);
     }
 }

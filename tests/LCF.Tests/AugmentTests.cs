@@ -209,6 +209,30 @@ public class AugmentOfferTests
     }
 
     [Fact]
+    public void LateConfirmationOfTheEarlierRoundKeepsTheNextOffer()
+    {
+        using var r = AugmentKit.Run(new Round());
+        try
+        {
+            string match = Core.I.Match.MatchId;
+            Round.Route("augment_offer", new { match_id = match, round = 0, choices = new[] { "key_master", "lucky_strike", "battery_saver" }, timeout_ms = 20000, show_in_ms = 0 });
+            Game.Until(() => AugmentKit.Cards().Length == 3 && AugmentKit.Cards().All(c => c.interactable), 5, "the deal");
+            Keyboard.Press(Key.Digit1);
+            Assert.Equal("key_master", (string)r.Sent("augment_pick")["id"]);
+            Round.Route("augment_offer", new { match_id = match, round = 1, choices = new[] { "fleet_foot", "high_step", "long_reach" }, timeout_ms = 20000, show_in_ms = 0 });
+            Game.ShowsSoon("AUGMENT  2 / 3");
+
+            AugmentKit.Picked("key_master");
+            Game.Frames(0.2f);
+            Assert.Contains("AUGMENT  2 / 3", Game.Screen());
+            Game.Until(() => AugmentKit.Cards().All(c => c.interactable), 5, "the second deal");
+            Keyboard.Press(Key.Digit1);
+            Assert.Equal(1, (int)r.Sent("augment_pick")["round"]);
+        }
+        finally { Core.I.Ui.Augments.Reset(); }
+    }
+
+    [Fact]
     public void TrayFadesAndOpensWithTooltipsInThePauseMenu()
     {
         using var r = AugmentKit.Run(new Round());

@@ -308,6 +308,14 @@ public class DirectorMatchTests
         r.Sor.inShipPhase = false; r.Sor.shipDoorsEnabled = true;
         Game.Until(() => Core.I.Director.Landed, 5, "the landing");
         Assert.Equal(MatchPhase.Playing, Core.I.Match.Phase);
+        // A team respawn on the member: only the captain's server may despawn the body, so the member destroys its copy.
+        var body = AugmentKit.Thing<RagdollGrabbableObject>("Body", Vector3.zero);
+        body.bodyID = (int)r.Me.playerClientId;
+        r.Me.isPlayerDead = true;
+        Round.Route("team_death", new { steam_id = Game.Id.ToString(), name = "Tester", revive = true, respawns_left = 0 });
+        Game.Until(() => !r.Me.isPlayerDead, 6, "the respawn");
+        Assert.True(body == null);
+        Assert.Equal(20, r.Me.health);
         r.Sor.ShipHasLeft();
         Game.ShowsSoon("Your team's ship value counts");
         Assert.False(r.WasSent("finished"));

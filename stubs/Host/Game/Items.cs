@@ -48,7 +48,7 @@ public class LockPicker : GrabbableObject { }
 public class StunGrenadeItem : GrabbableObject { }
 public class TetraChemicalItem : GrabbableObject { }
 public class ExtensionLadderItem : GrabbableObject { }
-public class RagdollGrabbableObject : GrabbableObject { }
+public class RagdollGrabbableObject : GrabbableObject { public int bodyID; }
 public class FlashlightItem : GrabbableObject { public int flashlightTypeID; }
 public class BoomboxItem : GrabbableObject { public AudioClip[] musicAudios = new AudioClip[0]; }
 public class RadarBoosterItem : GrabbableObject { public AudioClip turnOnSFX; }

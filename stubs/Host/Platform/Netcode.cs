@@ -239,8 +239,9 @@ namespace Unity.Netcode
 
         public void Despawn()
         {
-            IsSpawned = false;
             var nm = NetworkManager.Singleton;
+            if (nm != null && !nm.IsServer) throw new InvalidOperationException("Only the server can despawn objects");
+            IsSpawned = false;
             if (nm != null) nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             Destroy(gameObject);
         }
