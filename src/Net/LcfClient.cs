@@ -256,7 +256,7 @@ namespace LCF.Net
                 t = "hello",
                 steam_id = _steamId,
                 name = _name,
-                version = 10,
+                version = Proto.Version,
                 ticket = ticketHex,
                 integrity = Integrity.Snapshot(),
                 game_version = GameVersion
@@ -322,11 +322,11 @@ namespace LCF.Net
                 LastError = null;
                 var proto = (int?)msg["protocol"] ?? 0;
                 // A protocol mismatch only warns. Status stays Authenticated.
-                if (proto != 10)
+                if (proto != Proto.Version)
                 {
-                    LastError = proto < 10
-                        ? $"LCF server is outdated (protocol {proto}, mod {10})."
-                        : $"LCF mod is outdated (protocol {10}, server {proto}). Please update the mod.";
+                    LastError = proto < Proto.Version
+                        ? $"LCF server is outdated (protocol {proto}, mod {Proto.Version})."
+                        : $"LCF mod is outdated (protocol {Proto.Version}, server {proto}). Please update the mod.";
                     Plugin.Log.LogWarning(LastError);
                 }
                 // The integrity message overwrites any protocol message in LastError.
