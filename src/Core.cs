@@ -486,14 +486,14 @@ public class Core : MonoBehaviour
                 string name = (string)m["name"], line = (string)m["text"];
                 bool system = (bool?)m["system"] == true;
                 if (system && line == "Room settings updated") break;
-                string line_prefix = UiKit.PrefixSpace(m["prefix"] is JToken prefix_token && prefix_token.Type == JTokenType.Object ? m["prefix"].ToObject<NamePrefix>() : null); RoomChatHud.Ensure(HUDManager.Instance);
+                string linePrefix = UiKit.PrefixSpace(m["prefix"] is JToken prefixToken && prefixToken.Type == JTokenType.Object ? m["prefix"].ToObject<NamePrefix>() : null); RoomChatHud.Ensure(HUDManager.Instance);
                 int? teamIndex = (int?)m["team"];
                 // Room membership decides spectator status first. Without a room entry, a sender
                 // in a party match who has no party profile counts as a spectator.
                 bool spectator = Ui.Room.State?.Members.Find(x => x.Profile?.SteamId == sender) is PartyMember member
                     ? member.Spectator
                     : Match != null && Match.IsParty && sender != null && Match.PartyProfile(sender) == null;
-                RoomChat.Add(sender, name, line, system, line_prefix, teamIndex,
+                RoomChat.Add(sender, name, line, system, linePrefix, teamIndex,
                              sender == Net.Me?.SteamId, spectator, !system || !RoomOnlyLine(line));
                 Ui.Room.SyncChat(); Ui.Setup.SyncRoomChat(); Ui.PartyResult.SyncRoomChat();
                 // System lines reach the in-game chat only when they are not about the room
@@ -513,7 +513,7 @@ public class Core : MonoBehaviour
                         && !(Match.TeamMode && Match.MyTeam != null
                              && Match.MyTeam.Members.Contains(sender ?? "")
                              && GameShowsChatOf(sender)))
-                        Director.ShowOpponentChat(line_prefix + SpectatorChat.Name(name, sender, teamIndex), line);
+                        Director.ShowOpponentChat(linePrefix + SpectatorChat.Name(name, sender, teamIndex), line);
                 }
                 break; }
             case "party_setup": {
@@ -966,11 +966,11 @@ public class Core : MonoBehaviour
                 break;
             case "welcome":
                 Ui.OnProfileChanged();
-                long? wsd = (long?)m["shutdown_in"];
-                if (wsd.HasValue) { long ws = wsd.Value;
-                    // Same rounding as server_notice: (ws + 59) / 60 with a floor of 1, so 125
+                long? shutdownIn = (long?)m["shutdown_in"];
+                if (shutdownIn.HasValue) { long seconds = shutdownIn.Value;
+                    // Same rounding as server_notice: (seconds + 59) / 60 with a floor of 1, so 125
                     // seconds show as 3 minutes.
-                    Ui.Alert($"SERVER RESTART IN {System.Math.Max(1L, (ws + 59L) / 60L)} MIN", "Running games go on; no new games can start.", UiKit.Gold); }
+                    Ui.Alert($"SERVER RESTART IN {System.Math.Max(1L, (seconds + 59L) / 60L)} MIN", "Running games go on; no new games can start.", UiKit.Gold); }
                 RemoteIcons.Refresh();
                 break;
             case "my_badges":
