@@ -23,7 +23,7 @@ public class LeaderboardEntry
     /// </summary>
     public bool IsRatingHidden => Tr >= 0 && (RatingHidden ?? Rd >= 150.0);
     [JsonIgnore]
-    public string DisplayRank => IsRatingHidden ? "unknown" : Rank;
+    public string DisplayRank => IsRatingHidden ? Proto.UnknownRank : Rank;
     public string FormatTr(string format = "0.00", string suffix = " TR") => Proto.TrText(Tr, IsRatingHidden, format, suffix);
     [JsonProperty("games")] public long Games;
     [JsonProperty("wins")] public long Wins;
