@@ -199,7 +199,7 @@ namespace LCF.Net
         }
     }
 
-    // ---- v2 model objects ----
+    // ---- model objects ----
 
     /// <summary>A Steam account plus its current ranked rating (negative
     /// when unranked).</summary>
