@@ -857,7 +857,7 @@ namespace LCF.Game
         /// <summary>Revives a teammate after the team respawn delay.</summary>
         private IEnumerator TeamReviveRoutine(string steamId)
         {
-            yield return new WaitForSeconds(4f);
+            yield return new WaitForSeconds(Plugin.RespawnDelay);
             // The pending count drops as soon as the delay ends, even if the revive is skipped
             // below. CanLeaveAfterTeamWipe therefore never waits on a revive that will not happen.
             PendingRevives = Mathf.Max(0, PendingRevives - 1);
@@ -875,8 +875,8 @@ namespace LCF.Game
                 if (p == GameNetworkManager.Instance.localPlayerController)
                 {
                     Revive(p);
-                    SetHealth(p, 20);
-                    ShowSystemChat($"Respawned in the ship with {20} HP.");
+                    SetHealth(p, Plugin.RespawnHealth);
+                    ShowSystemChat($"Respawned in the ship with {Plugin.RespawnHealth} HP.");
                     yield break;
                 }
                 RemoteRevive(p);
@@ -928,7 +928,7 @@ namespace LCF.Game
         /// <summary>Respawn in the ship after a death.</summary>
         private IEnumerator RespawnRoutine()
         {
-            yield return new WaitForSeconds(4f);
+            yield return new WaitForSeconds(Plugin.RespawnDelay);
             var sor = StartOfRound.Instance;
             if (!Active || sor == null || sor.shipIsLeaving || M.Phase != MatchPhase.Playing || M.Eliminated) yield break;
 
@@ -945,8 +945,8 @@ namespace LCF.Game
             }
 
             // Respawns always end at 20 HP, overriding the 100 that Revive sets.
-            SetHealth(p, 20);
-            ShowSystemChat($"Respawned in the ship with {20} HP.");
+            SetHealth(p, Plugin.RespawnHealth);
+            ShowSystemChat($"Respawned in the ship with {Plugin.RespawnHealth} HP.");
             SpectateJoin.HostStateChanged();
         }
 
@@ -1310,7 +1310,7 @@ namespace LCF.Game
             }
 
             ShowSystemChat($"<color=#ff4d4d>You died{(label == null ? "" : " (" + label + ")")} ({M.MyDeaths}/{M.Lives}).{PenaltyText(" All ")}</color>");
-            Ui.Alert(room, $"{M.MyDeaths}/{M.Lives}{PenaltyText("  -  ")}  -  respawning with {20} HP...", Bad);
+            Ui.Alert(room, $"{M.MyDeaths}/{M.Lives}{PenaltyText("  -  ")}  -  respawning with {Plugin.RespawnHealth} HP...", Bad);
             // Only one respawn is ever pending; a newer death restarts the timer.
             if (_respawn != null) StopCoroutine(_respawn);
             _respawn = StartCoroutine(RespawnRoutine());
@@ -1342,7 +1342,7 @@ namespace LCF.Game
                 // delay.
                 PendingRevives++;
                 StartCoroutine(TeamReviveRoutine(steamId));
-                ShowSystemChat($"<color=#ffd34d>{name} respawns in {4f:0}s  ({M.RespawnsLeft} team respawns left)</color>");
+                ShowSystemChat($"<color=#ffd34d>{name} respawns in {Plugin.RespawnDelay:0}s  ({M.RespawnsLeft} team respawns left)</color>");
             }
             else
             {
