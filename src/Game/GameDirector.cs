@@ -1272,13 +1272,13 @@ namespace LCF.Game
             // An unknown cause is sent as null.
             string deathCause = cause == CauseOfDeath.Unknown ? null : cause.ToString();
             var label = Proto.DeathLabel(deathCause);
-            var room = label == null ? "YOU DIED" : "YOU DIED  -  " + label.ToUpperInvariant();
+            var title = label == null ? "YOU DIED" : "YOU DIED  -  " + label.ToUpperInvariant();
 
             if (M.TeamMode)
             {
                 Net.Send(new { t = "health", hp = 0 });
                 Net.Send(new { t = "death", cause = deathCause });
-                Ui.Alert(room, M.TeamRespawn ? $"Team respawns left: {M.RespawnsLeft}" : "Spectating your team", Bad);
+                Ui.Alert(title, M.TeamRespawn ? $"Team respawns left: {M.RespawnsLeft}" : "Spectating your team", Bad);
                 return;
             }
 
@@ -1310,7 +1310,7 @@ namespace LCF.Game
             }
 
             ShowSystemChat($"<color=#ff4d4d>You died{(label == null ? "" : " (" + label + ")")} ({M.MyDeaths}/{M.Lives}).{PenaltyText(" All ")}</color>");
-            Ui.Alert(room, $"{M.MyDeaths}/{M.Lives}{PenaltyText("  -  ")}  -  respawning with {Plugin.RespawnHealth} HP...", Bad);
+            Ui.Alert(title, $"{M.MyDeaths}/{M.Lives}{PenaltyText("  -  ")}  -  respawning with {Plugin.RespawnHealth} HP...", Bad);
             // Only one respawn is ever pending; a newer death restarts the timer.
             if (_respawn != null) StopCoroutine(_respawn);
             _respawn = StartCoroutine(RespawnRoutine());
