@@ -967,8 +967,7 @@ namespace LCF.Game
             foreach (var rag in FindObjectsOfType<RagdollGrabbableObject>())
             {
                 if (rag == null || Compat.Int(rag, "bodyID", -1) != clientId) continue;
-                bool held = rag.isHeld && rag.playerHeldBy != null;
-                if (held) continue; // somebody is carrying it
+                if (rag.isHeld && rag.playerHeldBy != null) continue; // somebody is carrying it
                 if (rag.NetworkObject != null && rag.NetworkObject.IsSpawned && rag.IsServer)
                     rag.NetworkObject.Despawn();
                 else
@@ -1621,8 +1620,7 @@ namespace LCF.Game
                 return;
             var match = M;
             // When the joiner takes over the menu, nothing else is shown.
-            bool joiner = Core.I.Joiner != null && Core.I.Joiner.OnMenu();
-            if (joiner)
+            if (Core.I.Joiner != null && Core.I.Joiner.OnMenu())
                 return;
 
             if (match != null && match.IsSpectator && match.Result == null && match.Standings == null && match.Phase != MatchPhase.Over)
