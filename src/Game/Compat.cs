@@ -202,7 +202,7 @@ public static class Compat
     }
 
     // Every cruiser, with whether it is still intact and whether it is held by the ship's magnet.
-    private static List<(Transform T, bool Car, bool Carrying)> Cruisers()
+    private static List<(Transform T, bool Intact, bool Magnetized)> Cruisers()
     {
         var list = new List<(Transform, bool, bool)>();
         var type = TypeOf("VehicleController");
@@ -215,8 +215,8 @@ public static class Compat
             // The null check also drops destroyed Unity objects.
             if (o is not Component c || c == null) continue;
             var wrecked = destroyed != null && destroyed.GetValue(c) is bool b && b;
-            var car = magneted != null && magneted.GetValue(c) is bool attached && attached;
-            list.Add((c.transform, !wrecked, car));
+            var magnetized = magneted != null && magneted.GetValue(c) is bool attached && attached;
+            list.Add((c.transform, !wrecked, magnetized));
         }
         return list;
     }
@@ -225,7 +225,7 @@ public static class Compat
     internal static IEnumerable<GrabbableObject> InDetachedCruiser()
     {
         // Wrecked cruisers are included here as long as the magnet does not hold them.
-        var away = Cruisers().FindAll(x => !x.Carrying);
+        var away = Cruisers().FindAll(x => !x.Magnetized);
         if (away.Count == 0) yield break;
         foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
         {
@@ -243,7 +243,7 @@ public static class Compat
     {
         // This includes detached intact cruisers, whose loose scrap is what ShipScrapValue
         // subtracted, so a piece is counted on only one side.
-        var cars = Cruisers().FindAll(x => x.Car);
+        var cars = Cruisers().FindAll(x => x.Intact);
         if (cars.Count == 0) yield break;
         foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
         {
