@@ -92,7 +92,7 @@ public static class AugmentRules
     public static void SetSelected(IEnumerable<string> ids)
     {
         // Records whether the medic was already selected before the set is replaced.
-        bool medicChanged=Selected.Contains("field_medic");
+        bool hadMedic=Selected.Contains("field_medic");
         Selected.Clear();
         // Outside augment party play the selection stays empty.
         if(GameDirector.S?.Mode!="augment"||GameDirector.M==null||!GameDirector.M.IsParty||GameDirector.M.IsSpectator)return;
@@ -100,7 +100,7 @@ public static class AugmentRules
         // Unknown ids are dropped and at most three are kept. A repeated id takes no extra slot.
         foreach(var id in ids)if(AugmentCatalog.Find(id)!=null&&Selected.Count<3)Selected.Add(id);
         // The medic acquires a fresh full interval on the transition to selected; it never stacks across duplicates.
-        if(!medicChanged&&Selected.Contains("field_medic"))_nextHeal=Time.time+20;
+        if(!hadMedic&&Selected.Contains("field_medic"))_nextHeal=Time.time+20;
     }
     /// <summary>
     /// Restore runs first, while _player is still set, so baselines reach the right body.
