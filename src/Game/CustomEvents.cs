@@ -128,7 +128,7 @@ namespace LCF.Game
             // outside power, with the level's max as the default.
             float budget = InList(level.DaytimeEnemies, t)
                 ? level.maxDaytimeEnemyPowerCount
-                : Compat.Get<float>(rm, "currentMaxOutsidePower", (float)level.maxOutsideEnemyPowerCount);
+                : Compat.Get<float>(rm, "currentMaxOutsidePower", level.maxOutsideEnemyPowerCount);
             float power = Compat.Number(t, "PowerLevel", 0f);
             // Budget 6 and power 2 gives floor(3.001) = 3. The 0.001 keeps a quotient like 2.9999
             // from dropping to 2. Power 0 means no budget limit, so MaxCount is used.
