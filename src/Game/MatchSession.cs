@@ -20,7 +20,7 @@ public class MatchSession
     public List<string> SelectedAugments = new();
     public bool Eliminated, Hurt; // out of the match; took damage (ends a Perfect run)
     public float MySeedVoteUntil, OppSeedVoteUntil;
-    public int Lives = 3; // deaths that put a player out
+    public int Lives = MaxDeaths; // deaths that put a player out
     // Daily Challenge pacing, kept with the match.
     public readonly DailyPace DailyPace = new();
     public int BanCount = 1;                              // party mode: how many moons each side bans
