@@ -84,10 +84,10 @@ internal static class PersonalAugmentEffects
         _nightLight.range = 35f;
         _nightLight.color = new Color(0.82f, 1f, 0.88f);
         _nightLight.shadows = LightShadows.None;
-        var volume = beam.AddComponent<HDAdditionalLightData>();
-        volume.SetIntensity(12000f, LightUnit.Lumen);
+        var lightData = beam.AddComponent<HDAdditionalLightData>();
+        lightData.SetIntensity(12000f, LightUnit.Lumen);
         // no volumetric glow from the beam
-        volume.volumetricDimmer = 0f;
+        lightData.volumetricDimmer = 0f;
         _nightLight.enabled = false;
         // The light is only on while the player's own camera renders.
         RenderPipelineManager.beginCameraRendering += BeginCamera;
