@@ -31,7 +31,7 @@ internal static class SpectateWorld
     private static bool Valid(Vector3 v) => !float.IsNaN(v.x) && !float.IsNaN(v.y) && !float.IsNaN(v.z)
         && !float.IsInfinity(v.x) && !float.IsInfinity(v.y) && !float.IsInfinity(v.z);
     /// <summary>
-    /// A squared length above 0.01 keeps the normalization in R.Q away from a near-zero divisor.
+    /// A squared length above 0.01 keeps the normalization in Reader.Q away from a near-zero divisor.
     /// </summary>
     private static bool Valid(Quaternion q) => !float.IsNaN(q.x) && !float.IsNaN(q.y) && !float.IsNaN(q.z)
         && !float.IsNaN(q.w) && q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w > 0.01f;
@@ -181,7 +181,7 @@ internal static class SpectateWorld
     {
         var sor = StartOfRound.Instance;
         if (sor == null) return;
-        var w = new W();
+        var w = new Writer();
         // Each section has its own try, so one failing does not stop the others. Items and
         // security doors go in packets of their own.
         w.U8(3); w.U8(SecMisc);
@@ -197,7 +197,7 @@ internal static class SpectateWorld
 
     // `deliveringOrder` drives the whole client update (the target floor, the ownership pull and
     // the NavMesh gate); it only has to be true wherever the ship is coming down.
-    private static void WriteDropship(W w)
+    private static void WriteDropship(Writer w)
     {
         var ship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
         if (ship == null) return;
@@ -211,7 +211,7 @@ internal static class SpectateWorld
         w.U8(TagDropship); w.U8(flags);
     }
 
-    private static void WriteVehicles(W w, StartOfRound sor)
+    private static void WriteVehicles(Writer w, StartOfRound sor)
     {
         var vt = Compat.TypeOf("VehicleController");
         if (vt == null) return;
@@ -255,7 +255,7 @@ internal static class SpectateWorld
         return i >= 0 && i <= 254 ? i : 255;
     }
 
-    private static void WriteElevator(W w)
+    private static void WriteElevator(Writer w)
     {
         var el = Compat.Get(RoundManager.Instance, "currentMineshaftElevator") as Component;
         if (el == null) return;
@@ -350,14 +350,14 @@ internal static class SpectateWorld
         if (count > 0) FlushItems(to, w, count);
     }
 
-    private static W NewItemChunk()
+    private static Writer NewItemChunk()
     {
-        var w = new W();
+        var w = new Writer();
         w.U8(3); w.U8(SecItems);
         w.U16(0);           // item count, patched when the chunk closes
         return w;
     }
-    private static void FlushItems(ulong to, W w, int n)
+    private static void FlushItems(ulong to, Writer w, int n)
     {
         // The count fits a short: a chunk closes near 3600 bytes, and every record takes at least
         // 40.
@@ -372,13 +372,13 @@ internal static class SpectateWorld
         // The first byte 3 marks a world packet and the second picks the section. Both readers
         // start after these two bytes.
         if (len < 2 || b[0] != 3) return;
-        if (b[1] == SecMisc) ApplyMisc(new R(b, len, 2));
-        else if (b[1] == SecItems) ApplyItems(new R(b, len, 2));
+        if (b[1] == SecMisc) ApplyMisc(new Reader(b, len, 2));
+        else if (b[1] == SecItems) ApplyItems(new Reader(b, len, 2));
         // The security doors belong to SpectatorDoors; they share this channel.
         else if (b[1] == SecDoors) SpectatorDoors.Apply(b, len);
     }
 
-    private static void ApplyMisc(R r)
+    private static void ApplyMisc(Reader r)
     {
         while (r.Has(2))
         {
@@ -437,7 +437,7 @@ internal static class SpectateWorld
     }
 
     // Where the car sits, whether it hangs off the ship's magnet or is left out on the field.
-    private static void ApplyVehicle(R r)
+    private static void ApplyVehicle(Reader r)
     {
         // Each record is 68 bytes: id 8, flags, HP, driver and passenger 1 each, pose 28, magnet
         // target 28.
@@ -588,7 +588,7 @@ internal static class SpectateWorld
 
     // Every item handed over is put where it rested on the host, together with its ship, elevator
     // and factory flags and, for scrap, its value.
-    private static void ApplyItems(R r)
+    private static void ApplyItems(Reader r)
     {
         int n = r.U16();
         var sor = StartOfRound.Instance;
@@ -662,7 +662,7 @@ internal static class SpectateWorld
 
     // ---- wire ----
 
-    private sealed class W
+    private sealed class Writer
     {
         internal byte[] B = new byte[4096];
         internal int O;
@@ -674,7 +674,7 @@ internal static class SpectateWorld
         internal void U16(int v) { Need(2); Bytes.W16(B, O, (short)v); O += 2; }
         internal void I32(int v) { Need(4); Bytes.W32(B, O, (uint)v); O += 4; }
         /// <summary>
-        /// The low 32 bits go first, and R.U64 reads them in the same order.
+        /// The low 32 bits go first, and Reader.U64 reads them in the same order.
         /// </summary>
         internal void U64(ulong v) { Need(8); Bytes.W32(B, O, (uint)v); Bytes.W32(B, O + 4, (uint)(v >> 32)); O += 8; }
         internal void F(float v) { Need(4); Bytes.WF(B, O, v); O += 4; }
@@ -683,13 +683,13 @@ internal static class SpectateWorld
         internal void Raw(byte[] b, int n) { Need(n); Buffer.BlockCopy(b, 0, B, O, n); O += n; }
     }
 
-    private sealed class R
+    private sealed class Reader
     {
         private readonly byte[] _b;
         private readonly int _len;
         internal int O;
         internal bool Bad;
-        internal R(byte[] b, int len, int o) { _b = b; _len = len; O = o; }
+        internal Reader(byte[] b, int len, int o) { _b = b; _len = len; O = o; }
         internal bool Has(int n) => !Bad && O + n <= _len;
         /// <summary>
         /// Once Bad is set, every later read returns 0 and Bad stays set, so callers check it once
