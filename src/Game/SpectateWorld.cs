@@ -128,7 +128,7 @@ internal static class SpectateWorld
 
         // A change has to survive two consecutive readings: one dropped frame, or a light caught
         // between two heartbeats, is enough to make the floodgates blink.
-        const int Eeries = 2;   // consecutive readings that must disagree before a bulb is touched
+        const int MissesToApply = 2;   // consecutive readings that must disagree before a bulb is touched
         try
         {
             var lights = sor.shipRoomLights;
@@ -138,7 +138,7 @@ internal static class SpectateWorld
                 // Example: one disagreeing reading only raises the count to 1. A second one in a
                 // row applies the change, and any agreeing reading in between resets the count to
                 // 0.
-                if (full || ++_lightMiss >= Eeries)
+                if (full || ++_lightMiss >= MissesToApply)
                 {
                     lights.areLightsOn = on;
                     if (lights.shipLightsAnimator != null) lights.shipLightsAnimator.SetBool("lightsOn", on);
@@ -157,7 +157,7 @@ internal static class SpectateWorld
             // then. Unlike the lights, a full snapshot does not skip the count.
             if (anim != null && sor.shipDoorsEnabled && !sor.inShipPhase && anim.GetBool("Closed") != closed)
             {
-                if (++_doorMiss >= Eeries)
+                if (++_doorMiss >= MissesToApply)
                 {
                     anim.SetBool("Closed", closed);
                     sor.SetShipDoorsClosed((flags & 2) != 0);
