@@ -184,7 +184,7 @@ internal static class SpectateWorld
         var w = new Writer();
         // Each section has its own try, so one failing does not stop the others. Items and
         // security doors go in packets of their own.
-        w.U8(3); w.U8(SecMisc);
+        w.U8(KindWorld); w.U8(SecMisc);
         try { WriteDropship(w); } catch (Exception e) { Plugin.Log.LogWarning("LCF spectate: dropship snapshot: " + e.Message); }
         try { WriteVehicles(w, sor); } catch (Exception e) { Plugin.Log.LogWarning("LCF spectate: cruiser snapshot: " + e.Message); }
         try { WriteElevator(w); } catch (Exception e) { Plugin.Log.LogWarning("LCF spectate: elevator snapshot: " + e.Message); }
@@ -330,7 +330,7 @@ internal static class SpectateWorld
                 w.U8(ParentNet); w.U16(NameHash(parent)); w.U64(parentPath);
                 w.U8(Path.Count); w.Raw(Path.ToArray(), Path.Count);
             }
-            else { w.U8(0); w.U16(NameHash(parent)); }
+            else { w.U8(ParentNone); w.U16(NameHash(parent)); }
             // This test must pick the same cases as the kind written above, or the reader takes a
             // local pose as world or the reverse.
             if (parent != null && (parent == elevator || parentPath != 0)) { w.V3(t.localPosition); w.Q(t.localRotation); }
@@ -353,7 +353,7 @@ internal static class SpectateWorld
     private static Writer NewItemChunk()
     {
         var w = new Writer();
-        w.U8(3); w.U8(SecItems);
+        w.U8(KindWorld); w.U8(SecItems);
         w.U16(0);           // item count, patched when the chunk closes
         return w;
     }
@@ -371,7 +371,7 @@ internal static class SpectateWorld
     {
         // The first byte 3 marks a world packet and the second picks the section. Both readers
         // start after these two bytes.
-        if (len < 2 || b[0] != 3) return;
+        if (len < 2 || b[0] != KindWorld) return;
         if (b[1] == SecMisc) ApplyMisc(new Reader(b, len, 2));
         else if (b[1] == SecItems) ApplyItems(new Reader(b, len, 2));
         // The security doors belong to SpectatorDoors; they share this channel.
