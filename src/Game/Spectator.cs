@@ -314,8 +314,8 @@ namespace LCF.Game
         {
             switch (d[0])
             {
-                case 1: // subscribe (6): [1]=2 hash:4
-                    if (len < 6 || d[1] != 2 || Bytes.R32(d, 2) != _hash) return;
+                case MsgSub: // subscribe (6): [1]=2 hash:4
+                    if (len < SubSize || d[1] != WireVersion || Bytes.R32(d, 2) != _hash) return;
                     // Deaths reported via NoteDeath open the gate for 12 s, measured from the
                     // report time.
                     if (MayWatch(from) || (_deaths.TryGetValue(from, out float dt) && Now - dt < DeathGateSeconds))
@@ -332,12 +332,12 @@ namespace LCF.Game
                         Plugin.Log.LogInfo($"LCF spectate: view request from {from} not answered (not a spectator of this match, and not reported dead)");
                     }
                     break;
-                case 2: _subs.Remove(from); break; // unsubscribe
+                case MsgUnsub: _subs.Remove(from); break; // unsubscribe
                 // Short packets and packets from anyone but the current target are dropped. States
                 // still in flight from a previous target can't enter the new buffer.
-                case 3: if (len >= StateSize && _watching && from == _target) PushState(d); break;
-                case 4: if (_watching && from == _target) _ghosts.ApplyEnemies(d, 1, len); break;
-                case 5: if (_watching && from == _target) _ghosts.ApplyItems(d, 1, len); break;
+                case MsgState: if (len >= StateSize && _watching && from == _target) PushState(d); break;
+                case MsgEnemies: if (_watching && from == _target) _ghosts.ApplyEnemies(d, 1, len); break;
+                case MsgItems: if (_watching && from == _target) _ghosts.ApplyItems(d, 1, len); break;
             }
         }
 
@@ -371,14 +371,14 @@ namespace LCF.Game
                         // The writer fills from offset 1, and each call returns one packet's worth
                         // until it returns 0. Byte 0 is set afterwards, because _tx still holds
                         // the previous packet.
-                        while ((len = _ghosts.WriteEnemies(_tx, 1)) > 0) { _tx[0] = 4; SendAll(len + 1); }
+                        while ((len = _ghosts.WriteEnemies(_tx, 1)) > 0) { _tx[0] = MsgEnemies; SendAll(len + 1); }
                     }
                     if (now >= _nextItemsAt)
                     {
                         _nextItemsAt = now + ItemInterval;
                         _ghosts.GatherItems(_lastPos, GameNetworkManager.Instance?.localPlayerController);
                         int len;
-                        while ((len = _ghosts.WriteItems(_tx, 1)) > 0) { _tx[0] = 5; SendAll(len + 1); }
+                        while ((len = _ghosts.WriteItems(_tx, 1)) > 0) { _tx[0] = MsgItems; SendAll(len + 1); }
                     }
                 }
             }
@@ -403,7 +403,7 @@ namespace LCF.Game
             var sor = StartOfRound.Instance;
             var p = GameNetworkManager.Instance?.localPlayerController;
             byte flags = 0, hp = 0, light = 0;
-            ushort item = 65535;
+            ushort item = SpectateGhosts.NoItem;
             Vector3 ipos = Vector3.zero, iang = Vector3.zero;
             // _onMoon is recomputed on every state write and gates the enemy and item sweeps. A
             // state must go out before a sweep can start or stop.
@@ -445,7 +445,7 @@ namespace LCF.Game
                 if (p.isInsideFactory) flags |= FInside;
                 if (p.isInHangarShipRoom) flags |= FInShip;
             }
-            b[0] = 3;
+            b[0] = MsgState;
             // The sender's millisecond clock in 32 bits. Receivers only use differences and the
             // wrap-safe order test.
             Bytes.W32(b, 1, (uint)NowMs);
@@ -500,10 +500,10 @@ namespace LCF.Game
 
             if (now >= _nextSubAt)
             {
-                _nextSubAt = now + 0.3f;
+                _nextSubAt = now + SubInterval;
                 // Subscription: [0]=1 [1]=2 [2..5]=match hash. It goes on the reliable channel.
-                _tx[0] = 1; _tx[1] = 2; Bytes.W32(_tx, 2, _hash);
-                _link.Send(_target, _tx, 6, reliable: true);
+                _tx[0] = MsgSub; _tx[1] = WireVersion; Bytes.W32(_tx, 2, _hash);
+                _link.Send(_target, _tx, SubSize, reliable: true);
             }
 
             // A room spectator gets the game-over camera and a waiting label until a view
@@ -561,7 +561,7 @@ namespace LCF.Game
 
         void SendUnsub(ulong to)
         {
-            _tx[0] = 2;
+            _tx[0] = MsgUnsub;
             _link.Send(to, _tx, 1, reliable: true);
         }
 
@@ -756,7 +756,7 @@ namespace LCF.Game
                 for (int i = 0; i < _flash.Length; i++)
                     if (_flash[i] != null) _flash[i].enabled = s.Light == i + 1;
             bool dead = (s.Flags & FDead) != 0;
-            _ghosts.SetHeld(dead ? (ushort)65535 : s.Item, s.ItemPos, Quaternion.Euler(s.ItemEuler), cam.transform);
+            _ghosts.SetHeld(dead ? SpectateGhosts.NoItem : s.Item, s.ItemPos, Quaternion.Euler(s.ItemEuler), cam.transform);
             SetLabel("SPECTATING  <color=#fdac0d>" + TargetName() + "</color>   "
                 + (dead ? "<color=#ff3b1f>DEAD</color>" : $"HP {s.Hp}")
                 + (_candidates.Count > 1 ? "   <color=#c25604>[LMB] next player</color>" : ""));
