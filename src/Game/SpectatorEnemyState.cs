@@ -629,7 +629,7 @@ internal static class SpectatorEnemyState
     {
         // This is true only when a locally dead enemy is revived. Its movement targets are then
         // reset to its current pose and its mesh is shown again.
-        bool legacy = e.isEnemyDead && !dead;
+        bool revived = e.isEnemyDead && !dead;
         e.isEnemyDead = dead;
         e.enemyHP = hp;
         e.inSpecialAnimation = special;
@@ -639,7 +639,7 @@ internal static class SpectatorEnemyState
         {
             Compat.Set(agent, "enabled", false);
         }
-        if (legacy)
+        if (revived)
         {
             e.serverPosition = e.transform.position;
             Compat.Set(e, "tempVelocity", Vector3.zero);
