@@ -348,8 +348,8 @@ internal static class SpectatorEnemyState
         }
 
         // With no records the loop never runs and no packet is sent.
-        int i2 = 0;
-        while (i2 < records.Count)
+        int next = 0;
+        while (next < records.Count)
         {
             using MemoryStream ms = new();
             using BinaryWriter w = new(ms);
@@ -359,9 +359,9 @@ internal static class SpectatorEnemyState
             ushort count = 0;
             // ms.Length starts at 3. With 300-byte records each adds 302, so 3 + 23×302 = 6949
             // fits and a 24th record (7251) starts the next packet.
-            while (i2 < records.Count && ms.Length + 2 + records[i2].Length <= ChunkBytes)
+            while (next < records.Count && ms.Length + 2 + records[next].Length <= ChunkBytes)
             {
-                byte[] r = records[i2++];
+                byte[] r = records[next++];
                 w.Write((ushort)r.Length);
                 w.Write(r);
                 count++;
