@@ -403,10 +403,10 @@ namespace LCF.Game {
             try { // cancelled before the scene changed: stop the connection client here
                 var nm = NetworkManager.Singleton;
                 if (nm != null && nm.IsListening) nm.Shutdown();
-                var gnm0 = GameNetworkManager.Instance;
-                if (gnm0 != null) {
-                    Compat.Set(gnm0, "localClientWaitingForApproval", false);
-                    Compat.Call(gnm0, "SetInstanceValuesBackToDefault");
+                var gnm = GameNetworkManager.Instance;
+                if (gnm != null) {
+                    Compat.Set(gnm, "localClientWaitingForApproval", false);
+                    Compat.Call(gnm, "SetInstanceValuesBackToDefault");
                 }
             } catch (Exception e) { Plugin.Log.LogWarning("LCF spectate: closing the cancelled connection: " + e.Message); }
             Core.I.Director.EndSpectatorClient();
