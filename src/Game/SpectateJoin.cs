@@ -198,9 +198,9 @@ namespace LCF.Game {
             cmm.RegisterNamedMessageHandler(MsgViewerCount, (sender, reader) => {
                 if (!ViewerSession() || NetworkManager.Singleton.IsServer || sender != 0 || !GameDirector.TeamClient || !ViewerGamePlaying()) return;
                 try {
-                    // 60 matches MaxSpectators. Only a count for this machine's own player is
+                    // A count above MaxSpectators is dropped. Only a count for this machine's own player is
                     // kept.
-                    if (!ReadViewerPacket(reader, out ulong player, out ulong count) || count > 60 || player == 0
+                    if (!ReadViewerPacket(reader, out ulong player, out ulong count) || count > MaxSpectators || player == 0
                         || player != GameNetworkManager.Instance?.localPlayerController?.playerSteamId) return;
                     _viewerPlayer = player;
                     _viewerCount = (int)count;
