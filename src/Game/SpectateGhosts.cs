@@ -344,7 +344,7 @@ internal sealed class SpectateGhosts
         for (int i = 0; i < count && o + EnemySize <= len; i++, o += EnemySize)
         {
             ushort id = (ushort)Bytes.R16(d, o);
-            uint kind = unchecked((uint)Bytes.R32(d, o + 2));
+            uint kind = Bytes.R32(d, o + 2);
             if (_badKinds.Contains(kind)) continue;
             if (!_enemies.TryGetValue(id, out Ghost g) || g.Kind != kind || g.Go == null)
             {
