@@ -607,15 +607,15 @@ internal sealed class SpectateGhosts
     /// 1/32-unit fixed point: +/-1024 units in 48 bits.
     private static void WritePos(byte[] b, int o, Vector3 p)
     {
-        Bytes.W16(b, o + 0, Q(p.x));
-        Bytes.W16(b, o + 2, Q(p.y));
-        Bytes.W16(b, o + 4, Q(p.z));
+        Bytes.W16(b, o + 0, ToFixed(p.x));
+        Bytes.W16(b, o + 2, ToFixed(p.y));
+        Bytes.W16(b, o + 4, ToFixed(p.z));
     }
 
     private static Vector3 ReadPos(byte[] b, int o) =>
         new Vector3(Bytes.R16(b, o) / 32f, Bytes.R16(b, o + 2) / 32f, Bytes.R16(b, o + 4) / 32f);
 
-    private static short Q(float v) =>
+    private static short ToFixed(float v) =>
         float.IsNaN(v) ? (short)0 : (short)Mathf.Clamp(Mathf.RoundToInt(v * 32f), short.MinValue, short.MaxValue);
 
     /// <summary>
