@@ -74,7 +74,7 @@ namespace LCF.Game {
             { "shovel", new[]{"shovel"} }, { "jetpack", new[]{"jetpack"} }, { "flash", new[]{"proflashlight","flashlight"} },
             { "keys", new[]{"key","lockpicker"} }, { "beltbag", new[]{"beltbag"} }, { "stungrenade", new[]{"stungrenade"} },
             { "weedkiller", new[]{"weedkiller"} }, { "tzp", new[]{"tzp"} }, { "ladder", new[]{"ladder"} }, { "boombox", new[]{"boombox"} },
-            { "spray_paint", new[]{"sprazypaint"} },
+            { "spray_paint", new[]{"spraypaint"} },
         };
         private static readonly Dictionary<string, Sprite> Embedded = new();
         /// <summary>
