@@ -273,11 +273,11 @@ namespace LCF.UI
                         // A template equal to its source is skipped. For "<b>{0} kills</b>", the
                         // identifying text is " kills": Specificity 6, with 7 characters of
                         // markup.
-                        string withReferences = Placeholder.Replace(source, "");
-                        string withoutReferences = RichTag.Replace(withReferences, "");
+                        string withoutPlaceholders = Placeholder.Replace(source, "");
+                        string plainText = RichTag.Replace(withoutPlaceholders, "");
                         // A template of only placeholders, markup and punctuation would match
                         // almost any string, so it is refused.
-                        if (!withoutReferences.Any(char.IsLetter))
+                        if (!plainText.Any(char.IsLetter))
                         {
                             _warn?.Invoke("LCF language " + id + ": template has no identifying text: '" + source + "'.");
                             continue;
@@ -313,8 +313,8 @@ namespace LCF.UI
                                 TimeSpan.FromMilliseconds(30)),
                             Translation = value,
                             NumericCapture = numericUnit.Success ? "p" + numericUnit.Groups["index"].Value : null,
-                            Specificity = withoutReferences.Length,
-                            MarkupSpecificity = withReferences.Length - withoutReferences.Length,
+                            Specificity = plainText.Length,
+                            MarkupSpecificity = withoutPlaceholders.Length - plainText.Length,
                             CaptureCount = captures.Count
                         });
                     }
