@@ -35,7 +35,7 @@ public static class ItemOrigins
 
     static bool Inside(GrabbableObject g)
     {
-        ulong id = g.NetworkObject != null ? g.NetworkObject.NetworkObjectId : (ulong)ulong.MaxValue;
+        ulong id = g.NetworkObject != null ? g.NetworkObject.NetworkObjectId : ulong.MaxValue;
         if (Origin.TryGetValue(id, out bool inside)) return inside;
         return LevelScrap.Contains(id);
     }

@@ -55,8 +55,7 @@ namespace LCF.UI
             // same frame from reopening the box.
             if (state.Canceled && state.StartFrame == Time.frameCount)
                 return; // already canceled this frame
-            var ready = Available(input);
-            if (!ready)
+            if (!Available(input))
             {
                 Cancel(input, ref state);
                 return;
