@@ -45,11 +45,11 @@ namespace LCF.Game
                 BigChat.ClearHistory(hud);
                 hud.ChatMessageHistory.Clear();
                 hud.chatText.text = "";
-                foreach (var msg in room.HudTail(12))
+                foreach (var msg in room.HudTail(BigChat.Lines))
                 {
                     string text = Escape(msg.Text);
                     if (msg.System) { Compat.ChatMessage("<color=#ffd34d>" + text + "</color>", ""); continue; }
-                    string col = msg.Spectator ? "#9a9a9a" : msg.Team.HasValue ? Proto.TeamColorHex(msg.Team) : "#ff3b1f";
+                    string col = msg.Spectator ? SpectatorChat.SpectatorHex : msg.Team.HasValue ? Proto.TeamColorHex(msg.Team) : SpectatorChat.OpponentHex;
                     Compat.ChatMessage(text, msg.Prefix + $"<color={col}>" + Escape(msg.Name) + "</color>");
                 }
                 // Recorded only after the whole tail is written, so a replay that throws is

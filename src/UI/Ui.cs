@@ -636,7 +636,7 @@ public class Ui : MonoBehaviour
     private void BuildLoading()
     {
         var go = UiKit.Fill(UiKit.Rect("Loading", _screens));
-        UiKit.Fill(UiKit.Box(go, UiKit.Hex("#100001"), "Black", true).rectTransform);
+        UiKit.Fill(UiKit.Box(go, UiKit.Bg, "Black", true).rectTransform);
         _loadingTitle = UiKit.Label(go, "", 64, UiKit.Text);
         UiKit.At(_loadingTitle.rectTransform, .5f, .5f, 0, 150, 1400, 90); _loadingTitle.fontStyle = FontStyles.Bold;
         _loadingInfo = UiKit.Label(go, "", 32, UiKit.Muted);

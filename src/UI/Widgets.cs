@@ -501,7 +501,7 @@ namespace LCF.UI
         readonly RectTransform _root, _card;
         readonly TextMeshProUGUI _score, _line, _note;
 
-        static readonly Color DimTxt = UiKit.Hex("#b4500c");
+        static readonly Color DimTxt = UiKit.Muted;
         static readonly Color Light = UiKit.Hex("#ffe3c4");
 
         public DailyResultPanel(RectTransform root)
