@@ -75,17 +75,17 @@ namespace LCF.UI
             }
         }
 
-        /// <summary>setOffset = how far up the whole strip is shifted (px); item centers relative to the window
+        /// <summary>offset = how far up the whole strip is shifted (px); item centers relative to the window
         /// center fade the middle row bright and the rows above/below dim.</summary>
-        private void SetOffset(float setOffset)
+        private void SetOffset(float offset)
         {
-            _content.anchoredPosition = new Vector2(0f, setOffset);
+            _content.anchoredPosition = new Vector2(0f, offset);
             for (var i = 0; i < _items.Count; i++)
             {
                 // The distance from row i's center to the window center, in units of 1.5 rows.
                 // With itemH 60 and offset 0: row 1 gives d 0 and alpha 1; rows 0 and 2 give |±60|
                 // / 90 = 0.67 and alpha 0.6; row 3 gives d 1 and alpha 0.35.
-                var d = Mathf.Abs(-(i * _itemH) + setOffset - _itemH / 2f + _itemH * 1.5f) / (_itemH * 1.5f);
+                var d = Mathf.Abs(-(i * _itemH) + offset - _itemH / 2f + _itemH * 1.5f) / (_itemH * 1.5f);
                 var c = _items[i].color;
                 c.a = Mathf.Clamp01(1.1f - d * 0.75f);
                 _items[i].color = c;
