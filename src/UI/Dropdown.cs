@@ -87,18 +87,17 @@ public static class Dropdown
             RectTransformUtility.ScreenPointToLocalPointInRectangle(root, RectTransformUtility.WorldToScreenPoint(cam, p), cam, out var l);
             return l;
         }
-        // GetWorldCorners runs bottom-left, top-left, top-right, bottom-right. So tl holds the
-        // field's bottom-left and br its top-left, and the list hangs from one or sits on the
-        // other.
-        var tl = Local(c[0]);
-        var br = Local(c[1]);
-        float fieldW = Local(c[3]).x - tl.x;   // width is layout-dependent: multi-cell fields span more
+        // GetWorldCorners runs bottom-left, top-left, top-right, bottom-right. The list hangs
+        // from the field's bottom-left or sits on its top-left.
+        var bottomLeft = Local(c[0]);
+        var topLeft = Local(c[1]);
+        float fieldW = Local(c[3]).x - bottomLeft.x;   // width is layout-dependent: multi-cell fields span more
 
         // Open downward when the list fits below the field; otherwise open upward.
         float shown = Mathf.Min(options.Count, MaxRows);
         // For 12 options, shown is 8 and listH is 8*40+8 = 328. For 3 options it is 128.
         float listH = shown * RowH + 8f;
-        bool downOk = tl.y - listH - 4f >= root.rect.yMin;
+        bool downOk = bottomLeft.y - listH - 4f >= root.rect.yMin;
 
         var list = UiKit.Box(_layer, ListBg, "List");
         var lr = list.rectTransform;
@@ -108,7 +107,7 @@ public static class Dropdown
         // The pivot is on the list's top edge when opening down and its bottom edge when opening
         // up, so the 2-unit gap separates it from the field either way.
         lr.pivot = new Vector2(0f, downOk ? 1f : 0f);
-        lr.anchoredPosition = downOk ? tl + new Vector2(0f, -2f) : br + new Vector2(0f, 2f);
+        lr.anchoredPosition = downOk ? bottomLeft + new Vector2(0f, -2f) : topLeft + new Vector2(0f, 2f);
         lr.sizeDelta = new Vector2(Mathf.Max(fieldW, 220f), listH);
         UiKit.Frame(lr, UiKit.OrangeDim, 2f);
 
