@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using LCF.Game;
 using LCF.Net;
-using LQ = LCF.Net.Proto;
 
 namespace LCF.UI
 {
@@ -30,7 +29,7 @@ namespace LCF.UI
         /// <summary>
         /// Every tool is allowed until BanPhase narrows the set.
         /// </summary>
-        readonly HashSet<string> _allowedBanTools = new HashSet<string>(LQ.Tools);
+        readonly HashSet<string> _allowedBanTools = new HashSet<string>(Proto.Tools);
         static readonly Color IconBanned = new Color(1f, 0.35f, 0.35f, 0.75f);
         readonly Dictionary<string, RectTransform> _toolIcons = new Dictionary<string, RectTransform>();
         readonly Dictionary<string, TextMeshProUGUI> _toolMarks = new Dictionary<string, TextMeshProUGUI>();
@@ -108,13 +107,13 @@ namespace LCF.UI
             _banPanel = UiKit.At(UiKit.Rect("Ban", _card), 0.5f, 0.5f, 0, -70, 1400, 580);
             _banInfo = UiKit.Label(_banPanel, "Pick ONE tool to remove for BOTH players. Bans are revealed when both have picked.", 26, UiKit.Muted);
             UiKit.At(_banInfo.rectTransform, .5f, 1f, 0, 0, 1300, 44); _banInfo.enableAutoSizing = true; _banInfo.fontSizeMin = 14; _banInfo.fontSizeMax = 26;
-            for (int i = 0; i < LQ.Tools.Length; i++)
+            for (int i = 0; i < Proto.Tools.Length; i++)
             {
-                string tool = LQ.Tools[i];
+                string tool = Proto.Tools[i];
                 Button b = UiKit.Btn(_banPanel, ToolText(tool), () => ClickBan(tool), UiKit.Panel2, 22);
                 // Six tools per row. The last row is centred on its own count. Example: 8 tools
                 // give a second row of 2 at x = -112.5 and 112.5.
-                int row = i / 6, col = i % 6, cols = Mathf.Min(6, LQ.Tools.Length - row * 6);
+                int row = i / 6, col = i % 6, cols = Mathf.Min(6, Proto.Tools.Length - row * 6);
                 UiKit.At(b.GetComponent<RectTransform>(), .5f, 1f, (col - (cols - 1) / 2f) * 225, -56 - row * 162, 210, 138);
                 // icons on top, name and marker underneath
                 RectTransform icons = UiKit.At(UiKit.Rect("Icons", b.transform), .5f, 1f, 0, -8, 190, 66);
@@ -316,17 +315,17 @@ namespace LCF.UI
         IEnumerator MoonSpin(string moon, string[] pool, int rerollsLeft, bool canVote, float voteTimeout, bool fixedMoon)
         {
             // A null pool spins with no filler labels.
-            string[] labels = (pool ?? new string[0]).Select(LQ.MoonLabel).ToArray();
+            string[] labels = (pool ?? new string[0]).Select(Proto.MoonLabel).ToArray();
             if (fixedMoon)
             {
                 _rerollInfo.text = "Moon chosen by the room host.";
-                yield return _moonReel.Spin(labels, LQ.MoonLabel(moon), 1.2f, 6);
+                yield return _moonReel.Spin(labels, Proto.MoonLabel(moon), 1.2f, 6);
                 // "vote" as the rolled moon means a moon vote follows, so no accept/reroll buttons
                 // are shown.
                 if (moon == "vote") _rerollInfo.text = "Players will vote for a moon.";
                 yield break;
             }
-            yield return _moonReel.Spin(labels, LQ.MoonLabel(moon), 3.6f, 26);
+            yield return _moonReel.Spin(labels, Proto.MoonLabel(moon), 3.6f, 26);
             if (moon == "vote") { _rerollInfo.text = "Players will vote for a moon."; yield break; }
             if (canVote)
             {
@@ -384,7 +383,7 @@ namespace LCF.UI
         static string WhoName(string steamId, string name, int? team)
         {
             string who = steamId == Core.I.Match?.Me?.SteamId ? Localization.Text("YOU") : (name ?? "?");
-            return team == null ? who : "<color=" + LQ.TeamColorHex(team) + ">" + who + "</color>";
+            return team == null ? who : "<color=" + Proto.TeamColorHex(team) + ">" + who + "</color>";
         }
 
         public void MoonFinal(string moon)
@@ -417,7 +416,7 @@ namespace LCF.UI
             for (int i = 0; i < moons.Length; i++)
             {
                 string moon = moons[i];
-                Button b = UiKit.Btn(_moonChoiceContent, LQ.MoonLabel(moon), () => ChooseMoon(moon), UiKit.Panel2, 28);
+                Button b = UiKit.Btn(_moonChoiceContent, Proto.MoonLabel(moon), () => ChooseMoon(moon), UiKit.Panel2, 28);
                 // Column centres at -489, -163, 163 and 489 around the middle, with 310-wide
                 // buttons 326 apart.
                 UiKit.At(b.GetComponent<RectTransform>(), .5f, 1f, (i % 4 - 1.5f) * 326, -8 - (i / 4) * 108, 310, 96);
@@ -452,12 +451,12 @@ namespace LCF.UI
                 // A null Moon is a player who has not voted yet. They are not counted for any moon
                 // but are counted in the total below.
                 int count = votes.Count(v => v.Moon == kv.Key);
-                UiKit.SetLabel(kv.Value, $"{LQ.MoonLabel(kv.Key)}\n<size=20>{count} VOTE{(count == 1 ? "" : "S")}</size>");
+                UiKit.SetLabel(kv.Value, $"{Proto.MoonLabel(kv.Key)}\n<size=20>{count} VOTE{(count == 1 ? "" : "S")}</size>");
             }
             int cast = votes.Count(v => v.Moon != null);
             _status.text = $"Votes: {cast}/{votes.Count}";
             UiKit.SetLocalizedText(_voteList, string.Join("     ", votes.Where(v => v.Moon != null).GroupBy(v => v.Moon)
-                .Select(g => $"{LQ.MoonLabel(g.Key)}: {g.Count()}")));
+                .Select(g => $"{Proto.MoonLabel(g.Key)}: {g.Count()}")));
         }
 
         public void MoonChoiceResult(string moon, string[] tie, List<PlayerMoonChoice> votes)
@@ -494,7 +493,7 @@ namespace LCF.UI
             _secretVote = secretVote; _banned = false; _hasSelection = false; _selection = null; _banReveal.text = "";
             // A null tool list allows every tool. Tools left out show LOCKED in ToolText and their
             // buttons are not clickable.
-            _allowedBanTools.Clear(); _allowedBanTools.UnionWith(tools ?? LQ.Tools);
+            _allowedBanTools.Clear(); _allowedBanTools.UnionWith(tools ?? Proto.Tools);
             foreach (var m in _toolMarks.Values) m.text = "";
             foreach (var kv in _toolButtons)
             {
@@ -527,7 +526,7 @@ namespace LCF.UI
         string ToolText(string tool)
         {
             string count = _allowedBanTools.Contains(tool) ? ToolCatalog.CountLabel(tool) : "LOCKED";
-            return LQ.ToolLabel(tool).ToUpperInvariant() + "\n<size=18>" + count + "</size>";
+            return Proto.ToolLabel(tool).ToUpperInvariant() + "\n<size=18>" + count + "</size>";
         }
 
         void LoadToolIcons()
@@ -594,14 +593,14 @@ namespace LCF.UI
             {
                 bool sel = _hasSelection && _selection == kv.Key;
                 UiKit.Lc(kv.Value).Tint = sel ? UiKit.Gold : UiKit.Orange; UiKit.Lc(kv.Value).Selected = sel;
-                UiKit.SetLabel(kv.Value, sel ? LQ.ToolLabel(kv.Key).ToUpperInvariant() + "\n<size=18><color=#ffd34d>CLICK AGAIN TO LOCK</color></size>" : ToolText(kv.Key));
+                UiKit.SetLabel(kv.Value, sel ? Proto.ToolLabel(kv.Key).ToUpperInvariant() + "\n<size=18><color=#ffd34d>CLICK AGAIN TO LOCK</color></size>" : ToolText(kv.Key));
             }
             bool noSel = _hasSelection && _selection == NoBan;
             UiKit.Lc(_noBan).Tint = noSel ? UiKit.Gold : UiKit.Orange; UiKit.Lc(_noBan).Selected = noSel;
             UiKit.SetLabel(_noBan, noSel ? "[No ban - click again]" : "[No ban]");
             if (_hasSelection) _status.text = _selection == NoBan
                 ? "Selected: NO BAN  -  click it again to lock in"
-                : "Selected: " + LQ.ToolLabel(_selection).ToUpperInvariant() + "  -  click it again to lock in";
+                : "Selected: " + Proto.ToolLabel(_selection).ToUpperInvariant() + "  -  click it again to lock in";
         }
 
         void Ban(string tool)
@@ -618,11 +617,11 @@ namespace LCF.UI
             if (tool != null) TintIcons(tool);
             foreach (var kv in _toolButtons)
                 if (kv.Key != tool) { UiKit.Lc(kv.Value).Tint = UiKit.Orange; UiKit.Lc(kv.Value).Selected = false; UiKit.SetLabel(kv.Value, ToolText(kv.Key)); }
-            if (tool != null) UiKit.SetLabel(_toolButtons[tool], LQ.ToolLabel(tool).ToUpperInvariant() + "\n<size=18>LOCKED</size>");
+            if (tool != null) UiKit.SetLabel(_toolButtons[tool], Proto.ToolLabel(tool).ToUpperInvariant() + "\n<size=18>LOCKED</size>");
             UiKit.Lc(_noBan).Tint = tool == null ? UiKit.Bad : UiKit.Orange; UiKit.Lc(_noBan).Selected = tool == null;
             UiKit.SetLabel(_noBan, tool == null ? "[No ban - LOCKED]" : "[No ban]");
             _noBan.interactable = false;
-            _status.text = tool == null ? "Locked in: NO BAN" : "Locked in: " + LQ.ToolLabel(tool).ToUpperInvariant();
+            _status.text = tool == null ? "Locked in: NO BAN" : "Locked in: " + Proto.ToolLabel(tool).ToUpperInvariant();
         }
 
         public void BanStatus(bool opponentPicked, int? picked = null, int? total = null, List<PlayerPick> picks = null)
@@ -655,7 +654,7 @@ namespace LCF.UI
                 else
                 {
                     string tool = p.Tool ?? NoBan;
-                    string label = Localization.Text(p.Tool == null ? "NO BAN" : LQ.ToolLabel(p.Tool).ToUpperInvariant());
+                    string label = Localization.Text(p.Tool == null ? "NO BAN" : Proto.ToolLabel(p.Tool).ToUpperInvariant());
                     string choice = p.Locked ? who + " " + Localization.Text("<color=#ff4d4d>LOCKED</color>") : who + "<color=#ffd34d>?</color>";
                     // Picks are grouped by tool so every voter's name can be listed under that
                     // tool's button, including under the no-ban button.
@@ -685,16 +684,16 @@ namespace LCF.UI
             foreach (var kv in _toolButtons)
                 if (Array.IndexOf(banned, kv.Key) < 0) { UiKit.Lc(kv.Value).Tint = UiKit.Orange; UiKit.Lc(kv.Value).Selected = false; UiKit.SetLabel(kv.Value, ToolText(kv.Key)); }
             TintIcons(null);
-            string mine = yours == null ? "NO BAN" : LQ.ToolLabel(yours).ToUpperInvariant();
+            string mine = yours == null ? "NO BAN" : Proto.ToolLabel(yours).ToUpperInvariant();
             if (Party)
             {
                 string votes = tally == null || tally.Count == 0
                     ? "NO VOTES"
-                    : string.Join("  ", tally.ConvertAll(t => LQ.ToolLabel(t.Tool).ToUpperInvariant() + " x" + t.Votes));
+                    : string.Join("  ", tally.ConvertAll(t => Proto.ToolLabel(t.Tool).ToUpperInvariant() + " x" + t.Votes));
                 UiKit.SetLocalizedText(_banReveal, "You: <color=#ff4d4d>" + mine + "</color>     Votes: <color=#ff4d4d>" + votes + "</color>");
             }
             else
-                UiKit.SetLocalizedText(_banReveal, "You: <color=#ff4d4d>" + mine + "</color>     Opponent: <color=#ff4d4d>" + (theirs == null ? "NO BAN" : LQ.ToolLabel(theirs).ToUpperInvariant()) + "</color>");
+                UiKit.SetLocalizedText(_banReveal, "You: <color=#ff4d4d>" + mine + "</color>     Opponent: <color=#ff4d4d>" + (theirs == null ? "NO BAN" : Proto.ToolLabel(theirs).ToUpperInvariant()) + "</color>");
             if (picks != null && picks.Count > 0) ShowPicks(picks);
             Restart(RevealAnim(banned, tie));
         }
@@ -722,7 +721,7 @@ namespace LCF.UI
             if (!_toolButtons.TryGetValue(t, out var b)) yield break;
             UiKit.Lc(b).Tint = UiKit.Bad; UiKit.Lc(b).Selected = true;
             SoundFx.Slam();
-            UiKit.SetLabel(b, "<s>" + LQ.ToolLabel(t).ToUpperInvariant() + "</s>\n<size=18>BANNED</size>");
+            UiKit.SetLabel(b, "<s>" + Proto.ToolLabel(t).ToUpperInvariant() + "</s>\n<size=18>BANNED</size>");
             TintIcons(t);
             Transform tr = b.transform;
             yield return Tween.Run(0.35f, k => tr.localScale = Vector3.one * Mathf.LerpUnclamped(1.4f, 1f, Ease.OutBack(k)));
