@@ -117,8 +117,8 @@ namespace LCF.UI
                 UiKit.At(b.GetComponent<RectTransform>(), .5f, 1f, (col - (cols - 1) / 2f) * 225, -56 - row * 162, 210, 138);
                 // icons on top, name and marker underneath
                 RectTransform icons = UiKit.At(UiKit.Rect("Icons", b.transform), .5f, 1f, 0, -8, 190, 66);
-                var row1 = icons.gameObject.AddComponent<HorizontalLayoutGroup>();
-                row1.childAlignment = TextAnchor.MiddleCenter; row1.spacing = 10; row1.childControlWidth = row1.childControlHeight = false; row1.childForceExpandWidth = row1.childForceExpandHeight = false;
+                var iconRow = icons.gameObject.AddComponent<HorizontalLayoutGroup>();
+                iconRow.childAlignment = TextAnchor.MiddleCenter; iconRow.spacing = 10; iconRow.childControlWidth = iconRow.childControlHeight = false; iconRow.childForceExpandWidth = iconRow.childForceExpandHeight = false;
                 _toolIcons[tool] = icons; _toolButtons[tool] = b;
                 var mark = UiKit.Label(_banPanel, "", 17, UiKit.Text, TextAlignmentOptions.Center);
                 // Each mark sits 140 units below its button's top edge, just under the 138-high
@@ -814,9 +814,9 @@ namespace LCF.UI
                     yield return new WaitForSeconds(0.4f);
                     // Extra events of the four kinds in bonusPool spin on that short list as a
                     // seed bonus. Any other kind spins on the main event labels.
-                    bool fd = bonus.Kind == "indoor_fog" || bonus.Kind == "infestation" || bonus.Kind == "sid" || bonus.Kind == "meteor_shower";
-                    _eventChance.text = fd ? "<color=#ffc640>SEED BONUS ROLL</color>" : "<color=#ffc640>EXTRA EVENT ROLL</color>";
-                    yield return _eventReel.Spin(fd ? bonusPool : labels, LocalizedGameText.EventLabel(bonus.Kind, bonus.Detail), 2.2f, 16);
+                    bool seedBonus = bonus.Kind == "indoor_fog" || bonus.Kind == "infestation" || bonus.Kind == "sid" || bonus.Kind == "meteor_shower";
+                    _eventChance.text = seedBonus ? "<color=#ffc640>SEED BONUS ROLL</color>" : "<color=#ffc640>EXTRA EVENT ROLL</color>";
+                    yield return _eventReel.Spin(seedBonus ? bonusPool : labels, LocalizedGameText.EventLabel(bonus.Kind, bonus.Detail), 2.2f, 16);
                     SoundFx.EventAlarm();
                     _eventChance.text = "<color=#ffc640>BONUS EVENT ADDED!</color>";
                     desc.Add(LocalizedDescription(bonus));
