@@ -1009,10 +1009,10 @@ namespace LCF.UI
             // ends. The Start/Spectate swap is re-checked every frame.
             if (State != null && _watch.gameObject.activeSelf != Outside)
                 RefreshChrome();
-            float top = _players.rect.height, view = _playersVp.rect.height;
+            float content = _players.rect.height, view = _playersVp.rect.height;
             // ratio is the visible share of the list. For example, 400 px visible of 1000 px
             // content gives 0.4, and an empty list counts as fully visible.
-            float ratio = top <= 0 ? 1f : Mathf.Clamp01(view / top);
+            float ratio = content <= 0 ? 1f : Mathf.Clamp01(view / content);
             float track = ((RectTransform)_thumb.parent).rect.height;
             _thumb.sizeDelta = new Vector2(0, track * ratio);
             // At the top (normalized 1) the thumb sits at offset 0. At the bottom it moves down by
@@ -1109,7 +1109,7 @@ namespace LCF.UI
                 // This is true only when an already built strip gains teams. The host is then
                 // scrolled to the end, where the added team appears. Otherwise the old scroll
                 // position is kept.
-                bool wasEmpty = _teamPaletteKey != null && palette.Count > _teamButtons.Count;
+                bool grew = _teamPaletteKey != null && palette.Count > _teamButtons.Count;
                 float oldX = _teamScroll.horizontalNormalizedPosition;
                 UiKit.Clear(_teamContent);
                 _teamButtons.Clear();
@@ -1141,7 +1141,7 @@ namespace LCF.UI
                 // The layout is forced so the new content width applies before the scroll position
                 // is restored.
                 Canvas.ForceUpdateCanvases();
-                _teamScroll.horizontalNormalizedPosition = wasEmpty && IsHost ? 1f : oldX;
+                _teamScroll.horizontalNormalizedPosition = grew && IsHost ? 1f : oldX;
             }
             var me = Mine;
             foreach (var (team, _, label, outline, btn) in _teamButtons)
