@@ -603,7 +603,7 @@ namespace LCF.UI
         private static void SetDefault(PartyOptions o)
         {
             o.Mode = "";
-            o.Lives = 3;
+            o.Lives = PartyOptions.DefaultLives;
             o.WinCondition = "value";
             o.ScoreMode = "ship_cruiser";
             o.DeathPenalty = 10;
@@ -1130,7 +1130,7 @@ namespace LCF.UI
                     box.gameObject.AddComponent<RowHint>().Init(box, box.color,
                         Color.Lerp(box.color, Color.white, .3f),
                         () => _hint.text = $"Team {Proto.TeamName(team)}  -  the first to pick captains " +
-                            $"the team and hosts its game (max {4}).",
+                            $"the team and hosts its game (max {Proto.TeamMaxPlayers}).",
                         () => _hint.text = TabHint());
                     _teamButtons.Add((team, box, label, outline, btn));
                 }
@@ -1152,7 +1152,7 @@ namespace LCF.UI
                 outline.gameObject.SetActive(me?.Team == team);
                 // A team takes at most 4 joined players. Your own team stays clickable even when
                 // full, and spectators cannot pick.
-                btn.interactable = !State.InGame && me != null && !me.Spectator && (me.Team == team || count < 4);
+                btn.interactable = !State.InGame && me != null && !me.Spectator && (me.Team == team || count < Proto.TeamMaxPlayers);
             }
         }
 
