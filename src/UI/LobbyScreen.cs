@@ -1137,7 +1137,7 @@ namespace LCF.UI
                 float off = WallBleed;  // the name clears the trophy column
                 // Only the first worn slot is shown on the leaderboard.
                 long? trophy = e.Worn != null && e.Worn.Length > 0 ? e.Worn[0] : null;
-                if (trophy is long t && t != -1) // -1 is the rank emblem: it has its own column
+                if (trophy is long t && t != Proto.TierBadge) // the rank emblem has its own column
                 {
                     UiKit.At(UiKit.WornBadge(row, trophy, 40, e.DisplayRank).rectTransform, 0, 0.5f, off, 0, 40, 40);
                     off += 48f;
@@ -1188,7 +1188,7 @@ namespace LCF.UI
             // The rank tier is always available, whatever you actually EARNED: it is your own title.
             var all = new List<BadgeRef> { new BadgeRef
             {
-                Id = -1L, Owned = true,
+                Id = Proto.TierBadge, Owned = true,
                 Name = "Tier - " + UiKit.RankName(me?.DisplayRank),
                 Description = "Your rank emblem. Its prefix follows your rank.",
                 Prefix = UiKit.HasRank(me?.Rank) ? new NamePrefix { Text = me.Rank.ToUpperInvariant(), Rank = me.Rank } : null,
