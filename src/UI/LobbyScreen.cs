@@ -566,16 +566,16 @@ namespace LCF.UI
         /// </summary>
         RectTransform SlimBar(Page page, float y, string title, string sub, Action onClick, Theme? theme = null)
         {
-            var theme2 = theme ?? PlainTheme;
-            var box = Bar(page, y, WallBar, 90, theme2.Fill, _p => onClick(), title);
+            var t = theme ?? PlainTheme;
+            var box = Bar(page, y, WallBar, 90, t.Fill, _p => onClick(), title);
             var c = box.box; var self = box.self;
-            UiKit.At(UiKit.Label(self, ">", 40, theme2.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
+            UiKit.At(UiKit.Label(self, ">", 40, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
                      0f, 0.5f, 76f, 2f, 60, 90);
-            var hdr = UiKit.Label(self, title, 42, theme2.Title, TextAlignmentOptions.BottomLeft);
+            var hdr = UiKit.Label(self, title, 42, t.Title, TextAlignmentOptions.BottomLeft);
             hdr.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(hdr.rectTransform, 0f, 0.5f, Pad, 14, 1200, 46);
             hdr.characterSpacing = 6f; hdr.enableWordWrapping = false; hdr.overflowMode = TextOverflowModes.Overflow;
-            var subl = UiKit.Label(self, sub, 20, theme2.Sub, TextAlignmentOptions.TopLeft);
+            var subl = UiKit.Label(self, sub, 20, t.Sub, TextAlignmentOptions.TopLeft);
             subl.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(subl.rectTransform, 0f, 0.5f, Pad + 2f, -26, 1200, 26);
             subl.characterSpacing = 3f;
