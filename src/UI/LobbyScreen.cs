@@ -478,7 +478,7 @@ namespace LCF.UI
         /// A slanted bar that starts WallBleed left of the page edge, slides on hover and plays one
         /// click. Returns the bar and the content rect its labels go into.
         /// </summary>
-        (RectTransform box, RectTransform self) Bar(Page page, float y, float w, float h, Color fill,
+        (RectTransform box, RectTransform content) Bar(Page page, float y, float w, float h, Color fill,
                                            Action<RectTransform> onClick, string name)
         {
             var box = UiKit.Box(page.Root, fill, name, true).rectTransform;
@@ -515,26 +515,26 @@ namespace LCF.UI
         TextMeshProUGUI ModeBar(Page page, float y, float h, Theme t, string glyph, string title, string sub, Action<RectTransform> onClick, bool counter = false)
         {
             var box = Bar(page, y, WallBar, h, t.Fill, onClick, title);
-            var self = box.self;
+            var content = box.content;
             // The caret scales with the bar: h = 120 gives a 55.2 font.
-            var caret = UiKit.At(UiKit.Label(self, ">", h * 0.46f, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
+            var caret = UiKit.At(UiKit.Label(content, ">", h * 0.46f, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
                  0f, 0.5f, 68f, 2f, 60, h);
             float textX = Pad;
-            var hdr = UiKit.Label(self, title, 50, t.Title, TextAlignmentOptions.BottomLeft);
+            var hdr = UiKit.Label(content, title, 50, t.Title, TextAlignmentOptions.BottomLeft);
             hdr.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(hdr.rectTransform, 0f, 0.5f, textX, 16, 1100, 52);
             hdr.characterSpacing = 6f; hdr.enableWordWrapping = false; hdr.overflowMode = TextOverflowModes.Overflow;
-            var sb = UiKit.Label(self, sub, 20, t.Sub, TextAlignmentOptions.TopLeft);
+            var sb = UiKit.Label(content, sub, 20, t.Sub, TextAlignmentOptions.TopLeft);
             sb.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(sb.rectTransform, 0f, 0.5f, textX + 2f, -28, 1100, 26);
             sb.characterSpacing = 3f;
-            var corner = UiKit.Label(self, "// " + glyph, 16, UiKit.Hex("#c25604"), TextAlignmentOptions.TopRight);
+            var corner = UiKit.Label(content, "// " + glyph, 16, UiKit.Hex("#c25604"), TextAlignmentOptions.TopRight);
             UiKit.At(corner.rectTransform, 1f, 1f, -16, -8, WallBleed, 22);
             corner.characterSpacing = 4f;
             // Bars without a counter return null, which is why every counter is null-checked
             // before use.
             if (!counter) return null;
-            var count = UiKit.Label(self, "", 32, Cream, TextAlignmentOptions.MidlineRight);
+            var count = UiKit.Label(content, "", 32, Cream, TextAlignmentOptions.MidlineRight);
             UiKit.At(count.rectTransform, 1f, 0.5f, -36, -4, 420, h * 0.6f);
             count.enableWordWrapping = false;
             return count;
@@ -548,14 +548,14 @@ namespace LCF.UI
         {
             // The primary bars are 1500 wide, not WallBar.
             var box = Bar(page, y, 1500, h, t.Fill, _p => onClick(), title);
-            var self = box.self;
-            UiKit.At(UiKit.Label(self, ">", 64, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
+            var content = box.content;
+            UiKit.At(UiKit.Label(content, ">", 64, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
                      0f, 0.5f, 64f, 14f, 60, 90);
-            var hdr = UiKit.Label(self, title, 72, t.Title, TextAlignmentOptions.BottomLeft);
+            var hdr = UiKit.Label(content, title, 72, t.Title, TextAlignmentOptions.BottomLeft);
             hdr.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(hdr.rectTransform, 0f, 0.5f, Pad, 18, 1300, 80);
             hdr.characterSpacing = 10f; hdr.enableWordWrapping = false; hdr.overflowMode = TextOverflowModes.Overflow;
-            var subl = UiKit.Label(self, sub, 24, t.Sub, TextAlignmentOptions.TopLeft);
+            var subl = UiKit.Label(content, sub, 24, t.Sub, TextAlignmentOptions.TopLeft);
             subl.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(subl.rectTransform, 0f, 0.5f, Pad + 4f, -44, 1300, 30);
             subl.characterSpacing = 3f;
@@ -568,14 +568,14 @@ namespace LCF.UI
         {
             var t = theme ?? PlainTheme;
             var box = Bar(page, y, WallBar, 90, t.Fill, _p => onClick(), title);
-            var c = box.box; var self = box.self;
-            UiKit.At(UiKit.Label(self, ">", 40, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
+            var c = box.box; var content = box.content;
+            UiKit.At(UiKit.Label(content, ">", 40, t.Glyph, TextAlignmentOptions.MidlineLeft, "Caret").rectTransform,
                      0f, 0.5f, 76f, 2f, 60, 90);
-            var hdr = UiKit.Label(self, title, 42, t.Title, TextAlignmentOptions.BottomLeft);
+            var hdr = UiKit.Label(content, title, 42, t.Title, TextAlignmentOptions.BottomLeft);
             hdr.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(hdr.rectTransform, 0f, 0.5f, Pad, 14, 1200, 46);
             hdr.characterSpacing = 6f; hdr.enableWordWrapping = false; hdr.overflowMode = TextOverflowModes.Overflow;
-            var subl = UiKit.Label(self, sub, 20, t.Sub, TextAlignmentOptions.TopLeft);
+            var subl = UiKit.Label(content, sub, 20, t.Sub, TextAlignmentOptions.TopLeft);
             subl.alignment = TextAlignmentOptions.MidlineLeft;
             UiKit.At(subl.rectTransform, 0f, 0.5f, Pad + 2f, -26, 1200, 26);
             subl.characterSpacing = 3f;
