@@ -652,7 +652,7 @@ namespace LCF.UI
                 b.navigation = nav;
                 b.onClick.AddListener(() => { SoundFx.Click(); onClick(); });
             }
-            Image a = null;
+            Image edgeImage = null;
             if (highlight || onClick != null)
             {
                 var edge = UiKit.Box(rt, UiKit.Orange, "Edge", false).rectTransform;
@@ -662,12 +662,12 @@ namespace LCF.UI
                 // that is still handed to BarHover.
                 edge.sizeDelta = new Vector2(highlight ? 4 : 0, 0);
                 edge.anchoredPosition = Vector2.zero;
-                a = edge.GetComponent<Image>();
+                edgeImage = edge.GetComponent<Image>();
             }
             // Clickable rows slide 14px on hover, their edge with them; other rows stay put.
             var hov = row.gameObject.AddComponent<BarHover>();
             // Rows without a click get no edge and a 0 slide, so hover only tints them.
-            hov.Init(content, row, UiKit.ItemHover, onClick != null ? a : null, onClick != null ? 14f : 0f);
+            hov.Init(content, row, UiKit.ItemHover, onClick != null ? edgeImage : null, onClick != null ? 14f : 0f);
             hov.MoveSelf = false;
             return content;
         }
