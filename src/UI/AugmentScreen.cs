@@ -596,19 +596,19 @@ public sealed class AugmentScreen
         for (int i = 0; i < selected.Count && i < 3; i++)
         {
             AugmentEntry entry = AugmentCatalog.Find(selected[i]);
-            Image planque = UiKit.Box(_tray, new Color(.16f, 0f, 0f, 1f), "Chosen_" + i,
+            Image plaque = UiKit.Box(_tray, new Color(.16f, 0f, 0f, 1f), "Chosen_" + i,
                 true);
-            RectTransform root = UiKit.At(planque.rectTransform,
+            RectTransform root = UiKit.At(plaque.rectTransform,
                 0, .5f, i * 220, 0, 208, 76);
             UiKit.Frame(root, UiKit.Hex("#8d621d"), 1f);
             // Collected before the icon and label are added, so only the plaque and its frame fade
             // with the inspect blend; the icon and name stay visible.
-            foreach (Image image in planque.GetComponentsInChildren<Image>())
+            foreach (Image image in plaque.GetComponentsInChildren<Image>())
             {
                 image.enabled = CanInspectTray;
                 _trayBackgrounds.Add(image);
             }
-            HoverTip.Add(planque,
+            HoverTip.Add(plaque,
                 () => entry == null ? "" : "<b>" + entry.Name + "</b>\n"
                     + entry.Description, () => CanInspectTray);
             Image icon = UiKit.Box(root, Color.white, "Icon", false);
