@@ -26,7 +26,7 @@ namespace LCF.UI
         /// Static so the nested Row can read it; every instance shares it, and it holds whatever
         /// the last Play set until the next one.
         /// </summary>
-        private static string _count = "value";
+        private static string _winCondition = "value";
 
         private sealed class Row
         {
@@ -35,9 +35,9 @@ namespace LCF.UI
             public TextMeshProUGUI Place, Score, Perfect;
             public bool First;
 
-            public void SetScore(long v) => Score.text = UiKit.Score(v, _count);
+            public void SetScore(long v) => Score.text = UiKit.Score(v, _winCondition);
             public void SetBonus(long v, long bonus) => Score.text =
-                UiKit.Score(v, _count) + "<size=55%><color=#ffd34d>  (" + UiKit.Plus(bonus, _count) + ")</color></size>";
+                UiKit.Score(v, _winCondition) + "<size=55%><color=#ffd34d>  (" + UiKit.Plus(bonus, _winCondition) + ")</color></size>";
             public void SetPlace(int p) => Place.text = $"<size=40%>№</size>{p}";
         }
 
@@ -54,7 +54,7 @@ namespace LCF.UI
             PendingTeamPalette = null;
             Pending = null;
             _ui.ClearAlerts();
-            _count = Core.I.Match?.Settings?.WinCondition ?? Core.I.Ui.Room?.State?.Options?.WinCondition ?? "value";
+            _winCondition = Core.I.Match?.Settings?.WinCondition ?? Core.I.Ui.Room?.State?.Options?.WinCondition ?? "value";
             // Stop every coroutine before Root is cleared, so none of them keeps touching
             // destroyed labels.
             StopLoops();
@@ -157,7 +157,7 @@ namespace LCF.UI
             // ms reads 2:05.4.
             if (s.Completed && s.FinishMs.HasValue)
                 stats = Localization.Text($"<color=#ffd34d>COMPLETED IN {s.FinishMs.Value / 60000}:{s.FinishMs.Value / 1000 % 60:00}.{s.FinishMs.Value / 100 % 10}</color>") + "  -  " + stats;
-            else if (_count == "speedrun")
+            else if (_winCondition == "speedrun")
                 stats = Localization.Text("TARGET NOT REACHED") + "  -  " + stats;
             if (s.Members != null && s.Members.Count > 0)
                 stats = string.Join(", ", s.Members).ToUpperInvariant() + "  -  " + stats;
@@ -176,7 +176,7 @@ namespace LCF.UI
             deaths.enableWordWrapping = false;
             deaths.overflowMode = TextOverflowModes.Ellipsis;
 
-            var score = UiKit.Label(inner, UiKit.Score(s.Score, _count), h * 0.46f, first ? Glow : UiKit.Gold,
+            var score = UiKit.Label(inner, UiKit.Score(s.Score, _winCondition), h * 0.46f, first ? Glow : UiKit.Gold,
                 TextAlignmentOptions.MidlineRight, "Label");
             UiKit.At(score.rectTransform, 1, 0.5f, -32, -h * 0.06f, 520, h * 0.7f);
             score.fontStyle = FontStyles.Bold;
