@@ -20,7 +20,6 @@ namespace LCF.UI
         private ChatPanel _chat;
         private readonly List<Coroutine> _loops = new();
 
-        private static readonly Color Cream = UiKit.Orange;
         private static readonly Color Glow = UiKit.Hex("#ffd34d");
         /// <summary>
         /// Static so the nested Row can read it; every instance shares it, and it holds whatever
@@ -137,7 +136,7 @@ namespace LCF.UI
             // fits the row height
             float nameSize = h * 0.62f;
             var place = UiKit.Label(inner, $"<size=40%>№</size>{s.Place}",
-                nameSize, first ? Glow : Cream, TextAlignmentOptions.MidlineRight, "Label");
+                nameSize, first ? Glow : UiKit.Orange, TextAlignmentOptions.MidlineRight, "Label");
             UiKit.At(place.rectTransform, 0, 0.5f, 0, 0, 170, h);
             place.fontStyle = FontStyles.Bold;
 
@@ -146,7 +145,7 @@ namespace LCF.UI
                 nm = "<color=" + Proto.TeamColorHex(s.Team) + ">" + nm + "</color>";
             var name = UiKit.RawLabel(inner, nm + (mine
                 ? "  <size=45%><color=#ffd34d>[ " + Localization.Text("YOU") + " ]</color></size>" : ""),
-                h * 0.38f, first ? Glow : Cream, TextAlignmentOptions.BottomLeft, "Label");
+                h * 0.38f, first ? Glow : UiKit.Orange, TextAlignmentOptions.BottomLeft, "Label");
             UiKit.At(name.rectTransform, 0, 0.5f, 200, h * 0.15f, 1000f, h * 0.48f);
             name.enableWordWrapping = false;
             name.overflowMode = TextOverflowModes.Ellipsis;
