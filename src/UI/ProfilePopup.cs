@@ -158,10 +158,10 @@ namespace LCF.UI
         private static readonly Color TileBg = UiKit.Hex("#590001");
         private static readonly Color BadgeBox = UiKit.Hex("#4a0001");
 
-        public struct Action2
+        public struct PopupAction
         {
             public string Label; public Action Run; public bool Confirm, Danger;
-            public Action2(string label, Action run, bool confirm = false, bool danger = false)
+            public PopupAction(string label, Action run, bool confirm = false, bool danger = false)
             { Label = label; Run = run; Confirm = confirm; Danger = danger; }
         }
 
@@ -280,17 +280,17 @@ namespace LCF.UI
         private readonly RectTransform _actions;
         private string _steamId;
         private int _shownRankedTotal;
-        private IList<Action2> _shownActions;
+        private IList<PopupAction> _shownActions;
 
-        private void BuildActions(IList<Action2> actions)
+        private void BuildActions(IList<PopupAction> actions)
         {
             UiKit.Clear(_actions);
             if (actions == null) return;
-            foreach (Action2 action in actions)
+            foreach (PopupAction action in actions)
             {
                 // Per-iteration copy. The click lambda captures act and its own armedUntil, so
                 // each button keeps separate confirm state.
-                Action2 act = action;
+                PopupAction act = action;
                 string label = act.Label.ToUpperInvariant();
                 string confirmLabel = "CONFIRM " + Localization.Text(label) + "?";
                 float armedUntil = 0f;
@@ -364,11 +364,11 @@ namespace LCF.UI
             Worn = e.Worn, Daily = e.Daily,
         }, rankedTotal);
 
-        public void Show(Profile p, int rankedTotal = 0, IList<Action2> actions = null)
+        public void Show(Profile p, int rankedTotal = 0, IList<PopupAction> actions = null)
         {
             if (p == null) return;
 
-            var allActions = new System.Collections.Generic.List<Action2>();
+            var allActions = new List<PopupAction>();
             if (actions != null)
             {
                 allActions.AddRange(actions);
@@ -377,7 +377,7 @@ namespace LCF.UI
             // never matches.
             if (!string.IsNullOrEmpty(p.SteamId) && p.SteamId == Core.I?.Net?.Me?.SteamId)
             {
-                allActions.Add(new Action2("Edit", () => Core.I.Ui.ShowLcfSettings()));
+                allActions.Add(new PopupAction("Edit", () => Core.I.Ui.ShowLcfSettings()));
             }
             BuildActions(allActions);
             bool hasActions = allActions.Count > 0;
@@ -385,7 +385,7 @@ namespace LCF.UI
             _shownRankedTotal = rankedTotal;
             // Only the caller's actions are kept, never the added Edit entry, because Show appends
             // Edit again. Keeping allActions would make Refresh show Edit twice.
-            _shownActions = actions == null ? null : new System.Collections.Generic.List<Action2>(actions);
+            _shownActions = actions == null ? null : new List<PopupAction>(actions);
 
             SteamAvatar.Set(_avatar, p.SteamId);
 

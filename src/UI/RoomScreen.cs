@@ -1179,23 +1179,23 @@ namespace LCF.UI
                 bool other = sid != Core.I.Net.Me?.SteamId;
                 bool host = _owner.IsHost && !_owner.IsQuick;
                 bool open = _owner.State != null && !_owner.State.InGame;
-                var actions = new List<ProfilePopup.Action2>();
+                var actions = new List<ProfilePopup.PopupAction>();
                 // Kick and ban are offered only to the host and only before the match starts. Make
                 // host stays available during a game.
                 if (other && host && open)
                 {
-                    actions.Add(new ProfilePopup.Action2("Kick",
+                    actions.Add(new ProfilePopup.PopupAction("Kick",
                         () => Core.I.Net.Send(new { t = "party_kick", steam_id = sid }), true, true));
-                    actions.Add(new ProfilePopup.Action2("Ban",
+                    actions.Add(new ProfilePopup.PopupAction("Ban",
                         () => Core.I.Net.Send(new { t = "party_ban", steam_id = sid }), true, true));
                 }
                 if (other && host)
-                    actions.Add(new ProfilePopup.Action2("Make host",
+                    actions.Add(new ProfilePopup.PopupAction("Make host",
                         () => Core.I.Net.Send(new { t = "party_set_host", steam_id = sid }), false, false));
                 // Make captain is offered only to a captain of that member's team, and only in
                 // team mode.
                 if (other && (_owner.State?.Options.Teams ?? false) && m.Team.HasValue && _owner.IsCaptainOf(m.Team))
-                    actions.Add(new ProfilePopup.Action2("Make captain",
+                    actions.Add(new ProfilePopup.PopupAction("Make captain",
                         () => Core.I.Net.Send(new { t = "party_make_captain", steam_id = sid }), false, false));
                 _popup.Show(profile, 0, actions);
             }
