@@ -329,7 +329,7 @@ namespace LCF.UI
         {
             // Tile i starts at Side + i × (w + gap), so the tiles are 0, 1 and 2 from the left.
             tile = UiKit.At(UiKit.Box(row, TileBg, title, false).rectTransform, 0f, 1f, Side + i * (w + TileGap), 0f, w, TileH);
-            TextMeshProUGUI t = titleLabel = UiKit.Label(tile, title.ToUpperInvariant(), TileGap, DimTxt, TextAlignmentOptions.TopLeft);
+            TextMeshProUGUI t = titleLabel = UiKit.Label(tile, title.ToUpperInvariant(), 14f, DimTxt, TextAlignmentOptions.TopLeft);
             UiKit.At(t.rectTransform, 0f, 1f, 12f, -8f, w - 72f, 20f);
             t.characterSpacing = 3f;
             // The value shrinks to fit the tile rather than wrapping.
@@ -339,7 +339,7 @@ namespace LCF.UI
             value.enableAutoSizing = true;
             value.fontSizeMin = 16f;
             value.fontSizeMax = 32f;
-            sub = UiKit.Label(tile, "", TileGap, Light, TextAlignmentOptions.Center);
+            sub = UiKit.Label(tile, "", 14f, Light, TextAlignmentOptions.Center);
             UiKit.At(sub.rectTransform, 0.5f, 0f, 0f, 8f, w - 16f, 22f);
             return value;
         }
