@@ -440,7 +440,7 @@ namespace LCF.UI
             bool hasTr = p.Tr >= 0;
             _tr.text = p.FormatTr("N0", "<size=50%> TR</size>");
             // When the top percentage is shown, the ± deviation is dropped from the Glicko text.
-            string rd = p.IsRatingHidden
+            string glicko = p.IsRatingHidden
                 ? "?"
                 : (place.HasValue && rankedTotal > 0
                     ? string.Format("{0:0}", p.Glicko)
@@ -448,8 +448,8 @@ namespace LCF.UI
             // On the ladder, the top percentage is shown ahead of the Glicko rating.
             _trSub.text = hasTr
                 ? (place.HasValue && rankedTotal > 0
-                    ? "top " + Math.Max(1, (int)Math.Ceiling(100.0 * place.Value / rankedTotal)) + "%  -  Glicko " + rd
-                    : "Glicko " + rd)
+                    ? "top " + Math.Max(1, (int)Math.Ceiling(100.0 * place.Value / rankedTotal)) + "%  -  Glicko " + glicko
+                    : "Glicko " + glicko)
                 : "";
 
             _ladderTag.gameObject.SetActive(place.HasValue);
