@@ -185,8 +185,7 @@ public class MatchInfoPanel
         var btn = box.gameObject.AddComponent<Button>();
         btn.transition = Selectable.Transition.None;
         // Each row's button keeps its own profile, so it opens that player.
-        var sid = p;
-        btn.onClick.AddListener(() => { SoundFx.Click(); _profile.Show(sid); });
+        btn.onClick.AddListener(() => { SoundFx.Click(); _profile.Show(p); });
         box.gameObject.AddComponent<RowTint>().Init(box, RowBg, UiKit.OrangeDim);
 
         int? team = m.TeamMode ? TeamOf(m, p.SteamId) : null;
