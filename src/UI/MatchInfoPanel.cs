@@ -221,7 +221,7 @@ public class MatchInfoPanel
         // A missing badge or a badge of -1 shows nothing and does not shift the rank badge.
         if (p.WornBadge is long bid && bid != -1L)
         {
-            UiKit.At(UiKit.WornBadge(r, bid, Side, p.DisplayRank).rectTransform, 0f, 1f, x, -rankTop, Side, Side);
+            UiKit.At(UiKit.WornBadge(r, bid, 32f, p.DisplayRank).rectTransform, 0f, 1f, x, -rankTop, 32f, 32f);
             x += 38f;
         }
         if (UiKit.HasRank(p.Rank))
