@@ -136,21 +136,21 @@ namespace LCF.UI
                 x += 6;
             }
 
-            Color name = t.Done ? DimTxt : t.Hex != null ? UiKit.Hex(t.Hex) :
+            Color nameColor = t.Done ? DimTxt : t.Hex != null ? UiKit.Hex(t.Hex) :
                 t.Current ? UiKit.Orange : Light;
             // "TEAM X" labels are localized in two parts. Substring(5) removes "TEAM ".
             string label = t.Hex != null && t.Label.StartsWith("TEAM ", System.StringComparison.Ordinal) ?
                 Localization.Text("TEAM") + " " + Localization.Text(t.Label.Substring(5)) : t.Label;
-            TextMeshProUGUI name2 = UiKit.RawLabel(rt, label, 26, name,
+            TextMeshProUGUI name = UiKit.RawLabel(rt, label, 26, nameColor,
                 TextAlignmentOptions.TopLeft);
-            name2.richText = false;
-            name2.fontStyle = FontStyles.Bold;
-            name2.overflowMode = TextOverflowModes.Overflow;
+            name.richText = false;
+            name.fontStyle = FontStyles.Bold;
+            name.overflowMode = TextOverflowModes.Overflow;
             float text = W - Side * 2 - x - 12;
             // Height is measured at the real text width, at least 34, so a long name grows the row
             // and pushes the detail down.
-            float nameH = Mathf.Max(34, name2.GetPreferredValues(name2.text, text, float.PositiveInfinity).y);
-            UiKit.At(name2.rectTransform, 0, 1, x, -6, text, nameH);
+            float nameH = Mathf.Max(34, name.GetPreferredValues(name.text, text, float.PositiveInfinity).y);
+            UiKit.At(name.rectTransform, 0, 1, x, -6, text, nameH);
 
             string status = t.Current ? "WATCHING" : t.Done ? "DONE" : "";
             // Leaves room for the 120-wide status label and its 12-unit right margin.
