@@ -146,15 +146,15 @@ namespace LCF.UI
             name.richText = false;
             name.fontStyle = FontStyles.Bold;
             name.overflowMode = TextOverflowModes.Overflow;
-            float text = W - Side * 2 - x - 12;
+            float textW = W - Side * 2 - x - 12;
             // Height is measured at the real text width, at least 34, so a long name grows the row
             // and pushes the detail down.
-            float nameH = Mathf.Max(34, name.GetPreferredValues(name.text, text, float.PositiveInfinity).y);
-            UiKit.At(name.rectTransform, 0, 1, x, -6, text, nameH);
+            float nameH = Mathf.Max(34, name.GetPreferredValues(name.text, textW, float.PositiveInfinity).y);
+            UiKit.At(name.rectTransform, 0, 1, x, -6, textW, nameH);
 
             string status = t.Current ? "WATCHING" : t.Done ? "DONE" : "";
             // Leaves room for the 120-wide status label and its 12-unit right margin.
-            float detailW = text - (status.Length > 0 ? 124 : 0);
+            float detailW = textW - (status.Length > 0 ? 124 : 0);
             string detail = t.Detail ?? "";
             if (t.Hex == null)
             {
