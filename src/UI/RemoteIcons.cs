@@ -195,8 +195,8 @@ public static class RemoteIcons
             yield return GetJson("/api/ranks", j => ranks = j);
 
             // One entry per rank, and one for the hidden tier.
-            if (ranks?["ranks"] is JArray profiles)
-                foreach (JToken p in profiles)
+            if (ranks?["ranks"] is JArray rankList)
+                foreach (JToken p in rankList)
                 {
                     string? id = (string?)p["id"];
                     if (id == null) continue;
@@ -273,12 +273,12 @@ public static class RemoteIcons
     static IEnumerator LoadRank(JToken rank)
     {
         string? id = (string?)rank["id"];
-        string? member = (string?)rank["png"];
-        if (id == null || member == null) yield break;
+        string? png = (string?)rank["png"];
+        if (id == null || png == null) yield break;
 
         // Example: "/r/a.png" becomes "/r/a.png?size=256", and "/r/a.png?v=2" becomes
         // "/r/a.png?v=2&size=256".
-        string path = member + (member.Contains("?") ? "&" : "?") + "size=256";
+        string path = png + (png.Contains("?") ? "&" : "?") + "size=256";
         // The picture's address changes when the picture does, so it
         // stands in for its age.
         string version = SiteUrl + path;
