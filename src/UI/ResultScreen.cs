@@ -221,8 +221,8 @@ public class ResultScreen
             _rematch = UiKit.Btn(stage, "[Rematch]", ToggleRematch, UiKit.Accent, 32);
             UiKit.At(_rematch.GetComponent<RectTransform>(), 0.5f, 0.08f, 230, 0, 420, 84);
             _rematch.transform.SetParent(cont.transform.parent, false);
-            var holderG = UiKit.Group(_rematch.transform);
-            _loops.Add(_ui.StartCoroutine(FadeWith(contG, holderG)));
+            var rematchG = UiKit.Group(_rematch.transform);
+            _loops.Add(_ui.StartCoroutine(FadeWith(contG, rematchG)));
             _chat = new ChatPanel(Root, text => { Core.I.Net.Send(new { t = "chat", text }); _chat.Add(Core.I.Net.Me?.Name ?? "You", text, true, UiKit.PrefixSpace(Core.I.Net.Me?.Prefix)); }, $"Chat with {m.Opponent.Name}.", 430, 250, 7);
             RefreshRematch();   // seeds the label
         }
