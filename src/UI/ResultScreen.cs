@@ -258,8 +258,8 @@ public class ResultScreen
         yield return Tween.Fade(reasonG, 0f, 1f, 0.3f);
 
         // The headline number counts up like it's being tallied.
-        var base0 = m.Result.YourScore - m.Result.YourPerfect;
-        var base1 = m.Result.OpponentScore - m.Result.OpponentPerfect;
+        var yourBase = m.Result.YourScore - m.Result.YourPerfect;
+        var opponentBase = m.Result.OpponentScore - m.Result.OpponentPerfect;
         var mode = m.Settings?.WinCondition ?? "value";
         // A bonus of -1 means no bracket; callers pass -1 for a side with no perfect value, so
         // "(+0)" never appears.
@@ -272,13 +272,13 @@ public class ResultScreen
         SoundFx.ScrapStart();
         yield return Tween.Run(1.1f, k =>
         {
-            long a = (long)(base0 * k), b = (long)(base1 * k);
+            long a = (long)(yourBase * k), b = (long)(opponentBase * k);
             SoundFx.ScrapAdd(a + b);
             scores.text = scoreLine(a, b);
         }, Ease.OutCubic);
         // The count truncates toward zero, so the exact base is written once the tween ends.
-        scores.text = scoreLine(base0, base1);
-        SoundFx.ScrapDone(base0 + base1);
+        scores.text = scoreLine(yourBase, opponentBase);
+        SoundFx.ScrapDone(yourBase + opponentBase);
 
         // Perfect-value bonus, stamped on as its own number.
         if (m.Result.YourPerfect > 0 || m.Result.OpponentPerfect > 0)
@@ -299,9 +299,9 @@ public class ResultScreen
             {
                 long a = (long)(m.Result.YourPerfect * k), b = (long)(m.Result.OpponentPerfect * k);
                 SoundFx.ScrapAdd(a + b);
-                scores.text = scoreLine(base0, base1, m.Result.YourPerfect > 0 ? a : -1, m.Result.OpponentPerfect > 0 ? b : -1);
+                scores.text = scoreLine(yourBase, opponentBase, m.Result.YourPerfect > 0 ? a : -1, m.Result.OpponentPerfect > 0 ? b : -1);
             }, Ease.OutCubic);
-            scores.text = scoreLine(base0, base1, m.Result.YourPerfect > 0 ? m.Result.YourPerfect : -1, m.Result.OpponentPerfect > 0 ? m.Result.OpponentPerfect : -1);
+            scores.text = scoreLine(yourBase, opponentBase, m.Result.YourPerfect > 0 ? m.Result.YourPerfect : -1, m.Result.OpponentPerfect > 0 ? m.Result.OpponentPerfect : -1);
             SoundFx.ScrapDone(m.Result.YourPerfect + m.Result.OpponentPerfect);
             yield return new WaitForSeconds(0.45f);
             scores.text = scoreLine(m.Result.YourScore, m.Result.OpponentScore);
