@@ -438,7 +438,7 @@ public class Core : MonoBehaviour
                 break;
             case "daily_go":
                 Match = new MatchSession { MatchId = (string)m["match_id"], Kind = "daily", Me = Net.Me,
-                    Lives = (int?)m["lives"] ?? 3, Phase = MatchPhase.Loading };
+                    Lives = (int?)m["lives"] ?? MatchSession.MaxDeaths, Phase = MatchPhase.Loading };
                 Match.DailyPace.Start(Match.MatchId, (string)m["day"], (bool?)m["first"]);
                 break;
             case "daily_pace":
@@ -530,7 +530,7 @@ public class Core : MonoBehaviour
                     Kind = (string)m["kind"] ?? "custom",
                     IsParty = true, IsSpectator = watching,
                     Me = players.Find(p => p.SteamId == Net.Me?.SteamId) ?? Net.Me,
-                    PartyPlayers = players, Lives = (int?)m["lives"] ?? 3,
+                    PartyPlayers = players, Lives = (int?)m["lives"] ?? PartyOptions.DefaultLives,
                     BanCount = (int?)m["ban_count"] ?? 1,
                     Phase = MatchPhase.Setup
                 };
@@ -565,7 +565,7 @@ public class Core : MonoBehaviour
                     {
                         MatchId = (string)m["match_id"], Kind = (string)m["kind"] ?? "custom",
                         IsParty = true, Me = startPlayers.Find(p => p.SteamId == Net.Me?.SteamId) ?? Net.Me,
-                        PartyPlayers = startPlayers, Lives = (int?)m["lives"] ?? 3,
+                        PartyPlayers = startPlayers, Lives = (int?)m["lives"] ?? PartyOptions.DefaultLives,
                         Settings = m["settings"]?.ToObject<GameSettings>(), Phase = MatchPhase.Loading
                     };
                     ApplyTeams(Match, m);
@@ -621,7 +621,7 @@ public class Core : MonoBehaviour
                 {
                     MatchId = (string)m["match_id"], Kind = (string)m["kind"] ?? "custom",
                     IsParty = true, IsSpectator = true, Me = Net.Me, PartyPlayers = watchers,
-                    Lives = (int?)m["lives"] ?? 3, Settings = m["settings"]?.ToObject<GameSettings>(),
+                    Lives = (int?)m["lives"] ?? PartyOptions.DefaultLives, Settings = m["settings"]?.ToObject<GameSettings>(),
                     ScoreMode = (string)m["score_mode"] ?? "ship_cruiser", Phase = MatchPhase.Loading
                 };
                 ApplyTeamPalette(Match, m);
