@@ -529,7 +529,7 @@ namespace LCF.UI
             UiKit.At(sb.rectTransform, 0f, 0.5f, textX + 2f, -28, 1100, 26);
             sb.characterSpacing = 3f;
             var corner = UiKit.Label(content, "// " + glyph, 16, UiKit.Hex("#c25604"), TextAlignmentOptions.TopRight);
-            UiKit.At(corner.rectTransform, 1f, 1f, -16, -8, WallBleed, 22);
+            UiKit.At(corner.rectTransform, 1f, 1f, -16, -8, 200, 22);
             corner.characterSpacing = 4f;
             // Bars without a counter return null, which is why every counter is null-checked
             // before use.
@@ -1105,7 +1105,7 @@ namespace LCF.UI
                 // drawn muted.
                 var count = UiKit.Label(row, $"{r.Players}<size=60%>/{(r.MaxPlayers == 0 ? "Unlimited" : r.MaxPlayers.ToString())}</size>",
                     40, r.MaxPlayers > 0 && r.Players >= r.MaxPlayers ? UiKit.Muted : Cream, TextAlignmentOptions.MidlineRight);
-                UiKit.At(count.rectTransform, 1f, 0.5f, -18, 0, WallBleed, 60);
+                UiKit.At(count.rectTransform, 1f, 0.5f, -18, 0, 200, 60);
                 count.fontStyle = FontStyles.Bold;
             }
         }
@@ -1120,9 +1120,8 @@ namespace LCF.UI
             var me = Core.I.Net.Me?.SteamId;
             foreach (var e in entries)
             {
-                var entry = e;   // the row's own profile
                 // The local player's row is highlighted by matching Steam id.
-                var row = Row(_boardList, 58, () => _profile.Show(entry, total), e.SteamId == me);
+                var row = Row(_boardList, 58, () => _profile.Show(e, total), e.SteamId == me);
                 // The top three read in gold.
                 var pos = UiKit.Label(row, $"#{e.Position}", 28,
                     e.Position <= 3 ? UiKit.Gold : UiKit.Text, TextAlignmentOptions.MidlineLeft);
@@ -1134,7 +1133,7 @@ namespace LCF.UI
                     UiKit.At(badge.rectTransform, 0, 0.5f, 136, 0, 50, 50);
                     UiKit.SetRankDetail(badge, e.FormatTr("N0", " TR"));
                 }
-                float off = WallBleed;  // the name clears the trophy column
+                float off = 200f;  // the name clears the trophy column
                 // Only the first worn slot is shown on the leaderboard.
                 long? trophy = e.Worn != null && e.Worn.Length > 0 ? e.Worn[0] : null;
                 if (trophy is long t && t != Proto.TierBadge) // the rank emblem has its own column
@@ -1144,7 +1143,7 @@ namespace LCF.UI
                 }
                 // Without a trophy the name starts at 200; with one it starts at 200 + 48 + 4 =
                 // 252.
-                if (off > WallBleed) off += 4f;
+                if (off > 200f) off += 4f;
                 UiKit.At(UiKit.RawLabel(row, (e.Name ?? "?").ToUpperInvariant(), 28, Cream,
                     TextAlignmentOptions.MidlineLeft).rectTransform, 0f, 0.5f, off, 0, 640, 50);
                 var tr = UiKit.Label(row, e.FormatTr("N2", ""), 26, UiKit.Gold, TextAlignmentOptions.MidlineRight);

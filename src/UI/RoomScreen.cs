@@ -840,11 +840,10 @@ namespace LCF.UI
 
             var pick = rt.gameObject.AddComponent<Button>();
             pick.transition = Selectable.Transition.None;
-            var captured = m;
             pick.onClick.AddListener(() =>
             {
                 SoundFx.Click();
-                _card.Show(captured);
+                _card.Show(m);
             });
             row.gameObject.AddComponent<RowHint>().Init(row, ItemC, ItemHov);
 
