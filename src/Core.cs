@@ -104,7 +104,7 @@ public class Core : MonoBehaviour
         // with the Director still not ready.
         while (!Director.ReadyForRanked && Time.realtimeSinceStartup < until)
             yield return null;
-        // Let URP/HDRP cleanup from the quited scene drain before the
+        // Let URP/HDRP cleanup from the quit scene drain before the
         // replacement gameplay scene asks GameNetworkManager to start the host.
         yield return null;
         // Clearing the handle before any further step lets CancelRanked, SetRankedQueued and

@@ -31,7 +31,7 @@ public class MatchSession
     public MatchResult Result;
     public int VersusMs;
     public bool IsParty;                                  // self-made lobby
-    public bool IsLayout;                                 // setting up a lobby
+    public bool IsLayout;                                 // a local layout-practice session
     public bool IsSpectator;                              // watching rather than playing
     public bool TeamMode;                                 // party plays as two teams
     public bool IsDaily => Kind == "daily";

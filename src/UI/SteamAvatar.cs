@@ -11,7 +11,7 @@ namespace LCF.UI;
 public static class SteamAvatar
 {
     /// <summary>
-    /// Keyed by numeric Steam id. A null texture under a key counts as a miss, and shown code never
+    /// Keyed by numeric Steam id. A null texture under a key counts as a miss, and nothing ever
     /// evicts entries.
     /// </summary>
     static readonly Dictionary<ulong, Texture2D> _cache = new();
